@@ -90,6 +90,9 @@ namespace EVNOVIO
             }
         }
 
+        // Stand-in: the 14393 compatibility dialog is not written yet (see README).
+        private Task<ContentDialogResult> ShowCompatibleCoreAsync() => throw new NotImplementedException();
+
         private FrameworkElement CreateCompatibleContent()
         {
             // Non-element content falls back to its ToString text; null content shows an empty

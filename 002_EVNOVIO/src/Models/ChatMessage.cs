@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using Windows.Storage;
-namespace EVNOVIO.Models
+namespace EVNOVIO.Services
 {
     public class ChatAttachment
     {

@@ -7,26 +7,26 @@ using EVNOVIO.Models;
 namespace EVNOVIO.Services {
     public static class ApiRequestHelper {
         public static Task<HttpResponseMessage> SendWithAuthRetryAsync(
-            HttpClient client,
+            this HttpClient client,
             Func<HttpRequestMessage> requestFactory,
-            HttpCompletionOption completionOption,
-            CancellationToken cancellationToken,
-            Action onAuthFailed) {
+            HttpCompletionOption completionOption = HttpCompletionOption.ResponseContentRead,
+            CancellationToken cancellationToken = default,
+            Action onUnauthorized = null) {
             // Wraps the synchronous factory so both overloads share one retry path.
             return SendWithAuthRetryAsync(
                 client,
                 () => Task.FromResult(requestFactory()),
                 completionOption,
                 cancellationToken,
-                onAuthFailed);
+                onUnauthorized);
         }
 
         public static async Task<HttpResponseMessage> SendWithAuthRetryAsync(
-            HttpClient client,
+            this HttpClient client,
             Func<Task<HttpRequestMessage>> requestFactory,
-            HttpCompletionOption completionOption,
-            CancellationToken cancellationToken,
-            Action onAuthFailed) {
+            HttpCompletionOption completionOption = HttpCompletionOption.ResponseContentRead,
+            CancellationToken cancellationToken = default,
+            Action onUnauthorized = null) {
             // One operation id spans both attempts so the log ties a retry to its first try; a
             // request may carry its own id under "lorlevel.operation-id", which wins if the policy
             // accepts it.
@@ -78,7 +78,7 @@ namespace EVNOVIO.Services {
                     }
 
                     // Refresh only after the first attempt; a second 401 goes straight to
-                    // onAuthFailed.
+                    // onUnauthorized.
                     bool refreshed = attempt == 0 && await AuthService.Instance.TryRefreshAuthenticationAsync();
                     if (refreshed) {
                         // Dispose the rejected response before retrying, since it is never
@@ -87,7 +87,7 @@ namespace EVNOVIO.Services {
                         continue;
                     }
 
-                    onAuthFailed?.Invoke();
+                    onUnauthorized?.Invoke();
                     return response;
                 } finally {
                     request.Dispose();

@@ -156,7 +156,7 @@ namespace EVNOVIO.Services
                 var url = $"{serverUrl}/api/upload";
                 using (var response = await ApiRequestHelper.SendWithAuthRetryAsync(
                     _httpClient,
-                    () => ServerFileCompat.PostStorageFileAsync(file, account),
+                    () => CreateFileUploadRequestAsync(url, file, account, cancellationToken),
                     completionOption: HttpCompletionOption.ResponseContentRead,
                     cancellationToken: cancellationToken,
                     onUnauthorized: HandleUnauthorized))

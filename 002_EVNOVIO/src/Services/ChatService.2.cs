@@ -26,47 +26,6 @@ namespace EVNOVIO.Services
         private static readonly Lazy<ChatService> _instance = new Lazy<ChatService>(() => new ChatService());
 
         /// <summary>
-        /// Storage folder lookups are marshalled to the main view's dispatcher, and the result
-        /// comes back through a TaskCompletionSource because the lambda given to TryRunAsync is not
-        /// awaited by the dispatcher. Returns null when dispatch fails, when the lookup throws, or
-        /// when no folder is listed. Otherwise it returns the first folder.
-        /// </summary>
-        private static async Task<StorageFolder> TryGetWorkingFolderOnUiThreadAsync(string sessionId)
-        {
-            var foldersSource = new TaskCompletionSource<IReadOnlyList<StorageFolder>>();
-            var dispatched = await Windows.ApplicationModel.Core.CoreApplication.MainView.CoreWindow.Dispatcher.TryRunAsync(
-                Windows.UI.Core.CoreDispatcherPriority.Normal,
-                async () =>
-                {
-                    try
-                    {
-                        foldersSource.TrySetResult(await ChatFileService.GetWorkingFoldersAsync(sessionId));
-                    }
-                    catch
-                    {
-                        // TrySetResult(null) in place of an exception keeps the awaiting side from
-                        // faulting. The null is treated the same as an empty list.
-                        foldersSource.TrySetResult(null);
-                    }
-                });
-            // If the dispatcher refuses the work, the lambda never runs and foldersSource would
-            // never complete. Returning here avoids awaiting it forever.
-            if (!dispatched)
-            {
-                return null;
-            }
-
-            IReadOnlyList<StorageFolder> folders = await foldersSource.Task;
-
-            if (folders == null || folders.Count == 0)
-            {
-                return null;
-            }
-
-            return folders[0];
-        }
-
-        /// <summary>
         /// Tool parameters may arrive as a JSON object or as a string holding serialized JSON.
         /// Null, other token types, or an unparseable string all give an empty object, so callers
         /// never receive null. A string holding a JSON array makes the cast inside Parse fail, and
@@ -219,22 +178,10 @@ namespace EVNOVIO.Services
                         .Replace("\n", " ");
         }
 
-        private async Task PostAgentToolResultAsync(string requestId, string toolCallId, string resultJson, CancellationToken cancellationToken)
-        {
-            var payload = new JObject();
-            payload["request"] = requestId;
-            payload["toolCallId"] = toolCallId;
-            payload["resultJson"] = resultJson;
-            await SendJsonPostAsync("/api/v1/chat/tool/result", payload.ToString(), cancellationToken);
-        }
-
-        /// <summary>
-        /// Runs the agent loop against a user-configured API session. Returns false only when
-        /// sessionId matches no custom session, so the caller can fall back to another sender.
-        /// Otherwise it returns true whatever the outcome, and results go out through the stream
-        /// events keyed by streamId.
-        /// </summary>
-        private async Task<bool> SendCustomApiMessageAsync(
+        // Stand-in: the custom API chat path (the tool loop against a user-configured API) is not
+        // written yet for this program's ToolCallEngine (see README); the first commit's body,
+        // written for other client classes, is kept in ChatService.2.unbuilt.cs.
+        private Task<bool> SendCustomApiMessageAsync(
             Guid streamId,
             string sessionId,
             string modelId,
@@ -243,148 +190,7 @@ namespace EVNOVIO.Services
             string quotedRole,
             string workingDirectoryContext,
             CancellationToken cancellationToken)
-        {
-            try
-            {
-                var session = CustomApiChatService.FindSession(sessionId);
-                if (session == null) return false;
-
-                var client = CustomApiChatService.CreateClient(session);
-                var model = CustomApiChatService.GetModelId(session, modelId);
-                var agent = CustomApiChatService.BuildAgentRequest(
-                    session,
-                    model,
-                    messages,
-                    quotedContent,
-                    quotedRole,
-                    workingDirectoryContext
-                );
-
-                // The latest user message is recorded first so that tool history begins with the
-                // prompt that started this exchange.
-                OnToolHistoryMessage?.Invoke(streamId, new ChatMessage
-                {
-                    Role = "user",
-                    Content = GetLatestUserMessage(messages),
-                    ReasoningContent = string.Empty
-                });
-
-                // Round cap defaults to 12. EVNOVIO_TOOL_ROUNDS may override it only with a positive
-                // integer, and values above 50 are clamped, so "80" gives 50 rounds while "0",
-                // "-3" or "abc" keep 12.
-                int maxRounds = 12;
-                var roundText = Environment.GetEnvironmentVariable("EVNOVIO_TOOL_ROUNDS");
-                int parsedRounds;
-                if (int.TryParse(roundText, out parsedRounds) && parsedRounds > 0)
-                {
-                    maxRounds = Math.Min(parsedRounds, 50);
-                }
-
-                // Each round streams one agent reply. A reply without tool calls ends the loop. A
-                // reply with tool calls has its calls executed locally, and the assistant message
-                // and tool messages are appended before the next round.
-                for (int round = 0; round < maxRounds; round++)
-                {
-                    var aggregator = new ClientToolStreamAggregator();
-                    await client.StreamAgentAsync(agent, chunk =>
-                    {
-                        var content = chunk.Value<string>("content");
-                        if (!string.IsNullOrEmpty(content))
-                        {
-                            OnChatChunkReceived?.Invoke(streamId, content);
-                        }
-
-                        var reasoning = chunk.Value<string>("reasoning_content");
-                        if (!string.IsNullOrEmpty(reasoning))
-                        {
-                            OnReasoningChunkReceived?.Invoke(streamId, reasoning);
-                        }
-
-                        var tokens = chunk.Value<int?>("total_tokens");
-                        if (tokens.HasValue)
-                        {
-                            OnModelUsageReceived?.Invoke(streamId, model, tokens.Value);
-                        }
-
-                        aggregator.Accept(chunk);
-                    }, cancellationToken);
-
-                    // The aggregated assistant message is published to history before the
-                    // tool-call check, so a plain final answer is recorded as well as an
-                    // intermediate tool-calling turn.
-                    var assistantMessage = aggregator.ToAssistantMessageJson();
-                    NotifyToolHistory(streamId, assistantMessage);
-
-                    if (!aggregator.HasToolCalls)
-                    {
-                        return true;
-                    }
-
-                    // Tool results can only be posted back with the request id from the stream. If
-                    // it is missing, the loop stops and still returns true, so the caller does not
-                    // try a different path.
-                    var requestId = aggregator.RequestId;
-                    if (string.IsNullOrWhiteSpace(requestId))
-                    {
-                        DebugLog("鑷畾涔?API 妯″紡鏃犵粨鏋?request id锛屾棤娉曟彁浜ゅ鎴风宸ュ叿缁撴灉");
-                        return true;
-                    }
-
-                    var toolCalls = aggregator.ToolCalls.Select(c => new ClientToolCallResult
-                    {
-                        ToolCallId = c.ToolCallId,
-                        ResultJson = c.Arguments.ToString()
-                    }).ToList();
-
-                    // The execution result is disposable and is kept only while its tool messages
-                    // are copied into agent.Messages. Nothing from it is used after the using
-                    // block.
-                    using (var execution = await ClientToolCallExecutor.ExecuteAsync(toolCalls, cancellationToken))
-                    {
-                        foreach (var executedCall in execution.ExecutedCalls)
-                        {
-                            var toolJson = executedCall.ResultObject.ToString();
-                            // The tool result is embedded as a JSON string value, so
-                            // EscapeJsonString must run on it first; an unescaped quote or
-                            // backslash in the result would make JObject.Parse throw and the whole
-                            // agent call would end in the outer catch.
-                            NotifyToolHistory(streamId, JObject.Parse("{\"role\":\"tool\",\"tool_call_id\":\"" + executedCall.ToolCallId + "\",\"content\":\"" + EscapeJsonString(toolJson) + "\",\"reasoning_content\":\"\"}"));
-                        }
-
-                        // The assistant turn must be appended before its tool messages, because
-                        // each tool message answers a tool call id declared in that turn.
-                        agent.Messages = agent.Messages ?? new List<ChatMessage>();
-                        if (assistantMessage != null)
-                        {
-                            agent.Messages.Add(new ChatMessage
-                            {
-                                Role = assistantMessage.Value<string>("role") ?? "assistant",
-                                Content = assistantMessage.Value<string>("content") ?? string.Empty,
-                                ReasoningContent = assistantMessage.Value<string>("reasoning_content") ?? string.Empty,
-                                ToolCalls = ParseToolCalls(assistantMessage)
-                            });
-                        }
-                        agent.Messages.AddRange(execution.ToolMessages);
-                    }
-
-                    // The next round continues the same server request, streaming again, with the
-                    // trimmed id.
-                    agent.RequestId = requestId.Trim();
-                    agent.Stream = true;
-                }
-
-                // Reached only when every allowed round ended with tool calls. This is reported as
-                // a stream error, but the method still returns true.
-                OnChatErrorReceived?.Invoke(streamId, "鑷姩宸ュ叿鍒嗘瀽杞鏁拌秴杩囦笂闄? D0D7");
-                return true;
-            }
-            catch (Exception ex)
-            {
-                DebugLog("鑷畾涔?API 鍙戦€佸け璐? " + ex);
-                OnChatErrorReceived?.Invoke(streamId, ex.Message);
-                return true;
-            }
-        }
+            => throw new NotImplementedException();
 
         /// <summary>
         /// Turns a raw message JSON into a ChatMessage for the history event. A missing role is
@@ -589,13 +395,10 @@ namespace EVNOVIO.Services
                 var localSessionId = sessionId;
                 if (string.IsNullOrEmpty(localSessionId))
                 {
-                    var createRes = await CreateSessionAsync(new CreateSessionRequest
-                    {
-                        Title = "" + (selectedText.Length > 10 ? selectedText.Substring(0, 10) + "..." : selectedText),
-                        ModelId = "flash",
-                        MaxRounds = 40
-                    });
-                    localSessionId = createRes?.SessionId ?? Guid.NewGuid().ToString();
+                    var createRes = await CreateSessionAsync(
+                        "" + (selectedText.Length > 10 ? selectedText.Substring(0, 10) + "..." : selectedText),
+                        "flash");
+                    localSessionId = createRes ?? Guid.NewGuid().ToString();
                 }
 
                 var customResult = await SendTranslationPromptAsync(
@@ -666,17 +469,12 @@ namespace EVNOVIO.Services
                     new ChatMessage { Role = "user", Content = userMsg }
                 };
 
-                var createRes = await CreateSessionAsync(new CreateSessionRequest
-                {
-                    Title = "缏昏瘧",
-                    ModelId = "flash",
-                    MaxRounds = 10
-                });
+                var createRes = await CreateSessionAsync("缏昏瘧", "flash");
                 // A fresh session is created for the direct path. If that fails, a random GUID is
                 // sent as the session id.
-                if (createRes != null && createRes.Success && !string.IsNullOrEmpty(createRes.SessionId))
+                if (!string.IsNullOrEmpty(createRes))
                 {
-                    localSessionId = createRes.SessionId;
+                    localSessionId = createRes;
                 }
                 else
                 {
@@ -790,17 +588,12 @@ namespace EVNOVIO.Services
         {
             try
             {
-                var createRes = await CreateSessionAsync(new CreateSessionRequest
-                {
-                    Title = "缏昏瘧",
-                    ModelId = "flash",
-                    MaxRounds = 10
-                });
+                var createRes = await CreateSessionAsync("缏昏瘧", "flash");
 
-                if (createRes != null && createRes.Success && !string.IsNullOrEmpty(createRes.SessionId))
+                if (!string.IsNullOrEmpty(createRes))
                 {
-                    LogTranslation("Created session: " + createRes.SessionId);
-                    return createRes.SessionId;
+                    LogTranslation("Created session: " + createRes);
+                    return createRes;
                 }
             }
             catch (Exception ex)
@@ -833,12 +626,15 @@ namespace EVNOVIO.Services
             catch { }
         }
 
+        // The explanation and translation paths log through the same translation debug log.
+        private static void DebugLog(string message) => LogTranslation(message);
+
         /// <summary>
         /// Returns null on 401, SessionInvalid=true on 404 or 410, and otherwise a Result whose
         /// Success tells whether the translation finished with non-empty text. Exceptions become a
         /// failed Result and are not rethrown.
         /// </summary>
-        private async Task<TranslationStreamOutcome> SendTranslationPromptAsync(
+        private async Task<TranslationPromptOutcome> SendTranslationPromptAsync(
             string sessionId,
             string text,
             string sourceName,
@@ -884,7 +680,7 @@ namespace EVNOVIO.Services
                             ? "Session missing (404)."
                             : "Session gone (410).";
                         LogTranslation("Translation session: " + errMsg);
-                        return new TranslationStreamOutcome { SessionInvalid = true };
+                        return new TranslationPromptOutcome { SessionInvalid = true };
                     }
                     if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
@@ -896,7 +692,7 @@ namespace EVNOVIO.Services
                     if (IsTransientServerError(response.StatusCode))
                     {
                         LogTranslation("Server temporarily unavailable: " + (int)response.StatusCode);
-                        return new TranslationStreamOutcome
+                        return new TranslationPromptOutcome
                         {
                             Result = new SelectionExplanationResult
                             {
@@ -949,7 +745,7 @@ namespace EVNOVIO.Services
 
                 if (!completed)
                 {
-                    return new TranslationStreamOutcome
+                    return new TranslationPromptOutcome
                     {
                         Result = new SelectionExplanationResult
                         {
@@ -962,7 +758,7 @@ namespace EVNOVIO.Services
                 var translation = sb.ToString().Trim();
                 if (string.IsNullOrWhiteSpace(translation))
                 {
-                    return new TranslationStreamOutcome
+                    return new TranslationPromptOutcome
                     {
                         Result = new SelectionExplanationResult
                         {
@@ -972,7 +768,7 @@ namespace EVNOVIO.Services
                     };
                 }
 
-                return new TranslationStreamOutcome
+                return new TranslationPromptOutcome
                 {
                     Result = new SelectionExplanationResult
                     {
@@ -985,7 +781,7 @@ namespace EVNOVIO.Services
             catch (Exception ex)
             {
                 DebugLog("Translation exception: " + ex.Message);
-                return new TranslationStreamOutcome
+                return new TranslationPromptOutcome
                 {
                     Result = new SelectionExplanationResult
                     {
@@ -1000,7 +796,7 @@ namespace EVNOVIO.Services
         /// Separates "the session is gone, try another path" from an ordinary failed or successful
         /// result.
         /// </summary>
-        private sealed class TranslationStreamOutcome
+        private sealed class TranslationPromptOutcome
         {
             public SelectionExplanationResult Result;
             public bool SessionInvalid;
@@ -1050,9 +846,9 @@ namespace EVNOVIO.Services
         {
             try
             {
-                await EnsureAuthTokenAsync();
+                await AuthService.Instance.RefreshAuthenticationIfNeededAsync();
 
-                var url = $"{ServerConfig.BaseUrl}/api/user/sessions/{sessionId}/selection-explanations";
+                var url = $"{ServerConfig.GetServerUrl()}/api/user/sessions/{sessionId}/selection-explanations";
                 using (var request = CreateRequest(HttpMethod.Get, url))
                 using (var response = await _httpClient.SendAsync(request))
                 {
@@ -1062,7 +858,7 @@ namespace EVNOVIO.Services
                         return new SelectionExplanationHistoryResult
                         {
                             Success = false,
-                            ErrorMessage = "Unauthorized"
+                            Message = "Unauthorized"
                         };
                     }
 
@@ -1072,7 +868,7 @@ namespace EVNOVIO.Services
                     return result ?? new SelectionExplanationHistoryResult
                     {
                         Success = false,
-                        ErrorMessage = "Deserialization failed"
+                        Message = "Deserialization failed"
                     };
                 }
             }
@@ -1082,7 +878,7 @@ namespace EVNOVIO.Services
                 return new SelectionExplanationHistoryResult
                 {
                     Success = false,
-                    ErrorMessage = ex.Message
+                    Message = ex.Message
                 };
             }
         }

@@ -369,7 +369,7 @@ namespace EVNOVIO.Services
 
         /// <summary>清理所有生成图片缓存文件与本地缓存读图强类型记录。</summary>
         /// <returns>删除的缓存图片文件数量</returns>
-        private static async Task<int> ClearGeneratedImageCacheAsync()
+        public async Task<int> ClearGeneratedImageCacheAsync()
         {
             var deleted = 0;
             try
@@ -402,33 +402,6 @@ namespace EVNOVIO.Services
             }
 
             return deleted;
-        }
-
-        /// <summary>清理本地会话消息缓存，返回删除的缓存实体数量。</summary>
-        /// <returns>删除的本地会话消息缓存数量；目录不存在时为 0。</returns>
-        private async Task<int> ClearSessionMessagesCacheAsync()
-        {
-            try
-            {
-                var cacheFolder = await GetSessionMessagesCacheFolderAsync(false);
-                // A null folder means the cache was never created, so 0 is reported.
-                if (cacheFolder == null)
-                {
-                    return 0;
-                }
-
-                var deleted = (await cacheFolder.GetFilesAsync()).Count;
-                await cacheFolder.DeleteAsync(StorageDeleteOption.PermanentDelete);
-                return deleted;
-            }
-            catch (FileNotFoundException)
-            {
-                return 0;
-            }
-            catch
-            {
-                return 0;
-            }
         }
     }
 }

@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using EVNOVIO.Models;
 using Newtonsoft.Json;
-using Microsoft.UI.Xaml;
 using System.Net.Http.Headers;
 using System.IO;
 

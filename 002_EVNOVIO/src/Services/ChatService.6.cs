@@ -9,7 +9,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using EVNOVIO.Models;
-using EVNOVIO.Extensions;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using System.IO;
@@ -104,12 +103,12 @@ namespace EVNOVIO.Services
             {
                 if (!_activeImageDownloads.TryGetValue(cacheKey, out downloadTask!))
                 {
-                    downloadTask = DownloadAndCacheGeneratedImageAsync(
+                    downloadTask = DownloadGeneratedImageAsync(
                         imageUrl,
                         cacheKey,
+                        isExternal,
                         progress,
-                        notifyOnDownload,
-                        isExternal);
+                        notifyOnDownload);
                     _activeImageDownloads[cacheKey] = downloadTask;
                 }
             }
@@ -234,7 +233,7 @@ namespace EVNOVIO.Services
                 // arrived so far is still returned.
                 while (!cts.IsCancellationRequested)
                 {
-                    var line = await ReadSseLineAsync(reader, cts.Token, trace);
+                    var line = await ReadStreamLineWithCancellationAsync(reader, cts.Token, trace);
                     trace.ObserveLine(line);
                     // A null line marks the end of the stream; blank lines and non-data fields
                     // such as comments are skipped.

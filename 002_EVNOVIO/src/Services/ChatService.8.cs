@@ -87,11 +87,11 @@ namespace EVNOVIO.Services
             return messages;
         }
 
-        private async Task<List<ChatMessage>?> LoadSessionMessagesFromCacheAsync(string sessionId)
+        public async Task<List<ChatMessage>?> LoadSessionMessagesFromCacheAsync(string sessionId)
         {
             try
             {
-                var cacheFolder = await GetSessionMessagesCacheFolderAsync(create: false);
+                var cacheFolder = await GetSessionMessagesCacheFolderAsync(createIfMissing: false);
                 if (cacheFolder == null)
                     return null;
                 var file = await cacheFolder.GetFileAsync(GetSessionMessagesCacheFileName(sessionId));
@@ -191,19 +191,6 @@ namespace EVNOVIO.Services
             {
                 return new RenameSessionResult { Success = false, Error = RenameSessionError.Unknown };
             }
-        }
-
-        private async Task SaveSessionMessagesToCacheAsync(string sessionId, List<ChatMessage> messages)
-        {
-            try
-            {
-                var cacheFolder = await GetSessionMessagesCacheFolderAsync(create: true);
-                // ReplaceExisting overwrites the whole cache file, so each save must pass the
-                // complete message list, not just new messages.
-                var file = await cacheFolder.CreateFileAsync(GetSessionMessagesCacheFileName(sessionId), CreationCollisionOption.ReplaceExisting);
-                await FileIO.WriteTextAsync(file, JsonConvert.SerializeObject(messages));
-            }
-            catch { }
         }
 
         /// <summary>

@@ -266,8 +266,8 @@ namespace EVNOVIO.Services
                     // The hash is computed here and passed as hash input, so the 64-byte signature
                     // must be the raw r||s form over the SHA-256 of the payload, not DER.
                     result.Status = CryptographicEngine.VerifySignatureWithHashInput(key, hash, sigBuf)
-                        ? CrfSignatureStatus.Valid
-                        : CrfSignatureStatus.Invalid;
+                        ? CrfSignatureStatus.Verified
+                        : CrfSignatureStatus.Tampered;
                 }
                 catch
                 {

@@ -126,7 +126,7 @@ namespace EVNOVIO.Services
                 else
                 {
                     // 文本格式：先直接写
-                    StorageFile file = await ResolveOrCreateFileAsync(workingFolder, fileName);
+                    StorageFile file = await CreateFileAsync(workingFolder, fileName);
                     await FileIO.WriteTextAsync(file, content ?? string.Empty);
                     var props = await file.GetBasicPropertiesAsync();
                     return Json(new { ok = true, path = fileName, size = (long)props.Size, fileName = fileName });

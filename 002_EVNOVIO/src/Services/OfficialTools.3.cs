@@ -24,16 +24,16 @@ namespace EVNOVIO.Services
                 if (string.Equals(name, "evnovio_setting", StringComparison.OrdinalIgnoreCase)) return await SettingsToolService.ExecuteAsync(args, cancellationToken);
                 switch (name)
                 {
-                    case "read_file": return await ReadFileAsync(args, workingFolder);
+                    case "read_file": return await ReadFileAsync(workingFolder, args);
                     case "transform_file": return await TransformFileAsync(args, workingFolder);
                     case "edit_file": return await EditFileAsync(args, workingFolder);
                     case "create_artifact": return await CreateArtifactAsync(args, workingFolder, cancellationToken);
-                    case "sandbox_exec": return await SandboxExecAsync(args, workingFolder, cancellationToken);
-                    case "list_files": return await ListFilesAsync(args, workingFolder);
-                    case "write_file": return await WriteFileAsync(args, workingFolder, cancellationToken);
+                    case "sandbox_exec": return await RunScriptAsync(workingFolder, args, cancellationToken);
+                    case "list_files": return await ListFolderAsync(args, workingFolder);
+                    case "write_file": return await writeTextToRealAsync(args, workingFolder, cancellationToken);
                     case "copy_file": return await CopyFileAsync(args, workingFolder);
                     case "move_file": return await MoveFileAsync(args, workingFolder);
-                    case "delete_file": return await DeleteFileAsync(args, workingFolder);
+                    case "delete_file": return await DeleteFileAsync(args, workingFolder, cancellationToken);
                     case "insert_image": return await InsertImageAsync(args, workingFolder);
                     case "update_sheet": return await UpdateSheetAsync(args, workingFolder);
                     default: return Json(new { success = false, error_code = "UNKNOWN_TOOL" });

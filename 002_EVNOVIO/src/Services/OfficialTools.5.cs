@@ -283,7 +283,7 @@ namespace EVNOVIO.Services
                     return Json(new { ok = false, code = "NOT_FOUND", message = "源文件不存在：" + from });
                 }
 
-                Tuple<StorageFolder, string> target = await ResolveOrCreateFolderAsync(workingFolder, to);
+                Tuple<StorageFolder, string> target = await ResolveParentAndLeafAsync(workingFolder, to);
                 // An existing file with the target name is replaced without warning.
                 await source.MoveAsync(target.Item1, target.Item2, NameCollisionOption.ReplaceExisting);
                 return Json(new { ok = true, from, to, message = to });

@@ -2,8 +2,6 @@ using System;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.UI;
-using Microsoft.UI.Xaml;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Windows.ApplicationModel.DataTransfer;
@@ -11,7 +9,6 @@ using Windows.Storage;
 using Windows.Storage.FileProperties;
 using Windows.Storage.Pickers;
 using Windows.UI;
-using WinRT.Interop;
 
 namespace EVNOVIO.Services
 {
@@ -39,7 +36,7 @@ namespace EVNOVIO.Services
                 // through to the elevated write instead of returning an error.
                 try
                 {
-                    StorageFile file = await ResolveOrCreateFileAsync(workingFolder, filePath);
+                    StorageFile file = await CreateFileAsync(workingFolder, filePath);
                     // A null content creates or empties the file rather than failing.
                     await FileIO.WriteTextAsync(file, content ?? string.Empty);
                     BasicProperties props = await file.GetBasicPropertiesAsync();

@@ -214,6 +214,11 @@ namespace EVNOVIO.Services
         public StorageFile File { get; set; }
         public string ContentType { get; set; }
         public bool FromCache { get; set; }
+
+        public static ImageDownloadResult NotCached() => new ImageDownloadResult();
+
+        public static ImageDownloadResult Cached(StorageFile file, string contentType) =>
+            new ImageDownloadResult { File = file, ContentType = contentType, FromCache = true };
     }
 
     public class ChatEvent
@@ -266,6 +271,7 @@ namespace EVNOVIO.Services
         public string ThreadId { get; set; }
         public string CardId { get; set; }
         public int? RemainingPoints { get; set; }
+        public string SessionId { get; set; }
     }
 
     public class SelectionExplanationCard
