@@ -568,6 +568,11 @@ namespace EVNOVIO.Services
                 }
                 return deletedCount;
             }
+            catch (FileNotFoundException)
+            {
+                // GetSessionMessagesCacheFolderAsync throws when the folder was never created.
+                return 0;
+            }
             catch (Exception)
             {
                 throw;
