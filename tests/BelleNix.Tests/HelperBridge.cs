@@ -35,10 +35,12 @@ namespace BelleNix.Tests
             if (!path.StartsWith(stubs, StringComparison.Ordinal)) Environment.SetEnvironmentVariable("PATH", stubs + ":" + path);
         }
 
+        public static readonly string HelperExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BelleNix.exe");
+
         /// <summary>Starts BelleNix.exe as the app does (no arguments) and waits for its first heartbeat.</summary>
         public Process StartHelper(bool asNobody = false)
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BelleNix.exe");
+            string exe = HelperExe;
             ProcessStartInfo info;
             if (asNobody)
             {
