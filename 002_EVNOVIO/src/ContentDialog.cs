@@ -24,7 +24,16 @@ namespace EVNOVIO
 
         private static bool Uses14393Compatibility => ServerConfig.Is14393CompatibilityModeForced();
 
-        public event EventHandler<object> Closed;
+        public new event EventHandler<object> Closed;
+
+        /// <summary>
+        /// Callers typed as this class subscribe to the Closed above, so the base dialog's close
+        /// is handed on to it, with the base ContentDialogClosedEventArgs as the argument.
+        /// </summary>
+        public ContentDialog()
+        {
+            base.Closed += (sender, args) => Closed?.Invoke(this, args);
+        }
 
         /// <summary>
         /// Hides the base property rather than overriding it, so callers typed as the base
@@ -90,8 +99,47 @@ namespace EVNOVIO
             }
         }
 
-        // Stand-in: the 14393 compatibility dialog is not written yet (see README).
-        private Task<ContentDialogResult> ShowCompatibleCoreAsync() => throw new NotImplementedException();
+        /// <summary>
+        /// 14393 has no CloseButtonText or DefaultButton, so the close button is drawn in a row
+        /// under the content. The base dialog is still the one shown: its own primary and
+        /// secondary buttons, their click events, Hide and Closed work as on newer builds, and
+        /// the close button hides it with ContentDialogResult.None.
+        /// </summary>
+        private async Task<ContentDialogResult> ShowCompatibleCoreAsync()
+        {
+            var originalContent = Content;
+            var content = CreateCompatibleContent();
+            // The element leaves the dialog's Content before the host takes it, since an element
+            // can have only one parent.
+            Content = null;
+            var host = new Grid();
+            host.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            host.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            host.Children.Add(content);
+            var buttons = new Grid { Margin = new Thickness(0, 18, 0, 0) };
+            Grid.SetRow(buttons, 1);
+            _compatibleCloseButton = AddButton(buttons, _compatibleCloseButtonText, ContentDialogResult.None, result => Hide());
+            if (_compatibleCloseButton != null)
+            {
+                if (_compatibleDefaultButton == ContentDialogButton.Close)
+                {
+                    _compatibleCloseButton.Background = GetThemeBrush("SystemControlBackgroundAccentBrush", Windows.UI.Color.FromArgb(255, 0, 120, 212));
+                    _compatibleCloseButton.Foreground = GetThemeBrush("SystemControlForegroundChromeWhiteBrush", Windows.UI.Colors.White);
+                }
+                host.Children.Add(buttons);
+            }
+            Content = host;
+            try
+            {
+                return await base.ShowAsync();
+            }
+            finally
+            {
+                host.Children.Clear();
+                _compatibleCloseButton = null;
+                Content = originalContent;
+            }
+        }
 
         private FrameworkElement CreateCompatibleContent()
         {
