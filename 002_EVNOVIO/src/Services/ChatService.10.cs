@@ -54,9 +54,9 @@ namespace EVNOVIO.Services
                 {
                     // Custom-API models skip the server stream entirely, and none of the server
                     // request fields below apply to them.
-                    var sent = await SendCustomApiMessageAsync(
-                        streamId,
+                    var sent = await StreamCustomApiInternalAsync(
                         sessionId,
+                        streamId,
                         effectiveModel,
                         messages,
                         quotedContent,

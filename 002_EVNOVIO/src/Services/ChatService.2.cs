@@ -178,20 +178,6 @@ namespace EVNOVIO.Services
                         .Replace("\n", " ");
         }
 
-        // Stand-in: the custom API chat path (the tool loop against a user-configured API) is not
-        // written yet for this program's ToolCallEngine (see README); the first commit's body,
-        // written for other client classes, is kept in ChatService.2.unbuilt.cs.
-        private Task<bool> SendCustomApiMessageAsync(
-            Guid streamId,
-            string sessionId,
-            string modelId,
-            List<ChatMessage> messages,
-            string quotedContent,
-            string quotedRole,
-            string workingDirectoryContext,
-            CancellationToken cancellationToken)
-            => throw new NotImplementedException();
-
         /// <summary>
         /// Turns a raw message JSON into a ChatMessage for the history event. A missing role is
         /// treated as "tool". A tool message carries only its call id. Any other role copies its
