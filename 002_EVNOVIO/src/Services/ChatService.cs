@@ -362,9 +362,9 @@ namespace EVNOVIO.Services
                 .ToList();
         }
 
-        // Stand-in: telling cached research-progress messages apart is not written yet (see
-        // README); until then nothing counts as one, and the server's messages come back as they are.
-        private static bool IsCachedResearchProgress(ChatMessage message) => false;
+        // Research progress is kept on the message that asked for it (cx_research_progress), a
+        // client-side record that the stream request never sends to the server.
+        internal static bool IsCachedResearchProgress(ChatMessage message) => message?.ResearchProgress != null;
 
         private static void NormalizeMessageAttachments(List<ChatMessage> messages)
         {
@@ -838,10 +838,92 @@ namespace EVNOVIO.Services
             return $"服务器返回 {statusCode}: {errorBody}";
         }
 
-        // Stand-in: the client tool step is not written yet for this program's own tool services
-        // (see README); the first commit's body, written for other tool classes, is kept in
-        // ChatService.unbuilt.cs.
-        private Task<string> HandlePendingClientToolAsync(Guid streamId, string sessionId, ChatEvent chatEvent, CancellationToken cancellationToken)
-            => throw new NotImplementedException();
+        /// <summary>
+        /// Runs a tool the server hands to the client (tool_pending_client), records its result in
+        /// the tool history and posts it back, so the server's reply goes on. Every outcome, a
+        /// refusal or a failure included, is sent back as the tool's JSON result. Returns the file
+        /// id of a created artifact, which the stream hands to OnClientArtifactCreated; setting
+        /// undo and ask cards are raised here.
+        /// </summary>
+        internal async Task<string> HandlePendingClientToolAsync(Guid streamId, string sessionId, ChatEvent chatEvent, CancellationToken cancellationToken)
+        {
+            string toolCallId = chatEvent.ToolCallId ?? string.Empty;
+            string toolName = chatEvent.Tool ?? string.Empty;
+            JObject parameters = ParseClientToolParameters(chatEvent.Parameters);
+            string arguments = parameters.ToString(Formatting.None);
+            string summary = SummarizeClientTool(toolName, parameters);
+            string result;
+            try
+            {
+                NotifyWorkProgress(streamId, "calling", toolName, summary, arguments, string.Empty);
+                result = await RunClientToolAsync(streamId, sessionId, toolName, parameters, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                result = JsonConvert.SerializeObject(new { success = false, error_code = "TOOL_FAILED", message = ex.Message });
+            }
+
+            bool failed = result.Contains("\"success\":false");
+            NotifyWorkProgress(streamId, failed ? "error" : "result", toolName, summary, arguments, result);
+            NotifyToolHistory(streamId, new JObject { ["role"] = "tool", ["tool_call_id"] = toolCallId, ["content"] = $"[{toolName}] {result}" });
+            await SendAgentToolResultAsync(chatEvent.RequestId, toolCallId, result, cancellationToken).ConfigureAwait(false);
+
+            if (!string.Equals(toolName, "create_artifact", StringComparison.Ordinal))
+            {
+                NotifyToolFollowups(streamId, toolCallId, toolName, arguments, result, string.Empty);
+                return null;
+            }
+            return failed ? null : JObject.Parse(result).Value<string>("file_id");
+        }
+
+        /// <summary>
+        /// The result JSON of one client tool call. A tool the client does not run, a sensitive tool
+        /// the user did not allow, and a missing working folder the user did not choose each give a
+        /// refusal without running anything; after a refusal, later sensitive tools and folder
+        /// requests of the same stream get the same refusal without asking again.
+        /// evnovio_setting needs no working folder.
+        /// </summary>
+        private async Task<string> RunClientToolAsync(Guid streamId, string sessionId, string toolName, JObject parameters, CancellationToken cancellationToken)
+        {
+            if (!IsClientExecutedTool(toolName))
+                return JsonConvert.SerializeObject(new { success = false, error_code = "UNKNOWN_TOOL" });
+
+            if (IsSensitiveClientTool(toolName, parameters))
+            {
+                if (_permissionBlockedStreams.TryGetValue(streamId, out var blocked))
+                    return blocked;
+                var permissionCallback = OnToolPermissionRequested;
+                var decision = permissionCallback == null
+                    ? ToolPermissionDecision.Ignored
+                    : await permissionCallback(
+                        toolName,
+                        BuildClientToolPermissionDescription(toolName, parameters),
+                        BuildClientToolPermissionFullDetail(toolName, parameters)).ConfigureAwait(false);
+                if (!ToolPermissionResult.IsAllowed(decision))
+                    return _permissionBlockedStreams[streamId] = ToolPermissionResult.Serialize(decision, "tool");
+            }
+
+            StorageFolder folder = null;
+            if (!string.Equals(toolName, "evnovio_setting", StringComparison.OrdinalIgnoreCase))
+            {
+                folder = await GetStorageFolderForWorkingDirectoryOnUIThreadAsync(sessionId).ConfigureAwait(false);
+                if (folder == null)
+                {
+                    if (_permissionBlockedStreams.TryGetValue(streamId, out var blocked))
+                        return blocked;
+                    // The page binds the folder the user picks to this session and answers with its
+                    // path, or with "permission:..." when the user did not choose one.
+                    var directoryCallback = OnWorkingDirectoryRequested;
+                    var chosen = directoryCallback == null ? "permission:ignored" : await directoryCallback().ConfigureAwait(false);
+                    if (string.IsNullOrEmpty(chosen) || chosen.StartsWith("permission:", StringComparison.OrdinalIgnoreCase))
+                        return _permissionBlockedStreams[streamId] = ToolPermissionResult.FromDirectoryChoice(chosen);
+                    folder = await GetStorageFolderForWorkingDirectoryOnUIThreadAsync(sessionId).ConfigureAwait(false);
+                    if (folder == null)
+                        return JsonConvert.SerializeObject(new { success = false, error_code = "NO_WORKING_DIRECTORY", message = "尚未设置工作目录。请先在附件菜单中开启「本地电脑」并选择工作目录。" });
+                }
+            }
+
+            return await OfficialTools.ExecuteAsync(toolName, parameters, folder, cancellationToken).ConfigureAwait(false);
+        }
     }
 }
