@@ -97,7 +97,7 @@ namespace EVNOVIO.Services
 
         // ───────────────────— docx —───────────────────— //
 
-        private static string ExtractDocx(Stream stream)
+        internal static string ExtractDocx(Stream stream)
         {
             using (var zip = new ZipArchive(stream, ZipArchiveMode.Read))
             {
@@ -122,7 +122,7 @@ namespace EVNOVIO.Services
 
         // ───────────────────— xlsx —───────────────────— //
 
-        private static string ExtractXlsx(Stream stream)
+        internal static string ExtractXlsx(Stream stream)
         {
             using (var zip = new ZipArchive(stream, ZipArchiveMode.Read))
             {
@@ -259,7 +259,7 @@ namespace EVNOVIO.Services
 
         // ───────────────────— pptx —───────────────────— //
 
-        private static string ExtractPptx(Stream stream)
+        internal static string ExtractPptx(Stream stream)
         {
             using (var zip = new ZipArchive(stream, ZipArchiveMode.Read))
             {

@@ -267,7 +267,7 @@ namespace EVNOVIO.Services
             return changed;
         }
 
-        private static Dictionary<string, byte[]> ReadZipEntries(byte[] bytes)
+        internal static Dictionary<string, byte[]> ReadZipEntries(byte[] bytes)
         {
             var result = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
             using var source = new MemoryStream(bytes);
@@ -283,7 +283,7 @@ namespace EVNOVIO.Services
             return result;
         }
 
-        private static byte[] RebuildZip(Dictionary<string, byte[]> entries)
+        internal static byte[] RebuildZip(Dictionary<string, byte[]> entries)
         {
             using var output = new MemoryStream();
             using (var archive = new ZipArchive(output, ZipArchiveMode.Create, leaveOpen: true))
@@ -531,7 +531,7 @@ namespace EVNOVIO.Services
             return Tuple.Create(targetPath, sheetName);
         }
 
-        private static string ListSheetNames(Dictionary<string, byte[]> entries)
+        internal static string ListSheetNames(Dictionary<string, byte[]> entries)
         {
             if (!entries.TryGetValue("xl/workbook.xml", out var wbBytes))
                 return string.Empty;
