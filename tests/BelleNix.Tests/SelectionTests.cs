@@ -12,6 +12,7 @@ using Xunit;
 
 namespace BelleNix.Tests
 {
+    [Collection("BridgeDirectory")]
     public class SelectionTests
     {
         [Fact]
@@ -125,7 +126,7 @@ namespace BelleNix.Tests
             }
         }
 
-        private static void OnUiThread(Action action)
+        internal static void OnUiThread(Action action)
         {
             Exception failure = null;
             var thread = new Thread(() =>
