@@ -240,7 +240,7 @@ namespace EVNOVIO.Services
         ///  - t="inlineStr"：内联字符串，取其中的 t 节点
         ///  - 其他（含数字 t 默认值）：取 v 节点原始值
         /// </summary>
-        private static string ResolveCellValue(XElement cell, List<string> sharedStrings)
+        internal static string ResolveCellValue(XElement cell, List<string> sharedStrings)
         {
             var type = (string)cell.Attribute("t");
 

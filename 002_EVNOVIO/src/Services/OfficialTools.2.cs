@@ -35,7 +35,7 @@ namespace EVNOVIO.Services
                 case "xlsx": extension = ".xlsx"; break;
                 case "pptx": extension = ".pptx"; break;
                 default:
-                    return Json(new { ok = false, error = "INVALID_ARGS",
+                    return Json(new { success = false, error = "INVALID_ARGS",
                         message = "format 仅支持 text/markdown/json/csv/docx/xlsx/pptx" });
             }
             if (format == "json")
@@ -44,7 +44,7 @@ namespace EVNOVIO.Services
                 try { JToken.Parse(content ?? string.Empty); }
                 catch (JsonException)
                 {
-                    return Json(new { ok = false, error = "INVALID_JSON", message = "content 不是有效的 JSON" });
+                    return Json(new { success = false, error = "INVALID_JSON", message = "content 不是有效的 JSON" });
                 }
             }
             try
@@ -73,7 +73,7 @@ namespace EVNOVIO.Services
                     }
                     if (written == null || !written.StartsWith("错误", StringComparison.Ordinal))
                     {
-                        return Json(new { ok = true, path = fileName, fileName = fileName });
+                        return Json(new { success = true, file_id = fileName, fileName = fileName });
                     }
 
                     // 写入失败或路径在工作目录外 → 尝试临时目录 + 提权复制
@@ -86,14 +86,14 @@ namespace EVNOVIO.Services
                                                                               content ?? string.Empty);
                         if (tempFileName != null && tempFileName.StartsWith("错误", StringComparison.Ordinal))
                         {
-                            return Json(new { ok = false, error = "WRITE_FAILED", message = tempFileName });
+                            return Json(new { success = false, error = "WRITE_FAILED", message = tempFileName });
                         }
 
                         StorageFile tempFile = await tempDir.GetFileAsync(fileName);
                         string target = ResolveTargetAbsolutePath(workingFolder, fileName, out _);
                         if (target == null || !CommandBridgeService.IsSupported)
                         {
-                            return Json(new { ok = false, error = "WRITE_FAILED",
+                            return Json(new { success = false, error = "WRITE_FAILED",
                                 message = "写入失败：路径无效或当前环境不支持提权写入。" });
                         }
 
@@ -101,15 +101,15 @@ namespace EVNOVIO.Services
                             tempFile.Path, target, cancellationToken);
                         if (copyError == null)
                         {
-                            return Json(new { ok = true, path = fileName, fileName = fileName, elevated = true });
+                            return Json(new { success = true, file_id = fileName, fileName = fileName, elevated = true });
                         }
 
-                        return Json(new { ok = false, error = "WRITE_FAILED",
+                        return Json(new { success = false, error = "WRITE_FAILED",
                             message = copyError + "（如需在受保护位置写入，请在系统授权窗口点击\"是\"后重试）" });
                     }
                     catch (Exception ex2)
                     {
-                        return Json(new { ok = false, error = "WRITE_FAILED", message = ex2.Message });
+                        return Json(new { success = false, error = "WRITE_FAILED", message = ex2.Message });
                     }
                     finally
                     {
@@ -129,7 +129,7 @@ namespace EVNOVIO.Services
                     StorageFile file = await CreateFileAsync(workingFolder, fileName);
                     await FileIO.WriteTextAsync(file, content ?? string.Empty);
                     var props = await file.GetBasicPropertiesAsync();
-                    return Json(new { ok = true, path = fileName, size = (long)props.Size, fileName = fileName });
+                    return Json(new { success = true, file_id = fileName, size = (long)props.Size, fileName = fileName });
                 }
             }
             catch (Exception writeError)
@@ -143,10 +143,10 @@ namespace EVNOVIO.Services
                             target, content ?? string.Empty, cancellationToken);
                         if (elevatedError == null)
                         {
-                            return Json(new { ok = true, path = fileName, fileName = fileName, elevated = true });
+                            return Json(new { success = true, file_id = fileName, fileName = fileName, elevated = true });
                         }
 
-                        return Json(new { ok = false, error = "WRITE_FAILED",
+                        return Json(new { success = false, error = "WRITE_FAILED",
                             message = elevatedError + "（如需在受保护位置写入，请在系统授权窗口点击\"是\"后重试）" });
                     }
                 }
@@ -154,7 +154,7 @@ namespace EVNOVIO.Services
                 string hint = format == "docx" || format == "xlsx" || format == "pptx"
                     ? "（如需在受保护位置生成 Office 文档，请改用 write_file 或 create_artifact 的 text/markdown 格式，或使用 run_command 工具执行 PowerShell 命令并设置 elevated: true）"
                     : "（如需在工作目录外写入，请使用 run_command 工具执行 PowerShell 命令并设置 elevated: true）";
-                return Json(new { ok = false, error = "WRITE_FAILED", message = writeError.Message + hint });
+                return Json(new { success = false, error = "WRITE_FAILED", message = writeError.Message + hint });
             }
         }
 
@@ -163,23 +163,23 @@ namespace EVNOVIO.Services
             string fileId = Value(args, "file_id");
             if (string.IsNullOrWhiteSpace(fileId))
             {
-                return Json(new { ok = false, error = "INVALID_ARGS", message = "file_id 不能为空" });
+                return Json(new { success = false, error = "INVALID_ARGS", message = "file_id 不能为空" });
             }
 
             StorageFile file = await ResolveFileAsync(workingFolder, fileId);
             if (file == null)
             {
-                return Json(new { ok = false, error = "NOT_FOUND", message = "文件不存在：" + fileId });
+                return Json(new { success = false, error = "NOT_FOUND", message = "文件不存在：" + fileId });
             }
 
             try
             {
                 await file.DeleteAsync(StorageDeleteOption.Default);
-                return Json(new { ok = true, path = fileId, fileName = fileId });
+                return Json(new { success = true, path = fileId, fileName = fileId });
             }
             catch (Exception ex)
             {
-                return Json(new { ok = false, error = "DELETE_FAILED", message = ex.Message });
+                return Json(new { success = false, error = "DELETE_FAILED", message = ex.Message });
             }
         }
 

@@ -33,7 +33,7 @@ namespace EVNOVIO.Services
                     .ToList();
                 if (slides.Count == 0)
                 {
-                    return Json(new { ok = false, code = "INVALID_PPTX", message = "不是有效的 PPT 演示文稿" });
+                    return Json(new { success = false, code = "INVALID_PPTX", message = "不是有效的 PPT 演示文稿" });
                 }
 
                 // A missing, non-numeric or below-1 page number falls back to the last slide. Only
@@ -41,7 +41,7 @@ namespace EVNOVIO.Services
                 int slide = int.TryParse(slideText, out int requested) && requested >= 1 ? requested : slides.Count;
                 if (slide > slides.Count)
                 {
-                    return Json(new { ok = false, code = "INVALID_SLIDE", message = "页码超出范围：共 " + slides.Count.ToString() + " 页" });
+                    return Json(new { success = false, code = "INVALID_SLIDE", message = "页码超出范围：共 " + slides.Count.ToString() + " 页" });
                 }
 
                 string slidePart = slides[slide - 1];
@@ -141,7 +141,7 @@ namespace EVNOVIO.Services
                 XElement shapeTree = doc.Root?.Element(p + "cSld")?.Element(p + "spTree");
                 if (shapeTree == null)
                 {
-                    return Json(new { ok = false, code = "INVALID_PPTX", message = "幻灯片缺少图形树" });
+                    return Json(new { success = false, code = "INVALID_PPTX", message = "幻灯片缺少图形树" });
                 }
                 // The picture is appended last in the shape tree, so it is drawn above the shapes
                 // already on the slide.
@@ -194,11 +194,11 @@ namespace EVNOVIO.Services
                 }
 
                 // This reports the slide actually used, which may be the last-slide fallback.
-                return Json(new { ok = true, fileId, slide, message = "已向 " + fileId + " 第 " + slide.ToString() + " 页插入图片 " + imageFile });
+                return Json(new { success = true, fileId, slide, message = "已向 " + fileId + " 第 " + slide.ToString() + " 页插入图片 " + imageFile });
             }
             catch (Exception ex)
             {
-                return Json(new { ok = false, code = "INSERT_FAILED", message = ex.Message });
+                return Json(new { success = false, code = "INSERT_FAILED", message = ex.Message });
             }
         }
 
@@ -256,11 +256,11 @@ namespace EVNOVIO.Services
                     }
                 }
 
-                return Json(new { ok = true, path = folder.Path, items, text = text.ToString() });
+                return Json(new { success = true, path = folder.Path, items, text = text.ToString() });
             }
             catch (Exception ex)
             {
-                return Json(new { ok = false, code = "READ_FAILED", message = ex.Message });
+                return Json(new { success = false, code = "READ_FAILED", message = ex.Message });
             }
         }
 
@@ -272,7 +272,7 @@ namespace EVNOVIO.Services
             // Empty or whitespace arguments are rejected before any storage access.
             if (string.IsNullOrWhiteSpace(from) || string.IsNullOrWhiteSpace(to))
             {
-                return Json(new { ok = false, code = "INVALID_ARGS", message = "from 与 to 不能为空" });
+                return Json(new { success = false, code = "INVALID_ARGS", message = "from 与 to 不能为空" });
             }
 
             try
@@ -280,17 +280,17 @@ namespace EVNOVIO.Services
                 StorageFile source = await ResolveFileAsync(workingFolder, from);
                 if (source == null)
                 {
-                    return Json(new { ok = false, code = "NOT_FOUND", message = "源文件不存在：" + from });
+                    return Json(new { success = false, code = "NOT_FOUND", message = "源文件不存在：" + from });
                 }
 
                 Tuple<StorageFolder, string> target = await ResolveParentAndLeafAsync(workingFolder, to);
                 // An existing file with the target name is replaced without warning.
                 await source.MoveAsync(target.Item1, target.Item2, NameCollisionOption.ReplaceExisting);
-                return Json(new { ok = true, from, to, message = to });
+                return Json(new { success = true, from, to, message = to });
             }
             catch (Exception ex)
             {
-                return Json(new { ok = false, code = "MOVE_FAILED", message = ex.Message });
+                return Json(new { success = false, code = "MOVE_FAILED", message = ex.Message });
             }
         }
     }

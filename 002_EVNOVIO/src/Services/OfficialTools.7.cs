@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 using Windows.Storage;
 namespace EVNOVIO.Services;
 
-/// <summary>全部在用户选定的「工作目录」内操作；错误以结构化 JSON 返回（OK=false + ERROR_CODE + MESSAGE）。
+/// <summary>全部在用户选定的「工作目录」内操作；错误以结构化 JSON 返回（success=false + error_code + message）。
 /// </summary>
 internal static partial class OfficialTools
 {
@@ -15,17 +15,17 @@ internal static partial class OfficialTools
         var fileId = Value(args, "file_id");
         var operation = Value(args, "operation");
         if (string.IsNullOrWhiteSpace(fileId))
-            return Json(new { ok = false, error_code = "INVALID_ARGS", message = "file_id 不能为空" });
+            return Json(new { success = false, error_code = "INVALID_ARGS", message = "file_id 不能为空" });
         // A whitespace-only operation passes this check, matches no case, and still gets
         // INVALID_ARGS from the default branch.
         if (operation.Length == 0)
-            return Json(new { ok = false, error_code = "INVALID_ARGS", message = "operation 不能为空" });
+            return Json(new { success = false, error_code = "INVALID_ARGS", message = "operation 不能为空" });
 
         // A null result means the file_id did not resolve inside the working folder, so NOT_FOUND
         // is returned before any read is attempted.
         var file = await ResolveFileAsync(workingFolder, fileId);
         if (file is null)
-            return Json(new { ok = false, error_code = "NOT_FOUND", message = "工作目录中找不到文件：" + fileId });
+            return Json(new { success = false, error_code = "NOT_FOUND", message = "工作目录中找不到文件：" + fileId });
 
         try
         {
@@ -36,12 +36,12 @@ internal static partial class OfficialTools
                 {
                     var text = await ReadContentAsync(file);
                     // On success, content and markdown always hold the same text.
-                    return Json(new { ok = true, file_id = fileId, operation, content = ToMarkdown(text), markdown = ToMarkdown(text) });
+                    return Json(new { success = true, file_id = fileId, operation, content = ToMarkdown(text), markdown = ToMarkdown(text) });
                 }
                 case "csv_to_markdown":
                 {
                     var table = CsvToMarkdown(await FileIO.ReadTextAsync(file));
-                    return Json(new { ok = true, file_id = fileId, operation, content = table, markdown = table });
+                    return Json(new { success = true, file_id = fileId, operation, content = table, markdown = table });
                 }
                 case "json_pretty":
                 {
@@ -51,27 +51,27 @@ internal static partial class OfficialTools
                     try
                     {
                         var pretty = JToken.Parse(raw).ToString(Formatting.Indented);
-                        return Json(new { ok = true, file_id = fileId, operation, content = pretty, markdown = pretty });
+                        return Json(new { success = true, file_id = fileId, operation, content = pretty, markdown = pretty });
                     }
                     catch (JsonException)
                     {
-                        return Json(new { ok = false, error_code = "INVALID_JSON", message = "文件内容不是有效的 JSON" });
+                        return Json(new { success = false, error_code = "INVALID_JSON", message = "文件内容不是有效的 JSON" });
                     }
                 }
                 case "text_to_markdown":
                 {
                     var md = ToMarkdown(await FileIO.ReadTextAsync(file));
-                    return Json(new { ok = true, file_id = fileId, operation, content = md, markdown = md });
+                    return Json(new { success = true, file_id = fileId, operation, content = md, markdown = md });
                 }
                 default:
-                    return Json(new { ok = false, error_code = "INVALID_ARGS", message = "operation 仅支持 extract_markdown/csv_to_markdown/json_pretty/text_to_markdown" });
+                    return Json(new { success = false, error_code = "INVALID_ARGS", message = "operation 仅支持 extract_markdown/csv_to_markdown/json_pretty/text_to_markdown" });
             }
         }
         catch (Exception ex)
         {
             // Any other failure in any branch, including I/O errors, ends up here with the
             // exception message passed through.
-            return Json(new { ok = false, error_code = "READ_FAILED", message = ex.Message });
+            return Json(new { success = false, error_code = "READ_FAILED", message = ex.Message });
         }
     }
 }

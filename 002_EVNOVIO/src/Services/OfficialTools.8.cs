@@ -68,6 +68,8 @@ namespace EVNOVIO.Services
                 {
                     sheetXml = XDocument.Load(sheetStream);
                 }
+                // The cell readers below resolve shared-string cells through this list.
+                sheetXml.AddAnnotation(ReadSharedStrings(zip));
                 XNamespace ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
                 XNamespace relNs = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
 
@@ -212,8 +214,8 @@ namespace EVNOVIO.Services
                         var vals = new List<string>();
                         for (var r = dataStart; r <= dataEnd; r++)
                         {
-                            if (mainCol > 1) vals.Add(GetCellText(sheetXml, ns, mainCol - 2, r - 1) ?? "");
-                            cats.Add(GetCellText(sheetXml, ns, mainCol - 1, r - 1) ?? "");
+                            if (mainCol > 1) cats.Add(GetCellText(sheetXml, ns, mainCol - 2, r - 1) ?? "");
+                            vals.Add(GetCellText(sheetXml, ns, mainCol - 1, r - 1) ?? "");
                         }
 
                         var chartPath = "xl/charts/chart" + chartIndex + ".xml";

@@ -24,7 +24,7 @@ namespace EVNOVIO.Services
             string filePath = Value(args, "file_id");
             string content = Value(args, "content");
             if (string.IsNullOrWhiteSpace(filePath))
-                return Json(new { ok = false, error = "INVALID_ARGS", message = "file_id 不能为空" });
+                return Json(new { success = false, error = "INVALID_ARGS", message = "file_id 不能为空" });
 
             bool directWritable;
             string targetRealPath = ResolveTargetAbsolutePath(workingFolder, filePath, out directWritable);
@@ -40,7 +40,7 @@ namespace EVNOVIO.Services
                     // A null content creates or empties the file rather than failing.
                     await FileIO.WriteTextAsync(file, content ?? string.Empty);
                     BasicProperties props = await file.GetBasicPropertiesAsync();
-                    return Json(new { ok = true, path = filePath, bytes = (long)props.Size, visible_path = filePath });
+                    return Json(new { success = true, path = filePath, bytes = (long)props.Size, visible_path = filePath });
                 }
                 catch
                 {
@@ -50,7 +50,7 @@ namespace EVNOVIO.Services
 
             // 2. 提权写入
             if (targetRealPath == null || !CommandBridgeService.IsSupported)
-                return Json(new { ok = false, error = "WRITE_FAILED", message = "写入失败：路径无效或当前环境不支持提权写入。如需在工作目录外写入，请使用 run_command 工具执行 PowerShell 命令并设置 elevated: true。" });
+                return Json(new { success = false, error = "WRITE_FAILED", message = "写入失败：路径无效或当前环境不支持提权写入。如需在工作目录外写入，请使用 run_command 工具执行 PowerShell 命令并设置 elevated: true。" });
 
             // The elevated write takes the resolved absolute path, not the caller's relative
             // file_id.
@@ -60,11 +60,11 @@ namespace EVNOVIO.Services
             // never read back.
             if (elevError == null)
             {
-                return Json(new { ok = true, path = filePath,
+                return Json(new { success = true, path = filePath,
                     visible_path = filePath, elevated = true });
             }
 
-            return Json(new { ok = false, error = "WRITE_FAILED",
+            return Json(new { success = false, error = "WRITE_FAILED",
                 message = elevError + "（如需在受保护位置写入，请在系统授权窗口点击\"是\"后重试）" });
         }
 

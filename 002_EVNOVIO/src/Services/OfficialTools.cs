@@ -23,78 +23,36 @@ namespace EVNOVIO.Services
     {
         private const long MaximumFileSize = 10L * 1024L * 1024L;
 
+        // 在工作文件夹内复制文件（from → to，to 含文件名），目标已存在时覆盖。
         private static async Task<string> CopyFileAsync(JObject? args, StorageFolder? workingFolder)
         {
-            if (workingFolder == null)
+            string from = Value(args, "from");
+            string to = Value(args, "to");
+            if (string.IsNullOrWhiteSpace(from) || string.IsNullOrWhiteSpace(to))
             {
-                return "[錯誤] 請設定工作目錄後再操作檔案。請在設定 → 工作目錄 中設定。";
+                return Json(new { success = false, code = "INVALID_ARGS", message = "from 与 to 不能为空" });
             }
-
-            var fileId = args?["file_id"]?.ToString()?.Trim();
-            var destFolder = args?["folder_id"]?.ToString()?.Trim() ?? "";
-            var destName = args?["filename"]?.ToString()?.Trim();
-
-            if (string.IsNullOrWhiteSpace(fileId))
-            {
-                return "[錯誤] 缺少 file_id。";
-            }
-
-            if (LocalComputerService.SafeRelativeSegments(fileId) == null)
-            {
-                return "[錯誤] 檔案 ID 必須是工作區內的相對路徑。";
-            }
-
-            if (!string.IsNullOrWhiteSpace(destFolder) && LocalComputerService.SafeRelativeSegments(destFolder) == null)
-            {
-                return "[錯誤] 目的資料夾 ID 必須是工作區內的相對路徑。";
-            }
-
-            var sourceItem = await workingFolder.TryGetItemAsync(fileId);
-            if (sourceItem == null)
-            {
-                return $"[錯誤] 找不到檔案 {fileId}。";
-            }
-
-            StorageFolder targetFolder;
-            if (string.IsNullOrWhiteSpace(destFolder))
-            {
-                targetFolder = workingFolder;
-            }
-            else
-            {
-                var targetItem = await workingFolder.TryGetItemAsync(destFolder) as StorageFolder;
-                if (targetItem == null)
-                    return $"[錯誤] 找不到資料夾 {destFolder}。";
-                targetFolder = targetItem;
-            }
-
-            var finalName = string.IsNullOrWhiteSpace(destName) ? (sourceItem is StorageFile f ? f.Name : sourceItem.Name) : destName;
 
             try
             {
-                if (sourceItem is StorageFile sourceFile)
+                StorageFile sourceFile = await ResolveFileAsync(workingFolder, from);
+                if (sourceFile == null)
                 {
-                    var newFile = await targetFolder.CreateFileAsync(finalName, Windows.Storage.CreationCollisionOption.ReplaceExisting);
-                    var bytes = await sourceFile.ReadBytesAsync();
-                    await newFile.WriteBytesInPlaceAsync(bytes);
-                    return $"[完成] 已複製 {sourceFile.Name} → {finalName}（{bytes.LongLength} 位元組）。";
+                    return Json(new { success = false, code = "NOT_FOUND", message = "源文件不存在：" + from });
                 }
-                else if (sourceItem is StorageFolder sourceFolder)
-                {
-                    await CopyFolderAsync(sourceFolder, targetFolder, finalName);
-                    return $"[完成] 已複製資料夾 {sourceFolder.Name} → {finalName}。";
-                }
-                return "[錯誤] 無法複製此項目。";
+
+                // The bytes are read before the target is created, so copying a file onto
+                // itself leaves it as it was.
+                var bytes = await sourceFile.ReadBytesAsync();
+                var newFile = await CreateFileAsync(workingFolder, to);
+                await newFile.WriteBytesInPlaceAsync(bytes);
+                return Json(new { success = true, from, to, bytes = bytes.LongLength, message = to });
             }
             catch (Exception ex)
             {
-                return $"[錯誤] {ex.Message}";
+                return Json(new { success = false, code = "COPY_FAILED", message = ex.Message });
             }
         }
-
-        // Stand-in: copying a folder is not written yet (see README).
-        private static Task CopyFolderAsync(StorageFolder source, StorageFolder destination, string name)
-            => throw new NotImplementedException();
 
         private static string ToMarkdown(string text)
         {
