@@ -76,6 +76,26 @@ namespace EVNOVIO.Tests
             Assert.Contains("../media/image1.png", Encoding.UTF8.GetString(entries["ppt/slides/_rels/slide2.xml.rels"]));
         }
 
+        [Fact]
+        public void ReadersAndEditFileFollowTheWrittenParts()
+        {
+            // Sheet headings come from the workbook's <sheets>, slides come in number order.
+            var xlsx = DocumentWriter.Build("表.xlsx", "### 销售\n产品\n### 库存\n仓库");
+            Assert.Equal(new[] { "【工作表：销售】", "产品", "【工作表：库存】", "仓库" }, Lines(DocumentTextExtractor.ExtractXlsx(new MemoryStream(xlsx))));
+            var deck = DocumentWriter.Build("多页.pptx", string.Join("\n---\n", Enumerable.Range(1, 11).Select(i => "第" + i + "页")));
+            Assert.Equal(Enumerable.Range(1, 11).Select(i => "第" + i + "页"),
+                Lines(DocumentTextExtractor.ExtractPptx(new MemoryStream(deck))).Where(l => !l.StartsWith("【")));
+
+            // edit_file replaces text in the prefixed w:t / a:t runs of Word and PowerPoint parts.
+            var replace = typeof(OfficialTools).GetMethod("ReplaceInEntries", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var items = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("旧", "新") };
+            var docx = OfficialTools.ReadZipEntries(DocumentWriter.Build("a.docx", "旧标题"));
+            var pptx = OfficialTools.ReadZipEntries(DocumentWriter.Build("a.pptx", "旧标题"));
+            Assert.Equal(1, replace.Invoke(null, new object[] { docx, "word/document.xml", "w", "t", items }));
+            Assert.Equal(1, replace.Invoke(null, new object[] { pptx, "ppt/slides/slide", "a", "t", items }));
+            Assert.Equal("新标题", Lines(DocumentTextExtractor.ExtractDocx(new MemoryStream(OfficialTools.RebuildZip(docx)))).Single());
+        }
+
         [Theory]
         [InlineData("a.docx")]
         [InlineData("a.xlsx")]

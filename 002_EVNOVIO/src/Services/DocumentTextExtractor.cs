@@ -150,7 +150,7 @@ namespace EVNOVIO.Services
                     using (var s = wbEntry.Open())
                     {
                         var doc = LoadXml(s);
-                        foreach (var sheet in doc.Root.Elements(SpreadsheetNamespace + "sheet"))
+                        foreach (var sheet in doc.Root.Descendants(SpreadsheetNamespace + "sheet"))
                         {
                             sheetNames.Add((string)sheet.Attribute("name") ?? "Sheet");
                             var relId = (string)sheet.Attribute(RelationshipsNamespace + "id");
@@ -266,7 +266,7 @@ namespace EVNOVIO.Services
                 var slides = zip.Entries
                     .Where(e => e.FullName.StartsWith("ppt/slides/slide", StringComparison.OrdinalIgnoreCase)
                              && e.FullName.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
-                    .OrderBy(e => e.FullName, StringComparer.Ordinal)
+                    .OrderBy(e => OfficialTools.SlideNumber(e.FullName))
                     .ToList();
 
                 var sb = new StringBuilder();

@@ -343,7 +343,7 @@ namespace EVNOVIO.Services
                 var rowElement = new XElement(X + "row", new XAttribute("r", row));
                 var cells = line.Split('\t');
                 for (int column = 0; column < cells.Length; column++)
-                    rowElement.Add(SheetCell(ColumnName(column) + row, cells[column].Trim(), row == 1, strings, stringIndex));
+                    rowElement.Add(SheetCell(OfficialTools.GetColumnName(column) + row, cells[column].Trim(), row == 1, strings, stringIndex));
                 data.Add(rowElement);
             }
             if (sheets.Count == 0) sheets.Add(("Sheet1", new XElement(X + "sheetData")));
@@ -432,14 +432,6 @@ namespace EVNOVIO.Services
                 unique = (name.Length + suffix.Length > 31 ? name.Substring(0, 31 - suffix.Length) : name) + suffix;
             }
             return unique;
-        }
-
-        private static string ColumnName(int index)
-        {
-            string name = string.Empty;
-            for (index++; index > 0; index = (index - 1) / 26)
-                name = (char)('A' + (index - 1) % 26) + name;
-            return name;
         }
 
         // ───────────────────— pptx —───────────────────— //

@@ -288,7 +288,7 @@ namespace EVNOVIO.Services
             {
                 XDocument document;
                 using (var input = new MemoryStream(entries[part])) { document = XDocument.Load(input); }
-                var ns = document.Root?.GetDefaultNamespace() ?? XNamespace.None;
+                var ns = document.Root?.GetNamespaceOfPrefix(namespacePrefix) ?? document.Root?.GetDefaultNamespace() ?? XNamespace.None;
                 var target = ns == XNamespace.None ? XName.Get(elementName) : XName.Get(elementName, ns.NamespaceName);
                 bool partChanged = false;
                 foreach (var element in document.Descendants(target).ToList())
@@ -347,7 +347,7 @@ namespace EVNOVIO.Services
                 return null;
             }
         }
-        private static int SlideNumber(string part)
+        internal static int SlideNumber(string part)
             => int.TryParse(Path.GetFileName(part).Replace("slide", "").Replace(".xml", ""), out var n) ? n : 0;
 
         private static void AddXmlns(XElement root, string prefix, string namespaceUri)
