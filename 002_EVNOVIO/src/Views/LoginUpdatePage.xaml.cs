@@ -38,7 +38,7 @@ namespace EVNOVIO.Views
             // Github, so the ComboBox item order must match.
             var source = UpdateSourceComboBox.SelectedIndex == 1
                 ? UpdateSource.OneDrive
-                : UpdateSource.Github;
+                : UpdateSource.GitHub;
 
             CheckForUpdatesButton.IsEnabled = false;
             UpdateProgressBar.Value = 0;
@@ -124,7 +124,7 @@ namespace EVNOVIO.Views
                 // show their own message.
                 if (source == UpdateSource.OneDrive)
                 {
-                    if (serviceEx.Kind == UpdateServiceErrorKind.ConnectionTimeout ||
+                    if (serviceEx.Kind == UpdateServiceErrorKind.Timeout ||
                         serviceEx.Kind == UpdateServiceErrorKind.Network)
                     {
                         UpdateStatusTextBlock.Text = "无法连接，请从Github页面手动下载最新版本";
@@ -136,7 +136,7 @@ namespace EVNOVIO.Views
                 }
                 else
                 {
-                    if (serviceEx.Kind == UpdateServiceErrorKind.ConnectionTimeout
+                    if (serviceEx.Kind == UpdateServiceErrorKind.Timeout
                         || serviceEx.Kind == UpdateServiceErrorKind.Network)
                     {
                         UpdateStatusTextBlock.Text = "Github连接超时，请尝试切换更新源或更换网络环境";
