@@ -36,7 +36,7 @@ namespace EVNOVIO
             DiagnosticLog.Write("app", "started");
             UnhandledException += (_, args) =>
             {
-                DiagnosticLog.Write("app", args.Exception.GetType().Name, hResult: args.Exception.HResult);
+                DiagnosticLog.Write("app", args.Exception.GetType().Name, status: args.Exception.HResult);
             };
             Suspending += OnSuspending;
             Resuming += OnResuming;
@@ -355,7 +355,7 @@ namespace EVNOVIO
                         }
                         catch (Exception ex)
                         {
-                            DiagnosticLog.Write("lifetime", "close-hook-unavailable", hResult: ex.HResult);
+                            DiagnosticLog.Write("lifetime", "close-hook-unavailable", status: ex.HResult);
                         }
                     }
                 }
@@ -689,7 +689,7 @@ namespace EVNOVIO
                 }
                 // The native window handle is passed to the bridge so the helper can address the
                 // hidden resident window later.
-                var handle = ((ICoreWindowHandle)Window.Current.CoreWindow).WindowHandle;
+                var handle = global::WinRT.CastExtensions.As<ICoreWindowHandle>(Window.Current.CoreWindow).WindowHandle;
                 long windowHandle = handle.ToInt64();
                 _mainViewResident = true;
                 IsWindowVisible = false;
@@ -702,7 +702,7 @@ namespace EVNOVIO
                 // the two never disagree.
                 _mainViewResident = false;
                 await CommandBridgeService.SetAppResidentAsync(false);
-                DiagnosticLog.Write("lifetime", "resident-close-failed", hResult: ex.HResult);
+                DiagnosticLog.Write("lifetime", "resident-close-failed", status: ex.HResult);
             }
             finally
             {

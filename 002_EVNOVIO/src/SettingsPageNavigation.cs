@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using EVNOVIO.Services;
+using EVNOVIO.Views;
 
 namespace EVNOVIO
 {

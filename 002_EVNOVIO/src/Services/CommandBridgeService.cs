@@ -183,7 +183,7 @@ namespace EVNOVIO.Services
         /// <summary>
         /// 启动 FullTrust helper 并等待它启动监听。
         /// </summary>
-        public async Task EnsureBridgeStartedAsync(CancellationToken cancellationToken)
+        public async Task EnsureBridgeStartedAsync(CancellationToken cancellationToken = default)
         {
             if (_appClosing || !IsFullTrustLauncherAvailable() || !IsSupported) return;
             // Each start attempt also refreshes app-lifetime.json, so the helper sees the app
@@ -315,7 +315,7 @@ namespace EVNOVIO.Services
             public string? Error { get; set; }
         }
 
-        public async Task<AutoStartResult> SetAutoStartEnabledAsync(bool enabled, CancellationToken cancellationToken)
+        public async Task<AutoStartResult> SetAutoStartEnabledAsync(bool enabled, CancellationToken cancellationToken = default)
         {
             string id = Guid.NewGuid().ToString("N");
             var request = new JObject { ["id"] = id, ["action"] = "autostart:set", ["enabled"] = enabled };
@@ -324,7 +324,7 @@ namespace EVNOVIO.Services
             return new AutoStartResult { Success = result.Success, Enabled = result.Enabled ?? enabled, Error = result.Error };
         }
 
-        public async Task<AutoStartResult> GetAutoStartEnabledAsync(CancellationToken cancellationToken)
+        public async Task<AutoStartResult> GetAutoStartEnabledAsync(CancellationToken cancellationToken = default)
         {
             string id = Guid.NewGuid().ToString("N");
             var request = new JObject { ["id"] = id, ["action"] = "autostart:get" };
@@ -412,7 +412,7 @@ namespace EVNOVIO.Services
             return new SelectionFeatureStateResult { Success = result.Success, Explain = result.Explain ?? false, Translate = result.Translate ?? false, Running = result.Running ?? false, Error = result.Error };
         }
 
-        public async Task<AutoStartResult> SetAdminModeAsync(bool enabled, CancellationToken cancellationToken)
+        public async Task<AutoStartResult> SetAdminModeAsync(bool enabled, CancellationToken cancellationToken = default)
         {
             string id = Guid.NewGuid().ToString("N");
             var request = new JObject { ["id"] = id, ["action"] = "adminmode:set", ["enabled"] = enabled };
@@ -420,7 +420,7 @@ namespace EVNOVIO.Services
             return new AutoStartResult { Success = result.Success, Enabled = result.Enabled ?? enabled, Error = result.Error };
         }
 
-        public async Task<AutoStartResult> GetAdminModeAsync(CancellationToken cancellationToken)
+        public async Task<AutoStartResult> GetAdminModeAsync(CancellationToken cancellationToken = default)
         {
             string id = Guid.NewGuid().ToString("N");
             var request = new JObject { ["id"] = id, ["action"] = "adminmode:get" };

@@ -116,9 +116,9 @@ namespace EVNOVIO.Views
                             });
                         }
                         var markdown = MarkdownHelper.RenderMarkdown(
-                            ChatPage.NormalizeAiOrdinalEmojis(card.Content, isAiMessage: true),
+                            ChatPage.NormalizeAiOrdinalEmojis(card.Content, useMarkdownBold: true),
                             ServerConfig.GetChatFontSize(),
-                            isUserBubble: false);
+                            normalizeCompactMarkdown: false);
                         markdown.Margin = new global::Windows.UI.Xaml.Thickness(0, 0, 0, 8);
                         item.Children.Add(markdown);
                         if (!string.IsNullOrWhiteSpace(card.CreatedAt))
@@ -159,15 +159,15 @@ namespace EVNOVIO.Views
             try
             {
                 ContentPanel.Children.Add(MarkdownHelper.RenderMarkdown(
-                    ChatPage.NormalizeAiOrdinalEmojis(content, isAiMessage: true),
+                    ChatPage.NormalizeAiOrdinalEmojis(content, useMarkdownBold: true),
                     ServerConfig.GetChatFontSize(),
-                    isUserBubble: false));
+                    normalizeCompactMarkdown: false));
             }
             catch
             {
                 ContentPanel.Children.Add(new TextBlock
                 {
-                    Text = ChatPage.NormalizeAiOrdinalEmojis(content, isAiMessage: false),
+                    Text = ChatPage.NormalizeAiOrdinalEmojis(content, useMarkdownBold: false),
                     TextWrapping = global::Windows.UI.Xaml.TextWrapping.Wrap,
                     FontSize = ServerConfig.GetChatFontSize()
                 });

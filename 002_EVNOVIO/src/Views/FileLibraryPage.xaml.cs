@@ -119,7 +119,7 @@ namespace EVNOVIO.Views
             {
                 if (Active && generation == Generation)
                 {
-                    DiagnosticLog.Write("files", exception.GetType().Name, error: exception.HResult);
+                    DiagnosticLog.Write("files", exception.GetType().Name, status: exception.HResult);
                     Status.Text = "文件加载失败，请检查网络和登录状态后重试。";
                 }
             }
@@ -242,7 +242,7 @@ namespace EVNOVIO.Views
                 {
                     if (Active)
                     {
-                        DiagnosticLog.Write("files", exception.GetType().Name, error: exception.HResult);
+                        DiagnosticLog.Write("files", exception.GetType().Name, status: exception.HResult);
                         Status.Text = "操作未完成，请检查网络和登录状态后重试。";
                     }
                 }
@@ -279,7 +279,7 @@ namespace EVNOVIO.Views
             {
                 if (Active)
                 {
-                    DiagnosticLog.Write("files", exception.GetType().Name, error: exception.HResult);
+                    DiagnosticLog.Write("files", exception.GetType().Name, status: exception.HResult);
                     Status.Text = "上传未完成，请检查网络、文件大小和登录状态后重试。";
                 }
             }
@@ -319,7 +319,7 @@ namespace EVNOVIO.Views
             Status.Text = "下载中…";
             var file2 = await ChatService.Instance.DownloadFileToCacheAsync(
                 ServerConfig.GetServerUrl().TrimEnd('/') + attachment.FilePath,
-                attachment.FileName, ct: Lifetime!.Token);
+                attachment.FileName, cancellationToken: Lifetime!.Token);
             // After the download the page may be gone or the account switched, so the file is
             // neither launched nor saved then.
             if (!Active)

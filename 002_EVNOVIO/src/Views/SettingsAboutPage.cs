@@ -206,12 +206,12 @@ namespace EVNOVIO.Views
             }
             catch (UpdateServiceException ex)
             {
-                    // For Unknown and Network failures a fixed hint is shown, differing by source;
+                    // For Timeout and Network failures a fixed hint is shown, differing by source;
                     // other kinds show the service message, with the GitHub path adding a "check
                     // failed" prefix.
                     if (source == UpdateSource.OneDrive)
                     {
-                        if (ex.Kind == UpdateServiceErrorKind.Unknown ||
+                        if (ex.Kind == UpdateServiceErrorKind.Timeout ||
                             ex.Kind == UpdateServiceErrorKind.Network)
                         {
                             UpdateStatusTextBlock.Text =
@@ -224,7 +224,7 @@ namespace EVNOVIO.Views
                     }
                     else
                     {
-                        if (ex.Kind == UpdateServiceErrorKind.Unknown ||
+                        if (ex.Kind == UpdateServiceErrorKind.Timeout ||
                             ex.Kind == UpdateServiceErrorKind.Network)
                         {
                             UpdateStatusTextBlock.Text =

@@ -61,7 +61,7 @@ namespace EVNOVIO.Views
                 return;
             }
 
-            SetLoadingState(false, result.Success ? "已更新登录设备列表。" : result.Message);
+            SetLoadingState(false, result.Success ? "已更新登录设备列表。" : result.Error);
             // On failure the active list keeps whatever it showed before, and only the empty-state
             // text is replaced with an error. The history list is left untouched.
             if (!result.Success)
