@@ -2,6 +2,7 @@ using EVNOVIO.Models;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -71,6 +72,7 @@ namespace EVNOVIO.Services
                     Name = entry.Name,
                     SessionCount = entry.SessionCount,
                     IsExpanded = entry.IsExpanded,
+                    SessionIds = entry.SessionIds ?? new List<string>(),
                     Sessions = (entry.SessionIds ?? new List<string>())
                         .Where(id => sessionsById.ContainsKey(id))
                         .Select(id => sessionsById[id])
@@ -267,6 +269,73 @@ namespace EVNOVIO.Services
             return await SendFolderMutationAsync(HttpMethod.Put, folderId, "/sessions", new { sessionIds = sessionIds ?? new List<string>() });
         }
 
+        /// <summary>
+        /// All of a folder's sessions, page by page (100 each, as GetFolderSessionsAsync asks). When a
+        /// page names the folder's sync token and it is not expectedVersion (the token the folder list
+        /// gave), the folder changed meanwhile and the result is null, as for a failed request.
+        /// </summary>
+        public async Task<FolderSessionsResponse> GetFolderSessionsCompleteAsync(string folderId, string expectedVersion = null)
+        {
+            const int pageSize = 100;
+            var complete = new FolderSessionsResponse { Sessions = new List<SessionInfo>(), Version = expectedVersion };
+            var seen = new HashSet<string>(StringComparer.Ordinal);
+            try
+            {
+                for (int offset = 0; ; offset += pageSize)
+                {
+                    string path = $"/conversation-folders/{Uri.EscapeDataString(folderId)}/sessions?limit={pageSize}&offset={offset}";
+                    using var response = await ApiRequestHelper.SendWithAuthRetryAsync(_httpClient, () => CreateRequest(HttpMethod.Get, path));
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        return null;
+                    }
+
+                    var page = JsonConvert.DeserializeObject<FolderSessionsResponse>(await response.Content.ReadAsStringAsync());
+                    if (!IsSameSyncVersion(expectedVersion, page?.Version ?? NormalizeSyncToken(page?.UpdatedAt)))
+                    {
+                        return null;
+                    }
+
+                    var sessions = page?.Sessions ?? new List<SessionInfo>();
+                    // A page with nothing new ends it too, so a server that ignores offset is read once.
+                    var added = sessions.Where(session => session != null && seen.Add(session.Id ?? string.Empty)).ToList();
+                    complete.Sessions.AddRange(added);
+                    if (sessions.Count < pageSize || added.Count == 0)
+                    {
+                        return complete;
+                    }
+                }
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// A sync token as it is compared: timestamps naming one instant give one token whatever their
+        /// offset or precision; other text is trimmed; blank is null.
+        /// </summary>
+        public static string NormalizeSyncToken(string value)
+        {
+            if (string.IsNullOrWhiteSpace(value))
+            {
+                return null;
+            }
+
+            value = value.Trim();
+            return DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var time)
+                ? time.UtcDateTime.ToString("o", CultureInfo.InvariantCulture)
+                : value;
+        }
+
+        /// <summary>A page that names no token is taken as the folder the list named.</summary>
+        internal static bool IsSameSyncVersion(string expected, string reported)
+        {
+            return string.IsNullOrEmpty(expected) || string.IsNullOrEmpty(reported)
+                || string.Equals(NormalizeSyncToken(expected), NormalizeSyncToken(reported), StringComparison.Ordinal);
+        }
+
         private Task<bool> SendFolderMutationAsync(HttpMethod method, string folderId, object body)
         {
             return SendFolderMutationAsync(method, folderId, string.Empty, body);
@@ -327,10 +396,16 @@ namespace EVNOVIO.Services
             public string Id { get; set; }
         }
 
-        private sealed class FolderSessionsResponse
+        public sealed class FolderSessionsResponse
         {
             [JsonProperty("sessions")]
             public List<SessionInfo> Sessions { get; set; }
+
+            [JsonProperty("version")]
+            public string Version { get; set; }
+
+            [JsonProperty("updatedAt")]
+            public string UpdatedAt { get; set; }
         }
 
         /// <summary>

@@ -108,6 +108,12 @@ public sealed class QrCameraScanner : IDisposable
         foreach (var type in new[] { ".png", ".jpg", ".jpeg", ".webp" }) picker.FileTypeFilter.Add(type);
         var file = await picker.PickSingleFileAsync();
         if (file == null) return null;
+        return await DecodeFileAsync(file);
+    }
+
+    /// <summary>The QR text in an image file the user chose, or null when it holds none.</summary>
+    public static async Task<string?> DecodeFileAsync(StorageFile file)
+    {
         // File size is checked before opening so oversized files are never read; 10 MiB is
         // 10485760 bytes.
         if ((await file.GetBasicPropertiesAsync()).Size > 10 * 1024 * 1024) throw new InvalidOperationException("QR image is too large");

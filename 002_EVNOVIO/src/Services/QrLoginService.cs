@@ -52,6 +52,15 @@ namespace EVNOVIO.Services {
         }
     }
 
+    /// <summary>
+    /// What a QR image for approving a sign-in must be: one of the image types QrCameraScanner
+    /// decodes, holding a code for the server this app is signed in to.
+    /// </summary>
+    public static class QrLoginSecurity {
+        public static readonly string[] SupportedImageExtensions = { ".png", ".jpg", ".jpeg", ".webp" };
+        public static bool TryCreateCode(string text, out QrLoginCode code) => QrLoginCode.TryParse(text, EVNOVIO.Models.ServerConfig.GetServerUrl(), out code);
+    }
+
     public sealed class QrApprovalAttempt {
         private int _closed;
         public string ServerUrl { get; private set; }

@@ -64,7 +64,7 @@ namespace EVNOVIO.Views
             catch { return false; }
         }
 
-        private async Task RestorePendingShare()
+        public async Task OpenPendingSharedFileAsync()
         {
             // Guards against overlapping runs; the flag is reset in finally even when opening
             // fails.
@@ -129,7 +129,7 @@ namespace EVNOVIO.Views
             }
         }
 
-        private async Task ShowSelectedSessionAsync()
+        public async Task OpenStartupDestinationAsync()
         {
             string startup = ServerConfig.GetStartupDestination();
             // The saved suspension state is taken only for the "last" startup option; the other

@@ -20,7 +20,7 @@ namespace EVNOVIO.Views
 {
     public sealed partial class MainPage : Page
     {
-        private async Task RefreshCustomLocalSessionsAsync()
+        public async Task RefreshCustomLocalSessionsAsync()
         {
             try
             {
@@ -158,6 +158,8 @@ namespace EVNOVIO.Views
                             // Only a non-null result marks the folder as loaded; a failed or empty
                             // response leaves the previous marker untouched.
                             folder.LoadedSynchronizedVersion = requestedVersion;
+                            // The sidebar draws the folder's rows from its sessions.
+                            folder.Sessions = detail.Sessions;
                             foreach (var session in detail.Sessions)
                             {
                                 if (!string.IsNullOrWhiteSpace(session.Id))

@@ -43,6 +43,8 @@ namespace EVNOVIO.Views
             // Continuations run asynchronously, so a TrySetResult from the image picker or the
             // camera pump does not run the rest of this method inline inside that caller.
             var found = new TaskCompletionSource<QrLoginCode>(TaskCreationOptions.RunContinuationsAsynchronously);
+            // Closing the dialog also ends the wait for a code, so the camera is released below.
+            scan.Token.Register(() => found.TrySetCanceled());
             var preview = new CaptureElement
             {
                 Width = 300d,
@@ -95,7 +97,11 @@ namespace EVNOVIO.Views
                     ApplyQrPreviewMirror(preview, false);
                     var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.PicturesLibrary };
                     ConfigureQrImagePickerFilters(picker, QrLoginSecurity.SupportedImageExtensions);
+                    // The camera pauses while the picker is open, and hiding the window for it
+                    // does not end the approval (QrWindow_VisibilityChanged).
+                    _qrPickingFile = true;
                     var selected = await picker.PickSingleFileAsync();
+                    _qrPickingFile = false;
                     if (selected != null)
                     {
                         var value = await DecodeQrFileAsync(selected);
@@ -136,7 +142,7 @@ namespace EVNOVIO.Views
             var scannerShown = scanner.ShowAsync();
             try
             {
-                scanPump = PumpQrCameraAsync(camera, preview, status, found, attempt, scan.Token);
+                scanPump = ScanQrApprovalAsync(camera, preview, status, scan.Token, found, attempt);
                 var code = await found.Task;
                 // Order matters: stop the pump via the token, wait for it to finish, then stop the
                 // camera, so the pump never reads frames from a stopped camera.

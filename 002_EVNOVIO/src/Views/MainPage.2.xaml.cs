@@ -271,7 +271,11 @@ namespace EVNOVIO.Views
             UnreadReplyIndicator.Visibility = ServerConfig.GetReplyUnreadBadgeEnabled() && ReplyNotificationService.HasUnreadReplies() ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        private void RefreshSessionList(string filter = "", bool refreshPinned = true)
+        // The list is always rebuilt whole, folders included, and the active session's highlight
+        // comes back from _activeSessionId; the other flags callers pass change nothing here.
+        private void RefreshSessionList(string filter = "", bool refreshPinned = true, bool restoreScroll = false,
+            bool preserveSelection = false, bool preserveScroll = false, bool skipDebounce = false,
+            bool skipThemeRefresh = false, bool refreshFolders = false, bool keepLoadingUntilServerSync = false)
         {
             try
             {
@@ -333,23 +337,6 @@ namespace EVNOVIO.Views
                 _isRefreshingSessionList = false;
                 ApplySidebarTextSizes(SidebarPanel, GetSidebarMenuFontScale());
             }
-        }
-
-        public async Task RefreshCustomLocalSessionsAsync()
-        {
-            try
-            {
-                var localSessions = await CustomLocalChatService.ListSessionsAsync();
-                _customLocalSessions = _customLocalSessions.Where(session => !CustomLocalChatService.IsLocalSession(session)).ToList();
-                foreach (var localSession in localSessions)
-                {
-                    _customLocalSessions.RemoveAll(existing => string.Equals(existing.Id, localSession.Id, StringComparison.Ordinal));
-                    _customLocalSessions.Add(localSession);
-                }
-
-                RefreshSessionList(SearchBox.Text, false);
-            }
-            catch { }
         }
 
         private void RefreshCustomLocalSessionList(string filter)

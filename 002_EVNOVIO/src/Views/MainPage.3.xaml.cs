@@ -2,7 +2,6 @@ using EVNOVIO.Controls;
 using EVNOVIO.Helpers;
 using EVNOVIO.Models;
 using EVNOVIO.Services;
-using EVNOVIO.Voice;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -29,7 +28,6 @@ using Windows.UI.Xaml.Shapes;
 using Windows.UI.Input.Inking;
 using Windows.UI.Text.Core;
 using Windows.Media.Ocr;
-using DocHub.Services;
 using TableCellData = System.Collections.Generic.List<object>;
 
 namespace EVNOVIO.Views
@@ -234,7 +232,7 @@ namespace EVNOVIO.Views
             MenuFlyoutItem renameItem = new MenuFlyoutItem { Text = "重命名", Tag = folder };
             renameItem.Click += RenameFolderMenuItem_Click;
             MenuFlyoutItem deleteItem = new MenuFlyoutItem { Text = "删除文件夹", Tag = folder };
-            deleteItem.Click += DeleteFolderMenuItem_Click;
+            deleteItem.Click += MoveSessionToFolder_Click;
             flyout.Items.Add(renameItem);
             flyout.Items.Add(deleteItem);
             Windows11VisualStyleService.StyleMenuFlyout(flyout);
@@ -395,7 +393,7 @@ namespace EVNOVIO.Views
             // is re-rendered with an inline name editor driven by _isCreatingFolder.
             if (ServerConfig.GetFolderNamingMode() == "dialog")
             {
-                ShowCreateFolderDialogAsync();
+                CreateFolder_Click(sender, e);
                 return;
             }
             _isCreatingFolder = true;

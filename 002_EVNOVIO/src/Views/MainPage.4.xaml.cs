@@ -221,80 +221,12 @@ namespace EVNOVIO.Views
             {
                 // Fire-and-forget: the method is async void, so exceptions in it are not observed
                 // here.
-                ShowRenameFolderDialogAsync(folder);
+                RenameFolder(folder);
                 return;
             }
 
             _renamingFolderId = folder.Id;
             RefreshSessionList(SearchBox.Text, skipDebounce: true);
-        }
-
-        private async void ShowRenameFolderDialogAsync(ChatFolder folder)
-        {
-            var original = folder.Name ?? "";
-            var nameBox = new TextBox
-            {
-                Text = original,
-                SelectionStart = original.Length,
-                MinWidth = 300,
-                Margin = new Thickness(0, 8, 0, 0),
-            };
-
-            var dialog = new ContentDialog
-            {
-                Title = "修改文件夹名称",
-                PrimaryButtonText = "保存",
-                CloseButtonText = "取消",
-                DefaultButton = ContentDialogButton.Primary,
-                Background = PageBackground,
-                Foreground = PrimaryTextBrush,
-                BorderBrush = BorderBrush,
-                Content = nameBox,
-            };
-
-            var result = await dialog.ShowAsync();
-            // Cancel, Escape or closing the dialog leaves the folder untouched.
-            if (result != ContentDialogResult.Primary)
-            {
-                return;
-            }
-
-            await SaveFolderRenameAsync(folder, nameBox.Text);
-        }
-
-        private async void SaveFolderRenameButton_Click(object sender, RoutedEventArgs e)
-        {
-            if (!(((sender as Button)?.Tag) is ChatFolder folder))
-                return;
-
-            // The inline edit box is located by its Tag holding the folder Id, compared ordinally;
-            // if no box is found a null name is passed on.
-            var nameBox = FindDescendant<TextBox>(FolderListPanel, candidate =>
-                string.Equals(candidate.Tag as string, folder.Id, System.StringComparison.Ordinal));
-            await SaveFolderRenameAsync(folder, nameBox?.Text);
-        }
-
-        private async void FolderRenameNameBox_KeyDown(object sender, KeyRoutedEventArgs e)
-        {
-            if (!(sender is TextBox textBox) || !(textBox.Tag is string folderId))
-                return;
-
-            if (e.Key == VirtualKey.Escape)
-            {
-                e.Handled = true;
-                CancelFolderRename(folderId);
-                return;
-            }
-
-            if (e.Key != VirtualKey.Enter)
-                return;
-
-            e.Handled = true;
-            // The folder is reloaded by Id because the key handler only has the Id in the TextBox
-            // Tag; a folder deleted meanwhile yields null and the save is skipped.
-            var folder = LoadChatFolders().FirstOrDefault(candidate =>
-                string.Equals(candidate.Id, folderId, System.StringComparison.Ordinal));
-            await SaveFolderRenameAsync(folder, textBox.Text);
         }
 
         private void CancelFolderRenameButton_Click(object sender, RoutedEventArgs e)
@@ -319,36 +251,6 @@ namespace EVNOVIO.Views
             RefreshSessionList(SearchBox.Text, skipDebounce: true);
         }
 
-        private async Task SaveFolderRenameAsync(ChatFolder folder, string proposedName)
-        {
-            if (folder == null)
-                return;
-
-            // Edit mode ends only on a successful rename, so a rejected name keeps the inline
-            // editor open for correction.
-            if (await RenameFolderAsync(folder, proposedName))
-            {
-                _renamingFolderId = null;
-                RefreshSessionList(SearchBox.Text, skipDebounce: true);
-            }
-        }
-
-        private async void DeleteFolderMenuItem_Click(object sender, RoutedEventArgs e)
-        {
-            if (!(sender is MenuFlyoutItem item) || !(item.Tag is ChatFolder folder))
-                return;
-
-            await DeleteFolderAsync(folder);
-        }
-
-        private async void MoveSessionMenuItem_Click(object sender, RoutedEventArgs e)
-        {
-            if (!(sender is MenuFlyoutItem item) || !(item.Tag is SessionInfo session))
-                return;
-
-            await MoveSessionFromMenuAsync(session);
-        }
-
         private void OpenSessionButton_Click(object sender, RoutedEventArgs e)
         {
             if (!(sender is Button button) || !(button.Tag is SessionInfo session))
@@ -362,7 +264,9 @@ namespace EVNOVIO.Views
             OpenSession(session);
         }
 
-        private void OpenSession(SessionInfo session, bool keepSidebarOpen = false)
+        // saveVisit and restoreScroll are what some callers ask for; the chat page keeps the
+        // last-opened chat and its own scroll position, so they change nothing here.
+        private void OpenSession(SessionInfo session, bool keepSidebarOpen = false, bool saveVisit = true, bool restoreScroll = false)
         {
             if (session == null || string.IsNullOrWhiteSpace(session.Id))
                 return;

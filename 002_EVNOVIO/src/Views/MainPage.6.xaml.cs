@@ -160,7 +160,7 @@ namespace EVNOVIO.Views
             await SavedTemporaryChatUi.OpenAsync(this);
         }
 
-        private void OpenChat(string title, object parameter)
+        private void OpenChat(string title, object parameter = null)
         {
             HideSidebar(true);
             WelcomePanel.Visibility = Visibility.Collapsed;
@@ -261,70 +261,6 @@ namespace EVNOVIO.Views
             SuspendedChatStateService.Clear();
         }
 
-        /// <summary>
-        /// Order of choice: the last opened chat if restoring is enabled and a saved sign-in can be
-        /// read, then a temporary chat if that preference is set, then an empty new chat.
-        /// </summary>
-        public async Task OpenStartupDestinationAsync()
-        {
-            if (ChatPreferencesService.RestoreLastOpenedChatOnStartup
-                && TelegramLocalAuthService.CanReadSavedSession())
-            {
-                try
-                {
-                    string sessionId = await SecureStorageService.GetLastOpenedChatSessionIdAsync();
-                    if (!string.IsNullOrWhiteSpace(sessionId))
-                    {
-                        // Only the 30 sessions this call returns are searched, so an older
-                        // remembered chat is not found and the fallbacks apply.
-                        var sessions = await ChatService.GetSessionsAsync(30);
-                        // The stored id is trimmed before comparison. Session ids themselves are
-                        // compared as returned.
-                        var restoredSession = sessions.FirstOrDefault(item => item.Id == sessionId.Trim());
-                        if (restoredSession != null)
-                        {
-                            OpenChat(
-                                string.IsNullOrWhiteSpace(restoredSession.DisplayTitle)
-                                    ? restoredSession.Title
-                                    : restoredSession.DisplayTitle,
-                                restoredSession);
-                            return;
-                        }
-                    }
-                }
-                catch
-                {
-                    // A failed restore forgets the remembered id, so the next startup does not
-                    // retry the same failing session.
-                    await SecureStorageService.SetLastOpenedChatSessionIdAsync(null);
-                }
-            }
-
-            if (ChatPreferencesService.AlwaysOpenTemporaryChat)
-            {
-                OpenNewTemporaryChat();
-                return;
-            }
-
-            ShowEmptyNewChat();
-        }
-
-        public async Task RestoreSuspendedChatAsync()
-        {
-            var suspended = await SuspendedChatStateService.InitializeAsync();
-            if (suspended == null)
-            {
-                return;
-            }
-
-            // The display title wins when it has non-blank text. Otherwise the plain title is
-            // used, and a missing session falls back to the temporary-chat label.
-            string title = string.IsNullOrWhiteSpace(suspended.Session?.DisplayTitle)
-                ? suspended.Session?.Title ?? "临时对话"
-                : suspended.Session.DisplayTitle;
-            OpenChat(title, suspended);
-        }
-
         public void RefreshActiveChatAfterResume()
         {
             // Fire-and-forget. The resume caller does not wait for the chat to refresh.
@@ -370,7 +306,7 @@ namespace EVNOVIO.Views
                 // title over the previous page.
                 if (!ContentFrame.Navigate(typeof(FileLibraryPage)))
                 {
-                    ShowContentNavigationFailure(typeof(FileLibraryPage), new InvalidOperationException("file_navigation_rejected"));
+                    ShowPageLoadFailure(typeof(FileLibraryPage), new InvalidOperationException("file_navigation_rejected"));
                     return;
                 }
                 ContentFrame.BackStack.Clear();
@@ -384,7 +320,7 @@ namespace EVNOVIO.Views
             }
             catch (Exception ex)
             {
-                ShowContentNavigationFailure(typeof(FileLibraryPage), ex);
+                ShowPageLoadFailure(typeof(FileLibraryPage), ex);
             }
         }
 
@@ -419,11 +355,6 @@ namespace EVNOVIO.Views
             }
             catch { }
         }
-
-	        private async void RefreshCurrentChatButton_Click(object sender, RoutedEventArgs e)
-	        {
-	            await AppRuntimeRecoveryService.RefreshSignedInShellAsync("chat_refresh");
-	        }
 
         /// <summary>
         /// OnNavigatedTo can run more than once. Removing the handler before adding it keeps the

@@ -70,7 +70,7 @@ namespace EVNOVIO.Views
                 CloseButtonText = "取消导入",
                 DefaultButton = ContentDialogButton.Close
             };
-            return await dialog.ShowAsync() == ContentDialogResult.Primary ? CrfTamperedImportAction.ThirdPartyOnly : CrfTamperedImportAction.Cancel;
+            return await dialog.ShowAsync() == ContentDialogResult.Primary ? CrfTamperedImportAction.ImportAsThirdParty : CrfTamperedImportAction.Cancel;
         }
 
         private static async Task<CrfTamperedImportAction> ShowCrfUnverifiedImportDialogAsync()
@@ -83,7 +83,7 @@ namespace EVNOVIO.Views
                 CloseButtonText = "终止导入",
                 DefaultButton = ContentDialogButton.Close
             };
-            return await dialog.ShowAsync() == ContentDialogResult.Primary ? CrfTamperedImportAction.ThirdPartyOnly : CrfTamperedImportAction.Cancel;
+            return await dialog.ShowAsync() == ContentDialogResult.Primary ? CrfTamperedImportAction.ImportAsThirdParty : CrfTamperedImportAction.Cancel;
         }
 
         private async Task CreateFolderAsync(string proposedName)

@@ -158,7 +158,7 @@ public sealed partial class MainPage
         }
     }
 
-    private async Task ImportCrfFileAsync(StorageFile file)
+    public async Task ImportCrfFileAsync(StorageFile file)
     {
         // A second import while one is running returns without effect; the flag is cleared in the
         // finally block, so a failed import never blocks later ones.
@@ -181,13 +181,13 @@ public sealed partial class MainPage
             // flag switch below then routes the import into local storage.
             if (!importAsThirdParty && imported.SignatureStatus != CrfSignatureStatus.Verified)
             {
-                var importAction = await ConfirmUnverifiedOfficialCrfImportAsync();
+                var importAction = await ShowCrfUnverifiedImportDialogAsync();
                 if (importAction != CrfTamperedImportAction.ImportAsThirdParty) return;
                 importAsThirdParty = true;
             }
             else if (imported.SignatureStatus == CrfSignatureStatus.Tampered)
             {
-                var importAction = await ConfirmTamperedCrfImportAsync();
+                var importAction = await ShowCrfTamperedImportDialogAsync();
                 if (importAction != CrfTamperedImportAction.ImportAsThirdParty) return;
             }
 
@@ -224,7 +224,7 @@ public sealed partial class MainPage
             }
 
             if (session == null) throw new InvalidOperationException("无法创建本地新对话。");
-            if (!string.IsNullOrWhiteSpace(imported.WorkDirectory)) await RestoreImportedWorkingDirectoryAsync(session, imported.WorkDirectory);
+            if (!string.IsNullOrWhiteSpace(imported.WorkDirectory)) await TryHealLocalComputerWorkdirAsync(session, imported.WorkDirectory);
 
             // Local sessions reload from local storage; official ones rebuild the list from
             // memory, including folders.
@@ -248,7 +248,5 @@ public sealed partial class MainPage
             _isImportingCrfFile = false;
         }
     }
-
-    private async void OnModelKeyDown(object sender, KeyRoutedEventArgs e) { if (e.Key == VirtualKey.Enter) await RefreshModelsAsync(); }
 }
 #nullable restore

@@ -101,7 +101,7 @@ namespace EVNOVIO.Views
                 // button share one object that sees both the folder and the live text.
                 var renameAction = (FolderRenameAction)nameBox.Tag;
                 renameAction.NameBox = nameBox;
-                nameBox.KeyDown += FolderRenameNameBox_KeyDown;
+                nameBox.KeyDown += OnFolderRenameBoxKeyDown;
                 // Focus and SelectAll are deferred to Loaded because a box that is not yet in the
                 // visual tree cannot take focus.
                 nameBox.Loaded += delegate
@@ -126,7 +126,7 @@ namespace EVNOVIO.Views
                     Tag = renameAction,
                 };
                 ToolTipService.SetToolTip(saveRenameButton, "保存文件夹名称");
-                saveRenameButton.Click += SaveFolderRenameButton_Click;
+                saveRenameButton.Click += OnSaveFolderRenameClick;
                 renameActions.Children.Add(saveRenameButton);
                 var cancelRenameButton = new Button
                 {

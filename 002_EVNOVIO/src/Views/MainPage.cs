@@ -1,5 +1,4 @@
 using EVNOVIO.Services;
-using EVNOVIO.ViewModels;
 using Newtonsoft.Json;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.NetworkInformation;
@@ -57,7 +56,7 @@ namespace EVNOVIO.Views
             // so the click handler can reach the typed name; the cancel button gets no Tag.
             FolderCreateAction action = new FolderCreateAction { NameBox = nameBox };
             nameBox.Tag = action;
-            nameBox.KeyDown += NewFolderNameBox_KeyDown;
+            nameBox.KeyDown += RenameFolderBox_KeyDown;
             // Focus is requested on Loaded because an element not yet in the visual tree cannot
             // take focus; the user can type at once.
             nameBox.Loaded += (sender, args) => nameBox.Focus(FocusState.Programmatic);
@@ -69,7 +68,7 @@ namespace EVNOVIO.Views
             // meaning for users.
             Button createButton = new Button { Content = "\uE73E", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 13, Width = 28, Height = 28, Padding = new Thickness(0), Background = new SolidColorBrush(Colors.Transparent), BorderThickness = new Thickness(0), Tag = action };
             ToolTipService.SetToolTip(createButton, "创建文件夹");
-            createButton.Click += CreateFolderButton_Click;
+            createButton.Click += FolderCreateConfirmButton_Click;
             actions.Children.Add(createButton);
             Button cancelButton = new Button { Content = "\uE711", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 13, Width = 28, Height = 28, Padding = new Thickness(0), Background = new SolidColorBrush(Colors.Transparent), BorderThickness = new Thickness(0) };
             ToolTipService.SetToolTip(cancelButton, "取消新建文件夹");
