@@ -313,8 +313,8 @@ namespace EVNOVIO.Services
         }
 
         /// <summary>
-        /// A sync token as it is compared: timestamps naming one instant give one token whatever their
-        /// offset or precision; other text is trimmed; blank is null.
+        /// A sync token as it is compared: timestamps (a date and a time) naming one instant give one
+        /// token whatever their offset or precision; other text is trimmed; blank is null.
         /// </summary>
         public static string NormalizeSyncToken(string value)
         {
@@ -324,7 +324,8 @@ namespace EVNOVIO.Services
             }
 
             value = value.Trim();
-            return DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var time)
+            bool isTimestamp = value.IndexOf('-') > 0 && value.IndexOf(':') > 0;
+            return isTimestamp && DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var time)
                 ? time.UtcDateTime.ToString("o", CultureInfo.InvariantCulture)
                 : value;
         }

@@ -123,6 +123,8 @@ namespace EVNOVIO.Views
             }
             catch
             {
+                // Without the server the list falls back to the cached sessions (MainPage_Loaded).
+                LoadCachedSessionsImmediately();
                 ShowLoading(false);
             }
             finally
