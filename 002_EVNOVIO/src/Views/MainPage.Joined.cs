@@ -54,9 +54,6 @@ namespace EVNOVIO.Views
             public static Task<bool> OpenAsync(MainPage page) => page.TryRestoreTemporaryConversationAsync();
         }
 
-        /// <summary>The page's texts are Chinese unless the app's language rule (UiText) picks English.</summary>
-        private static bool IsChinese => UiText.Get("zh-Hans", "en", "zh-Hant") != "en";
-
         /// <summary>Shares the session by a public link, or revokes it; the service asks first.</summary>
         private static Task SetSessionShareAsync(SessionInfo session, bool share) =>
             ConversationShareService.ShowAsync(session, revoke: !share);
