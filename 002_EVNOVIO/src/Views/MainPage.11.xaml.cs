@@ -20,7 +20,7 @@ namespace EVNOVIO.Views
 {
     public sealed partial class MainPage : Page
     {
-        private async Task RefreshCustomLocalSessionsAsync()
+        public async Task RefreshCustomLocalSessionsAsync()
         {
             try
             {
@@ -123,6 +123,8 @@ namespace EVNOVIO.Views
             }
             catch
             {
+                // Without the server the list falls back to the cached sessions (MainPage_Loaded).
+                LoadCachedSessionsImmediately();
                 ShowLoading(false);
             }
             finally
@@ -158,6 +160,8 @@ namespace EVNOVIO.Views
                             // Only a non-null result marks the folder as loaded; a failed or empty
                             // response leaves the previous marker untouched.
                             folder.LoadedSynchronizedVersion = requestedVersion;
+                            // The sidebar draws the folder's rows from its sessions.
+                            folder.Sessions = detail.Sessions;
                             foreach (var session in detail.Sessions)
                             {
                                 if (!string.IsNullOrWhiteSpace(session.Id))
