@@ -108,6 +108,12 @@ namespace EVNOVIO.Services
             }
         }
 
+        /// <summary>MainPage's "open in new window" menu item.</summary>
+        public static Task<bool> OpenSessionAsync(SessionInfo session)
+        {
+            return OpenAsync(session);
+        }
+
         private static async Task ResizeViewAsync(int viewId, Windows.Foundation.Size size)
         {
             Windows.UI.Core.CoreDispatcher dispatcher;

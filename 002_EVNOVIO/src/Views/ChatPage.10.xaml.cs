@@ -106,14 +106,14 @@ namespace EVNOVIO.Views
                     // rather than the first one being taken.
                     if (files.Length > 1)
                     {
-                        await ShowClipboardAttachmentErrorAsync("目前每条消息支持一个附件，请每次拖入或粘贴一个文件。");
+                        await ShowAttachmentErrorAsync("目前每条消息支持一个附件，请每次拖入或粘贴一个文件。");
                         return;
                     }
 
                     StorageFile single = files.FirstOrDefault();
                     if (single != null)
                     {
-                        await SetClipboardFileAttachmentAsync(single);
+                        await ImportAttachmentAsync(single);
                         e.Handled = true;
                         return;
                     }
@@ -121,71 +121,20 @@ namespace EVNOVIO.Views
 
                 if (dataView.Contains(StandardDataFormats.Bitmap))
                 {
-                    await SetClipboardBitmapAttachmentAsync(dataView);
+                    await PasteBitmapFromClipboardAsync(dataView);
                     e.Handled = true;
                     return;
                 }
             }
             catch
             {
-                await ShowClipboardAttachmentErrorAsync("无法读取拖入的文件或图片，请重试。");
+                await ShowAttachmentErrorAsync("无法读取拖入的文件或图片，请重试。");
             }
             finally
             {
                 // The deferral is completed on every path, including the early return while
                 // sending or streaming.
                 deferral.Complete();
-            }
-        }
-
-        private async void Grid_Paste(object sender, TextControlPasteEventArgs e)
-        {
-            if (_isSending || _isStreaming)
-                return;
-
-            try
-            {
-                DataPackageView dataView = Clipboard.GetContent();
-                if (dataView.Contains(StandardDataFormats.StorageItems))
-                {
-                    StorageFile[] files;
-                    try
-                    {
-                        // A failure to read the storage items is not fatal here; with an empty
-                        // array the paste can still fall back to a bitmap.
-                        files = (await dataView.GetStorageItemsAsync()).OfType<StorageFile>().ToArray();
-                    }
-                    catch
-                    {
-                        files = Array.Empty<StorageFile>();
-                    }
-
-                    if (files.Length > 1)
-                    {
-                        await ShowClipboardAttachmentErrorAsync("目前每条消息支持一个附件，请每次拖入或粘贴一个文件。");
-                        return;
-                    }
-
-                    StorageFile single = files.FirstOrDefault();
-                    if (single != null)
-                    {
-                        await SetClipboardFileAttachmentAsync(single);
-                        e.Handled = true;
-                        return;
-                    }
-                }
-
-                // A file takes precedence over a bitmap when both formats are present.
-                if (dataView.Contains(StandardDataFormats.Bitmap))
-                {
-                    await SetClipboardBitmapAttachmentAsync(dataView);
-                    e.Handled = true;
-                    return;
-                }
-            }
-            catch
-            {
-                await ShowClipboardAttachmentErrorAsync("无法读取剪贴板附件，请重试。");
             }
         }
 
@@ -243,13 +192,13 @@ namespace EVNOVIO.Views
                     // Read before binding, because binding may turn thinking mode off and the hint
                     // is shown only if it was on.
                     bool thinkingWasEnabled = ServerConfig.GetThinkingModeEnabled();
-                    await BindWorkingDirectoryAsync(folder);
+                    await ApplyWorkingDirectoryAsync(folder);
                     if (thinkingWasEnabled)
                         ShowModeSwitchHint("文件操作需关闭深度思考，已自动切换");
                 }
                 else
                 {
-                    await ClearWorkingDirectoryAsync();
+                    await ClearWorkingDirectoryAttachment();
                 }
             }
             catch (NotSupportedException)

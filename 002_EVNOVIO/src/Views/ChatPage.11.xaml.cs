@@ -20,7 +20,6 @@ using Windows.UI.Xaml.Media;
 using Windows.UI.Xaml.Media.Imaging;
 using EVNOVIO.Models;
 using EVNOVIO.Services;
-using EVNOVIO.Services.AgentExecution;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -231,26 +230,26 @@ namespace EVNOVIO.Views
                     var items = (await content.GetStorageItemsAsync()).OfType<StorageFile>().ToArray();
                     if (items.Length > 1)
                     {
-                        await ShowClipboardAttachmentErrorAsync("目前每条消息支持一个附件，请每次粘贴一个文件。");
+                        await ShowAttachmentErrorAsync("目前每条消息支持一个附件，请每次粘贴一个文件。");
                         return;
                     }
 
                     var file = items.FirstOrDefault();
                     if (file != null)
                     {
-                        await SetClipboardFileAttachmentAsync(file);
+                        await ImportAttachmentAsync(file);
                         return;
                     }
                 }
 
                 if (content.Contains(StandardDataFormats.Bitmap))
                 {
-                    await SetClipboardBitmapAttachmentAsync(content);
+                    await PasteBitmapFromClipboardAsync(content);
                 }
             }
             catch
             {
-                await ShowClipboardAttachmentErrorAsync("无法读取剪贴板中的文件或图片，请重试。");
+                await ShowAttachmentErrorAsync("无法读取剪贴板中的文件或图片，请重试。");
             }
         }
 

@@ -23,7 +23,7 @@ namespace EVNOVIO.Views
                 var sid = _sessionId;
 
                 // 自定义本地聊天与官方缓存隔离，打开会话时必须在官方内存消息/官方缓存加载前处理。
-                if (await RestoreCustomLocalSessionAsync(sid))
+                if (await TryUpgradeSessionToCustomModeAsync(sid))
                 {
                     var customMessages = await CustomLocalChatService.Instance.GetMessagesAsync(sid);
                     // The session may have changed or the page been left during the await; only
@@ -48,7 +48,7 @@ namespace EVNOVIO.Views
                     DisplaySessionMessages(cachedMessages);
                     if (!IsImportedOfficialSession())
                     {
-                        _ = RefreshSessionMessagesAsync(sid);
+                        _ = SyncSessionMessagesFromCloudAsync(sid);
                     }
                     return;
                 }
@@ -126,7 +126,7 @@ namespace EVNOVIO.Views
             var newAssistantMessageId = pendingAssistantMessageId;
             if (string.IsNullOrEmpty(newAssistantMessageId))
             {
-                newAssistantMessageId = await ResolveNewAssistantMessageIdAsync(_sessionId, aiContent ?? string.Empty);
+                newAssistantMessageId = await PersistAssistantMessageAsync(_sessionId, aiContent ?? string.Empty);
             }
 
             var marked = await ChatService.Instance.MarkMessageRegeneratedAsync(_sessionId, replyId, newAssistantMessageId);

@@ -266,12 +266,12 @@ namespace EVNOVIO.Views
                 }
                 catch (InvalidOperationException ex)
                 {
-                    await ShowOcrErrorDialogAsync(ex.Message);
+                    await ShowOcrMessageAsync(ex.Message);
                     return;
                 }
                 catch (Exception)
                 {
-                    await ShowOcrErrorDialogAsync("无法识别这张图片中的文字。");
+                    await ShowOcrMessageAsync("无法识别这张图片中的文字。");
                     return;
                 }
             }

@@ -29,7 +29,7 @@ namespace EVNOVIO.Views
         /// without a session id, and any save failure is swallowed so the chat view is never
         /// interrupted.
         /// </summary>
-        private async Task SaveCurrentMessagesAsync(string? content, string? reasoning)
+        private async Task SaveCurrentMessagesAsync(string? content = null, string? reasoning = null)
         {
             try
             {
@@ -80,7 +80,7 @@ namespace EVNOVIO.Views
                 List<ChatMessage>? serverMsgs = null;
                 // Custom local and imported sessions show their stored copy and return without
                 // contacting the server.
-                if (await RestoreCustomLocalSessionAsync(_sessionId!))
+                if (await TryUpgradeSessionToCustomModeAsync(_sessionId!))
                 {
                     serverMsgs = await CustomLocalChatService.Instance.GetMessagesAsync(_sessionId!);
                     DisplaySessionMessages(serverMsgs);
@@ -207,9 +207,9 @@ namespace EVNOVIO.Views
             {
                 // Removes every stored change with this name, including duplicates; a missing
                 // session id saves under the empty key.
-                var items = await LoadSettingChangesAsync(null);
+                var items = await LoadPersistedSettingChangesAsync(null);
                 items.RemoveAll(i => i.Name == name);
-                await ChatPage.SaveSettingChangesAsync(_sessionId ?? string.Empty, items);
+                await ChatPage.SaveSessionSettingChangesAsync(_sessionId ?? string.Empty, items);
                 InvalidateDecorationCache(_sessionId ?? string.Empty);
             }
             catch

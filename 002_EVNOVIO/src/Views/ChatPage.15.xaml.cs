@@ -55,7 +55,7 @@ namespace EVNOVIO.Views
                 }
                 else if (!string.IsNullOrWhiteSpace(state.ClipboardAttachmentFolderName))
                 {
-                    _clipboardAttachmentFolder = await GetClipboardAttachmentFolderAsync(
+                    _clipboardAttachmentFolder = await TryGetChildFolderAsync(
                         state.ClipboardAttachmentFolderName);
                 }
 
@@ -131,7 +131,7 @@ namespace EVNOVIO.Views
                 // turned it off. This assumes BindWorkingDirectoryAsync disables thinking mode the
                 // same way ApplyLocalComputerBindingAsync does.
                 bool thinkingAutoDisabled = ServerConfig.GetThinkingModeEnabled();
-                await BindWorkingDirectoryAsync(folder);
+                await ApplyWorkingDirectoryAsync(folder);
                 if (thinkingAutoDisabled)
                 {
                     ShowModeSwitchHint("文件操作需关闭深度思考，已自动切换");

@@ -39,7 +39,7 @@ namespace EVNOVIO.Views
                 if (string.IsNullOrWhiteSpace(sessionId) || fileIds == null || fileIds.Count == 0)
                     return;
 
-                var byContent = await LoadSessionArtifactsAsync(sessionId);
+                var byContent = await LoadSessionArtifactPayloadsAsync(sessionId);
                 var files = byContent.Item1;
                 var dependencyIds = byContent.Item2;
                 // A null content is stored under the empty-string key.
@@ -118,56 +118,5 @@ namespace EVNOVIO.Views
             catch { }
         }
 
-        private async void UpdateResearchUI(Guid streamId)
-        {
-            var state = _researchProgress;
-            lock (_streamContentLock)
-            {
-                // Coalesce redraws: while one delayed render is pending, further calls return at
-                // once, so bursts of progress updates produce at most one redraw per 100 ms
-                // window.
-                if (_researchRenderPending || _isNavigatedAway)
-                    return;
-                _researchRenderPending = true;
-                state = _researchProgress;
-            }
-
-            try
-            {
-                // The delay lets several updates pile up before one dispatcher pass draws the
-                // latest state.
-                await Task.Delay(100);
-                await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
-                {
-                    try
-                    {
-                        if (_isNavigatedAway) return;
-                        lock (_streamContentLock)
-                        {
-                            // Check again under the lock, because navigation may have happened
-                            // while the callback was queued.
-                            if (!_researchRenderPending || _isNavigatedAway)
-                                return;
-                            UpdateResearchIndicators(state);
-                            // Clear the pending flag only if no newer progress object replaced the
-                            // one just drawn, so a swap during the render does not close the gate.
-                            if (ReferenceEquals(state, _researchProgress))
-                                _researchRenderPending = false;
-                        }
-                    }
-                    catch { }
-                });
-            }
-            catch
-            {
-                // If the delay or dispatch fails, release the flag so later updates can still
-                // schedule a render.
-                lock (_streamContentLock)
-                {
-                    if (ReferenceEquals(state, _researchProgress))
-                        _researchRenderPending = false;
-                }
-            }
-        }
     }
 }

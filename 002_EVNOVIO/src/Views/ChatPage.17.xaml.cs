@@ -118,7 +118,7 @@ namespace EVNOVIO.Views
                             && !CustomApiConfig.IsCustomModelId(_selectedModel))
                         {
                             var (resolvedUserMessageId, resolvedReplyMessageId) =
-                                await ResolveEditedMessageIdsAsync(_sessionId, originalEditedContent);
+                                await PersistUserMessageAsync(_sessionId, originalEditedContent);
                             // Ids already known locally take precedence over resolved ones.
                             if (string.IsNullOrEmpty(originalUserMessageId))
                             {
@@ -311,7 +311,7 @@ namespace EVNOVIO.Views
                     _pendingWorkingDirectoryToken = null;
                     // Fire-and-forget: a failure to sync the folder path to the server does not
                     // block sending.
-                    _ = ChatService.Instance.UpdateSessionLocalContextAsync(_sessionId!, local: true, workingDirectoryPath: _workingDirectoryFolder.Path);
+                    _ = ChatService.Instance.UpdateSessionLocalContextAsync(_sessionId!, localComputerUsed: true, workingDirectory: _workingDirectoryFolder.Path);
                 }
 
                 if (editingExistingMessage
@@ -356,7 +356,7 @@ namespace EVNOVIO.Views
                 else
                 {
                     // Consolidate if needed
-                    await TryAutoCompressContextAsync();
+                    await TryAutoCompressLongContextAsync();
 
                     await SaveCurrentMessagesAsync();
 

@@ -173,7 +173,7 @@ namespace EVNOVIO.Views
                     InputTextBox.Text = string.IsNullOrWhiteSpace(InputTextBox.Text)
                         ? sentText
                         : $"{InputTextBox.Text.TrimEnd()}\n{sentText}";
-                    SendMessage();
+                    SendMessageAsync();
                 }
             }
         }

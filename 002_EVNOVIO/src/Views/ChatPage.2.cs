@@ -287,7 +287,7 @@ namespace EVNOVIO.Views
                         global::EVNOVIO.Services.ChatService.Instance.OnStreamCompleted -= page.ChatService_OnStreamCompleted;
                         global::EVNOVIO.Services.ChatService.Instance.OnEventReceived -= page.ChatService_OnEventReceived;
                         page.ClearStreamState(false);
-                        await page.PersistBackgroundReplyAsync(content, reasoning);
+                        await page.SaveCurrentMessagesAsync(content, reasoning);
                         return;
                     }
                     page.SendButton.Content = "➤";
@@ -321,7 +321,7 @@ namespace EVNOVIO.Views
                     global::EVNOVIO.Services.ChatService.Instance.OnStreamCompleted -= page.ChatService_OnStreamCompleted;
                     global::EVNOVIO.Services.ChatService.Instance.OnEventReceived -= page.ChatService_OnEventReceived;
                     page.ClearStreamState(false);
-                    await page.PersistBackgroundReplyAsync(content, reasoning);
+                    await page.SaveCurrentMessagesAsync(content, reasoning);
                     try
                     {
                         page.SetCurrentChatRefreshEnabled(true);
@@ -332,7 +332,7 @@ namespace EVNOVIO.Views
                     if (!string.IsNullOrEmpty(content))
                     {
                         // Not awaited here, unlike on the visible path.
-                        page.MarkRegeneratedPairIfPendingAsync(content);
+                        page.CompleteRegenerationAsync(content);
                     }
                     return;
                 }
@@ -364,7 +364,7 @@ namespace EVNOVIO.Views
                     }
                     else
                     {
-                        page.AddRenderedAiMessageToUI(message);
+                        _ = page.RenderAssistantReplyAsync(message);
                     }
                 }
                 // Saving is also needed when only research progress changed, even with empty
@@ -407,16 +407,16 @@ namespace EVNOVIO.Views
                     // save are not lost or saved twice.
                     global::System.Collections.Generic.List<string> artifacts = new global::System.Collections.Generic.List<string>(page._sessionArtifacts);
                     page._sessionArtifacts.Clear();
-                    await global::EVNOVIO.Views.ChatPage.SaveSessionArtifactBatchAsync(page._sessionId ?? string.Empty, content ?? string.Empty, artifacts);
+                    await global::EVNOVIO.Views.ChatPage.SaveSessionArtifactsAsync(page._sessionId ?? string.Empty, artifacts, content ?? string.Empty);
                     page.InvalidateDecorationCache(page._sessionId ?? string.Empty);
-                    page.AddArtifactLinksAsync(artifacts);
+                    _ = page.RestoreArtifactCardsForMessageAsync(page._sessionId ?? string.Empty, content ?? string.Empty, artifacts);
                 }
 
                 if (page._sessionSettingChanges.Count > 0)
                 {
                     // New changes are appended to those already stored for the session, each
                     // tagged with this reply's content.
-                    global::System.Collections.Generic.List<global::EVNOVIO.Views.ChatPage.PersistedSettingChange> persistedChanges = await page.LoadSettingChangesAsync(null);
+                    global::System.Collections.Generic.List<global::EVNOVIO.Views.ChatPage.PersistedSettingChange> persistedChanges = await page.LoadPersistedSettingChangesAsync(null);
                     foreach (global::EVNOVIO.Views.ChatPage.SettingChange change in page._sessionSettingChanges)
                     {
                         persistedChanges.Add(new global::EVNOVIO.Views.ChatPage.PersistedSettingChange
@@ -426,7 +426,7 @@ namespace EVNOVIO.Views
                             Old = change.OldValue
                         });
                     }
-                    await global::EVNOVIO.Views.ChatPage.SaveSettingChangesAsync(page._sessionId ?? string.Empty, persistedChanges);
+                    await global::EVNOVIO.Views.ChatPage.SaveSessionSettingChangesAsync(page._sessionId ?? string.Empty, persistedChanges);
                     page.InvalidateDecorationCache(page._sessionId ?? string.Empty);
                     // Undo buttons are added only while the page is visible. The change list is
                     // cleared in either case, so changes are never persisted twice.
@@ -448,7 +448,7 @@ namespace EVNOVIO.Views
                 }
                 if (!string.IsNullOrEmpty(content))
                 {
-                    await page.MarkRegeneratedPairIfPendingAsync(content);
+                    await page.CompleteRegenerationAsync(content);
                 }
             }
         }

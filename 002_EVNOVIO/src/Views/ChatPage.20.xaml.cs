@@ -28,7 +28,7 @@ namespace EVNOVIO.Views
 {
     public sealed partial class ChatPage : Page
     {
-        private async Task StartAiResponse(bool? internetMode = null, ChatMessage? quotedMessage = null, string? workingDirectoryContext = null)
+        private async Task StartMessageStreamAsync(bool? internetMode = null, ChatMessage? quotedMessage = null, string? workingDirectoryContext = null)
         {
             // The image list is cleared under the same lock the stream content uses, so a stream
             // still writing to it does not race this reset.
@@ -73,6 +73,10 @@ namespace EVNOVIO.Views
                 _ = CommandBridgeService.Instance.NotifyPetStateAsync(_workingDirectoryEnabled ? "desktop" : "chat");
                 PetChatterService.Instance.SetStreaming(true);
             }
+            // ChatService_OnError drops the completion handler of a failed stream; each new stream
+            // takes it again, once.
+            ChatService.Instance.OnStreamCompleted -= ChatService_OnStreamCompleted;
+            ChatService.Instance.OnStreamCompleted += ChatService_OnStreamCompleted;
             await ChatService.Instance.SendMessageAsync(_activeStreamId, _sessionId, BuildRequestMessages(_messages),
                 _selectedModel, isUsingInternet, _isTemporaryChat,
                 quotedMessage?.Content, quotedMessage?.Role, workingDirectoryContext,
@@ -217,8 +221,8 @@ namespace EVNOVIO.Views
             if (!_decorationWarmupInFlight.Add(sessionId)) return;
             try
             {
-                var artifacts = await LoadSessionArtifactsAsync(sessionId);
-                var settingChanges = await LoadSettingChangesAsync(sessionId);
+                var artifacts = await LoadSessionArtifactPayloadsAsync(sessionId);
+                var settingChanges = await LoadPersistedSettingChangesAsync(sessionId);
                 var grouped = new Dictionary<string, List<SettingChange>>(StringComparer.Ordinal);
                 foreach (var change in settingChanges)
                 {

@@ -125,7 +125,7 @@ namespace EVNOVIO.Views
                 // submission rather than being overwritten.
                 if (!string.IsNullOrWhiteSpace(InputTextBox.Text)) { status.Text = "输入框中有未发送的草稿，请先处理草稿；不会覆盖你的文字。"; return; }
                 InputTextBox.Text = string.Join("\n", values);
-                SendMessage();
+                SendMessageAsync();
             };
             panel.Children.Add(submit);
             panel.Children.Add(status);
@@ -331,12 +331,12 @@ namespace EVNOVIO.Views
             var downloadBtn = new Button
             {
                 Content = "下载",
-                Tag = new GeneratedFileContext { Url = url, FileName = fileName },
+                Tag = new ChatAttachment { FilePath = url, OriginalName = fileName },
                 FontSize = 12,
                 Height = 32,
                 Padding = new Thickness(10, 0, 10, 0)
             };
-            downloadBtn.Click += GeneratedFileDownloadButton_Click;
+            downloadBtn.Click += PopulateAttachment_Click;
             ToolTipService.SetToolTip(downloadBtn, "下载 " + fileName + " 到设备");
 
             var panel = new StackPanel
@@ -348,52 +348,6 @@ namespace EVNOVIO.Views
             panel.Children.Add(nameText);
             panel.Children.Add(downloadBtn);
             return panel;
-        }
-
-        private async void GeneratedFileDownloadButton_Click(object sender, RoutedEventArgs e)
-        {
-            var btn = sender as Button;
-            var ctx = btn?.Tag as GeneratedFileContext;
-            if (ctx == null || string.IsNullOrEmpty(ctx.Url)) return;
-            var ownerSession = _sessionId;
-            var ownerAccount = FileLibraryService.AccountContext;
-
-            // Bytes are downloaded before the picker is shown, so a failed download never prompts
-            // for a save location.
-            var result = await ImageSender.DownloadGeneratedImageBytes(ctx.Url);
-            if (!result.Success)
-            {
-                // Failures are shown only while the page, session and account still match the ones
-                // at click time.
-                if (_isNavigatedAway || _sessionId != ownerSession || ownerAccount != FileLibraryService.AccountContext) return;
-                await FileLibraryService.ShowDownloadPermissionDeniedDialog(result.Error);
-                return;
-            }
-
-            // Pick save location before side effects that only matter after a local write succeeds.
-            var picker = new FileSavePicker();
-            picker.SuggestedFileName = GetFileBaseName(ctx.FileName);
-            picker.FileTypeChoices.Add("保存文件", new System.Collections.Generic.List<string> { GetFileSaveExtension(ctx.FileName) });
-            InitializePickerWithWindow(picker);
-            var file = await picker.PickSaveFileAsync();
-            if (file == null) return;
-
-            try
-            {
-                await FileIO.WriteBytesAsync(file, result.Data);
-                // The file is already written at this point; only the library record and the
-                // notice are skipped if the context changed during the write.
-                if (_isNavigatedAway || _sessionId != ownerSession || ownerAccount != FileLibraryService.AccountContext) return;
-                // Record in file library
-                FileLibraryService.RecordGeneratedFile(file.Name, file.Path, result.Data.Length, ctx.Url,
-                    ctx.FileName, sessionId: ownerSession, accountId: ownerAccount);
-                ShowInfoBar("文件已下载", "保存文件: " + file.Name, InfoBarSeverity.Success, 3000);
-            }
-            catch (Exception ex)
-            {
-                if (_isNavigatedAway || _sessionId != ownerSession || ownerAccount != FileLibraryService.AccountContext) return;
-                ShowInfoBar("下载失败", "写入文件失败: " + ex.Message, InfoBarSeverity.Error, 4000);
-            }
         }
 
         private static string GetFileSaveExtension(string fileName)

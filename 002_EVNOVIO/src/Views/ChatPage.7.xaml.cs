@@ -119,7 +119,7 @@ namespace EVNOVIO.Views
                 InputTextBox.IsEnabled = true;
                 SetCurrentChatRefreshEnabled(true);
                 // The error is shown as an ordinary assistant reply, in Markdown bold.
-                AddRenderedAiMessageToUI(new ChatMessage
+                _ = RenderAssistantReplyAsync(new ChatMessage
                 {
                     Role = "assistant",
                     Content = $"**错误:** {error}"
@@ -232,12 +232,5 @@ namespace EVNOVIO.Views
             [Newtonsoft.Json.JsonProperty("content")] public string? Content { get; set; }
         }
 
-        private void UpdatingStatusToggle_Click(object sender, RoutedEventArgs args)
-        {
-            _thinkingStatusExpanded = !_thinkingStatusExpanded;
-            // MaxLines 0 means no line limit; collapsed text is cut to two lines.
-            _thinkingStatusText.MaxLines = _thinkingStatusExpanded ? 0 : 2;
-            _thinkingStatusToggle.Content = _thinkingStatusExpanded ? "收起" : "展开";
-        }
     }
 }

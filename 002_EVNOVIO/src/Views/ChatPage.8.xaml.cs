@@ -168,7 +168,7 @@ namespace EVNOVIO.Views
                         // Add returns false for an id already on the page, so each file card
                         // appears only once, even when several replies share the same content key.
                         if (!_renderedArtifactFileIds.Add(fileId)) continue;
-                        FrameworkElement card = await BuildArtifactLinkButtonAsync(fileId);
+                        FrameworkElement card = await CreateClickableFileElementByIdAsync(fileId);
                         if (card != null)
                             replyWrapper.Children.Add(card);
                     }
@@ -205,7 +205,7 @@ namespace EVNOVIO.Views
                     // for a new reply is not restored a second time.
                     if (!_renderedArtifactFileIds.Add(fileId)) continue;
 
-                    FrameworkElement card = await BuildArtifactLinkButtonAsync(fileId);
+                    FrameworkElement card = await CreateClickableFileElementByIdAsync(fileId);
                     if (card != null)
                     {
                         var wrapper = new StackPanel

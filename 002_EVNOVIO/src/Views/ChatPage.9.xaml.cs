@@ -125,7 +125,7 @@ namespace EVNOVIO.Views
                 VerticalAlignment = VerticalAlignment.Center,
                 Tag = targetFile
             };
-            saveButton.Click += ArtifactSaveButton_Click;
+            saveButton.Click += SaveAsFile_ClickAsync;
             ToolTipService.SetToolTip(saveButton, $"把 {targetFile.Name} 保存到其他位置");
 
             var result = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(12, 2, 0, 0) };
@@ -198,7 +198,7 @@ namespace EVNOVIO.Views
 
                     if (clipboardFile is not null)
                     {
-                        await SetClipboardFileAttachmentAsync(clipboardFile);
+                        await ImportAttachmentAsync(clipboardFile);
                         return;
                     }
                 }
@@ -207,15 +207,15 @@ namespace EVNOVIO.Views
                 // StorageFile.
                 if (clipboard.Contains(StandardDataFormats.Bitmap))
                 {
-                    await SetClipboardBitmapAttachmentAsync(clipboard);
+                    await PasteBitmapFromClipboardAsync(clipboard);
                     return;
                 }
 
-                await ShowClipboardAttachmentErrorAsync("剪贴板中没有可添加的文件或图片。");
+                await ShowAttachmentErrorAsync("剪贴板中没有可添加的文件或图片。");
             }
             catch
             {
-                await ShowClipboardAttachmentErrorAsync("无法读取剪贴板中的附件，请重新复制后再试。");
+                await ShowAttachmentErrorAsync("无法读取剪贴板中的附件，请重新复制后再试。");
             }
         }
 
