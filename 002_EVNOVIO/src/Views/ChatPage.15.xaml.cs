@@ -176,38 +176,6 @@ namespace EVNOVIO.Views
             return true;
         }
 
-        private async Task PersistCurrentSessionAsync()
-        {
-            if (string.IsNullOrEmpty(_sessionId))
-            {
-                return;
-            }
-
-            // Custom local chats are saved only to local storage, and only if saving is turned on.
-            // They never reach the cache branch below.
-            if (_isCustomLocalChat)
-            {
-                if (ServerConfig.GetCustomApiLocalChatSavingEnabled())
-                {
-                    await CustomLocalChatService.Instance.SaveMessagesAsync(_sessionId, _messages);
-                    var rootFrame = Window.Current.Content as Frame;
-                    if (rootFrame?.Content is MainPage main)
-                    {
-                        await main.RefreshCustomLocalSessionsAsync();
-                    }
-                }
-                return;
-            }
-
-            // On mobile, the cache is written only for imported official sessions or sessions with
-            // research progress. On other devices it is always written.
-            if (!IsMobileDevice || IsImportedOfficialSession() ||
-                _messages.Any(m => m?.ResearchProgress != null))
-            {
-                await ChatService.Instance.SaveSessionMessagesToCacheAsync(_sessionId, _messages);
-            }
-        }
-
         /// <summary>
         /// Polls the server up to 3 times, 500 ms apart, for the newest assistant message whose
         /// trimmed content equals aiContent, and returns its id. It returns null if no match turns

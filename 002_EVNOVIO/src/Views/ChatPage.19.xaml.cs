@@ -88,17 +88,6 @@ namespace EVNOVIO.Views
             await dialog.ShowAsync();
         }
 
-        private static async Task ShowDeleteMessageErrorAsync(string message)
-        {
-            var dialog = new ContentDialog
-            {
-                Title = "删除消息失败",
-                Content = message,
-                CloseButtonText = "确定"
-            };
-            await dialog.ShowAsync();
-        }
-
         private async void ShowModeSwitchHint(string message)
         {
             ModeSwitchHintText.Text = message;

@@ -166,17 +166,6 @@ namespace EVNOVIO.Views
             }
         }
 
-        private async void ScheduleResearchRender(Guid streamId)
-        {
-            await Task.Delay(180);
-            if (_isNavigatedAway || streamId != _activeStreamId) return;
-            await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
-            {
-                if (streamId != _activeStreamId) return;
-                RenderResearchProgress();
-            });
-        }
-
         private void RenderResearchProgress()
         {
             if (_isNavigatedAway || _streamActivityPanel == null) return;

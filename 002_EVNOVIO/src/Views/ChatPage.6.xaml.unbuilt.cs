@@ -422,5 +422,16 @@ namespace EVNOVIO.Views
             }
             catch { }
         }
+
+        private async void ScheduleResearchRender(Guid streamId)
+        {
+            await Task.Delay(180);
+            if (_isNavigatedAway || streamId != _activeStreamId) return;
+            await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () =>
+            {
+                if (streamId != _activeStreamId) return;
+                RenderResearchProgress();
+            });
+        }
     }
 }

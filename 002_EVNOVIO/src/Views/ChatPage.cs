@@ -34,7 +34,7 @@ namespace EVNOVIO.Views
             if (file == null) {
                 return "";
             }
-            SoftwareBitmap bitmap = await LoadOcrBitmapAsync(file);
+            SoftwareBitmap bitmap = await LoadSoftwareBitmapAsync(file);
             if (bitmap == null) {
                 return "无法读取图片。";
             }

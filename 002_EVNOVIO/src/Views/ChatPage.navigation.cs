@@ -34,7 +34,8 @@ namespace EVNOVIO.Views
         /// <summary>
         /// The parameter is a SessionInfo (an existing chat, or a new temporary one without id), a
         /// SharedFileChatRequest (a shared file, optionally into a session), a ChatAttachment from
-        /// the file library, or null for a new chat.
+        /// the file library, or null for a new chat. A custom local session is recognised while its
+        /// messages load (TryUpgradeSessionToCustomModeAsync), which also selects its model.
         /// </summary>
         protected override async void OnNavigatedTo(NavigationEventArgs e)
         {
@@ -55,7 +56,6 @@ namespace EVNOVIO.Views
                 _sessionId = string.IsNullOrEmpty(session.Id) ? null : session.Id;
                 _sessionKind = session.SessionKind;
                 _isTemporaryChat = string.Equals(session.SessionKind, "temporary", StringComparison.OrdinalIgnoreCase);
-                _isCustomLocalChat = CustomLocalChatService.IsLocalSession(session);
             }
 
             SynchronizeCustomModelMenuItem();
@@ -230,7 +230,8 @@ namespace EVNOVIO.Views
 
             RefreshEmptyState();
             ScrollToBottom();
-            if (!decorated && !string.IsNullOrEmpty(_sessionId))
+            // The warm-up redraws the list, so it waits while a message is being sent or streamed.
+            if (!decorated && !string.IsNullOrEmpty(_sessionId) && !_isSending && !_isStreaming)
             {
                 _ = WarmupPlayedSessionDecorationsAsync(_sessionId);
             }
