@@ -55,7 +55,7 @@ namespace EVNOVIO.Views
                 }
                 else if (!string.IsNullOrWhiteSpace(state.ClipboardAttachmentFolderName))
                 {
-                    _clipboardAttachmentFolder = await GetClipboardAttachmentFolderAsync(
+                    _clipboardAttachmentFolder = await TryGetChildFolderAsync(
                         state.ClipboardAttachmentFolderName);
                 }
 
@@ -131,7 +131,7 @@ namespace EVNOVIO.Views
                 // turned it off. This assumes BindWorkingDirectoryAsync disables thinking mode the
                 // same way ApplyLocalComputerBindingAsync does.
                 bool thinkingAutoDisabled = ServerConfig.GetThinkingModeEnabled();
-                await BindWorkingDirectoryAsync(folder);
+                await ApplyWorkingDirectoryAsync(folder);
                 if (thinkingAutoDisabled)
                 {
                     ShowModeSwitchHint("文件操作需关闭深度思考，已自动切换");
@@ -174,38 +174,6 @@ namespace EVNOVIO.Views
             }
             SynchronizeCustomModelMenuItem();
             return true;
-        }
-
-        private async Task PersistCurrentSessionAsync()
-        {
-            if (string.IsNullOrEmpty(_sessionId))
-            {
-                return;
-            }
-
-            // Custom local chats are saved only to local storage, and only if saving is turned on.
-            // They never reach the cache branch below.
-            if (_isCustomLocalChat)
-            {
-                if (ServerConfig.GetCustomApiLocalChatSavingEnabled())
-                {
-                    await CustomLocalChatService.Instance.SaveMessagesAsync(_sessionId, _messages);
-                    var rootFrame = Window.Current.Content as Frame;
-                    if (rootFrame?.Content is MainPage main)
-                    {
-                        await main.RefreshCustomLocalSessionsAsync();
-                    }
-                }
-                return;
-            }
-
-            // On mobile, the cache is written only for imported official sessions or sessions with
-            // research progress. On other devices it is always written.
-            if (!IsMobileDevice || IsImportedOfficialSession() ||
-                _messages.Any(m => m?.ResearchProgress != null))
-            {
-                await ChatService.Instance.SaveSessionMessagesToCacheAsync(_sessionId, _messages);
-            }
         }
 
         /// <summary>

@@ -88,17 +88,6 @@ namespace EVNOVIO.Views
             await dialog.ShowAsync();
         }
 
-        private static async Task ShowDeleteMessageErrorAsync(string message)
-        {
-            var dialog = new ContentDialog
-            {
-                Title = "删除消息失败",
-                Content = message,
-                CloseButtonText = "确定"
-            };
-            await dialog.ShowAsync();
-        }
-
         private async void ShowModeSwitchHint(string message)
         {
             ModeSwitchHintText.Text = message;
@@ -173,7 +162,7 @@ namespace EVNOVIO.Views
                     InputTextBox.Text = string.IsNullOrWhiteSpace(InputTextBox.Text)
                         ? sentText
                         : $"{InputTextBox.Text.TrimEnd()}\n{sentText}";
-                    SendMessage();
+                    SendMessageAsync();
                 }
             }
         }
