@@ -72,7 +72,6 @@ namespace EVNOVIO.Tests
             Assert.True(ChatFolderService.IsSameSyncVersion("v7", null));
             Assert.True(ChatFolderService.IsSameSyncVersion(null, "v8"));
         }
-#if JOIN_CHAT_PAGE
 
         [Fact]
         public void SettingsSearchFindsVisiblePagesByNameFirst()
@@ -91,6 +90,5 @@ namespace EVNOVIO.Tests
             Assert.Equal(typeof(EVNOVIO.Views.SettingsServerPage), SettingsPageNavigation.GetCategory("SERVER").PageType);
             Assert.Null(SettingsPageNavigation.GetCategory("unknown"));
         }
-#endif
     }
 }
