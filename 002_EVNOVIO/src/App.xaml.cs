@@ -263,7 +263,8 @@ namespace EVNOVIO
 
         protected override void OnActivated(IActivatedEventArgs e)
         {
-            if (e.Kind != ActivationKind.Protocol)
+            // A click on one of the app's toasts shows the window the same way a protocol launch does.
+            if (e.Kind != ActivationKind.Protocol && e.Kind != ActivationKind.ToastNotification)
             {
                 base.OnActivated(e);
                 return;
