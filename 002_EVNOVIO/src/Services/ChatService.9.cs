@@ -195,7 +195,7 @@ namespace EVNOVIO.Services
             LogStreamEvent("custom_api_request", allMessages.Count);
             // The page answers the permission and folder requests; the engine's tool steps reach it
             // as "tool" events.
-            var engine = new ToolCallEngine(_streamHttpClient, OnToolPermissionRequested, OnWorkingDirectoryRequested,
+            var engine = new ToolCallEngine(_streamHttpClient, RequestToolPermissionAsync, RequestWorkingDirectoryAsync,
                 (phase, toolName, detail, args, toolResult) => NotifyWorkProgress(streamId, phase, toolName, detail, args, toolResult));
             // The folder bound to this session. With none the engine gets null and asks the model
             // to call set_working_directory.

@@ -892,10 +892,7 @@ namespace EVNOVIO.Services
             {
                 if (_permissionBlockedStreams.TryGetValue(streamId, out var blocked))
                     return blocked;
-                var permissionCallback = OnToolPermissionRequested;
-                var decision = permissionCallback == null
-                    ? ToolPermissionDecision.Ignored
-                    : await permissionCallback(
+                var decision = await RequestToolPermissionAsync(
                         toolName,
                         BuildClientToolPermissionDescription(toolName, parameters),
                         BuildClientToolPermissionFullDetail(toolName, parameters)).ConfigureAwait(false);
@@ -913,8 +910,7 @@ namespace EVNOVIO.Services
                         return blocked;
                     // The page binds the folder the user picks to this session and answers with its
                     // path, or with "permission:..." when the user did not choose one.
-                    var directoryCallback = OnWorkingDirectoryRequested;
-                    var chosen = directoryCallback == null ? "permission:ignored" : await directoryCallback().ConfigureAwait(false);
+                    var chosen = await RequestWorkingDirectoryAsync().ConfigureAwait(false);
                     if (string.IsNullOrEmpty(chosen) || chosen.StartsWith("permission:", StringComparison.OrdinalIgnoreCase))
                         return _permissionBlockedStreams[streamId] = ToolPermissionResult.FromDirectoryChoice(chosen);
                     folder = await GetStorageFolderForWorkingDirectoryOnUIThreadAsync(sessionId).ConfigureAwait(false);
@@ -924,6 +920,26 @@ namespace EVNOVIO.Services
             }
 
             return await OfficialTools.ExecuteAsync(toolName, parameters, folder, cancellationToken).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Every open chat page (one per window) hears a permission request, and a page that runs
+        /// no stream answers Ignored at once; the answer that counts is the first other one.
+        /// </summary>
+        private async Task<ToolPermissionDecision> RequestToolPermissionAsync(string toolName, string description, string fullDetail)
+        {
+            var handlers = OnToolPermissionRequested?.GetInvocationList() ?? new Delegate[0];
+            var decisions = await Task.WhenAll(handlers.Select(handler =>
+                ((Func<string, string, string, Task<ToolPermissionDecision>>)handler)(toolName, description, fullDetail))).ConfigureAwait(false);
+            return decisions.FirstOrDefault(decision => decision != ToolPermissionDecision.Ignored, ToolPermissionDecision.Ignored);
+        }
+
+        /// <summary>The working-directory request, answered the same way ("permission:ignored" by the others).</summary>
+        private async Task<string> RequestWorkingDirectoryAsync()
+        {
+            var handlers = OnWorkingDirectoryRequested?.GetInvocationList() ?? new Delegate[0];
+            var choices = await Task.WhenAll(handlers.Select(handler => ((Func<Task<string>>)handler)())).ConfigureAwait(false);
+            return choices.FirstOrDefault(choice => choice != "permission:ignored", "permission:ignored");
         }
     }
 }

@@ -286,10 +286,12 @@ namespace EVNOVIO.Views
                     {
                         global::EVNOVIO.Services.ChatService.Instance.OnStreamCompleted -= page.ChatService_OnStreamCompleted;
                         global::EVNOVIO.Services.ChatService.Instance.OnEventReceived -= page.ChatService_OnEventReceived;
+                        global::EVNOVIO.Services.ChatService.Instance.OnError -= page.ChatService_OnError;
                         page.ClearStreamState(false);
                         await page.SaveCurrentMessagesAsync(content, reasoning);
                         return;
                     }
+                    page.ClearStreamState(false);
                     page.SendButton.Content = "➤";
                     page.InputTextBox.IsEnabled = true;
                     page.SetCurrentChatRefreshEnabled(true);
@@ -320,6 +322,7 @@ namespace EVNOVIO.Views
                     page._activeStreamId = global::System.Guid.Empty;
                     global::EVNOVIO.Services.ChatService.Instance.OnStreamCompleted -= page.ChatService_OnStreamCompleted;
                     global::EVNOVIO.Services.ChatService.Instance.OnEventReceived -= page.ChatService_OnEventReceived;
+                    global::EVNOVIO.Services.ChatService.Instance.OnError -= page.ChatService_OnError;
                     page.ClearStreamState(false);
                     await page.SaveCurrentMessagesAsync(content, reasoning);
                     try
@@ -393,6 +396,7 @@ namespace EVNOVIO.Views
                 page._lastRenderedContentLength = 0;
                 page._isStreaming = false;
                 page._activeStreamId = global::System.Guid.Empty;
+                page.ClearStreamState(false);
                 page.SendButton.Content = "➤";
                 page.InputTextBox.IsEnabled = true;
                 page.SetCurrentChatRefreshEnabled(true);

@@ -29,11 +29,12 @@ namespace EVNOVIO.Views
         /// Answers an AI request to run a sensitive tool. Once the page is left, every request
         /// resolves as Ignored and no prompt is shown. A tool already in the always-allowed set
         /// resolves as AllowedAlways without asking. Otherwise the returned task stays pending
-        /// until the user picks a button or the 60-second window ends.
+        /// until the user picks a button or the 60-second window ends. Every open chat page hears
+        /// the request; one that is not streaming answers Ignored and shows nothing.
         /// </summary>
         private Task<ToolPermissionDecision> OnToolPermissionRequestedHandler(string toolName, string description, string fullDetail)
         {
-            if (_isNavigatedAway)
+            if (_isNavigatedAway || !_isStreaming)
             {
                 return Task.FromResult(ToolPermissionDecision.Ignored);
             }
@@ -127,13 +128,13 @@ namespace EVNOVIO.Views
 
         /// <summary>
         /// Asks the user to choose a local working directory. The result is a string, and
-        /// "permission:ignored" is returned when the page is gone or local computer access is
-        /// unsupported. At most one directory request is live at a time, and a newer request
+        /// "permission:ignored" is returned when the page is gone, runs no stream, or local
+        /// computer access is unsupported. At most one directory request is live at a time, and a newer request
         /// resolves the older one as ignored.
         /// </summary>
         private Task<string> OnWorkingDirectoryRequestedHandler()
         {
-            if (_isNavigatedAway || !LocalComputerService.IsSupported)
+            if (_isNavigatedAway || !_isStreaming || !LocalComputerService.IsSupported)
             {
                 return Task.FromResult("permission:ignored");
             }
@@ -301,6 +302,9 @@ namespace EVNOVIO.Views
                 if (_isStreaming)
                 {
                     ChatService.Instance.CancelStream(_activeStreamId);
+                    // A client tool waiting on a prompt holds the stream until it is answered.
+                    CompleteToolPermission(ToolPermissionDecision.Ignored);
+                    _directoryPermissionTcs?.TrySetResult("permission:ignored");
 #pragma warning disable CA1416
                     SendButton.Content = "➤";
 #pragma warning restore CA1416

@@ -104,11 +104,15 @@ namespace EVNOVIO.Views
                 // Unsubscribing keeps a completion event arriving after the error from running its
                 // finishing logic as well.
                 ChatService.Instance.OnStreamCompleted -= ChatService_OnStreamCompleted;
+                ClearStreamState(false);
 
                 // State is reset even after navigation away, but the controls on the page are left
-                // alone because the page is no longer shown.
+                // alone because the page is no longer shown; the handlers it kept for this stream
+                // are let go.
                 if (_isNavigatedAway)
                 {
+                    ChatService.Instance.OnEventReceived -= ChatService_OnEventReceived;
+                    ChatService.Instance.OnError -= ChatService_OnError;
                     return;
                 }
 

@@ -93,8 +93,16 @@ namespace EVNOVIO.Views
             SuspendedChatStateService.Save(_sessionId, _sessionKind, InputTextBox.Text, _pendingFile, _sharedFileStagingFolder?.Name, _clipboardAttachmentFolder?.Name, _isStandaloneSuspensionSubscribed ? Windows.UI.ViewManagement.ApplicationView.GetForCurrentView().Id : 0);
         }
         
-        private void StandaloneChatPage_Suspending(object sender, Windows.ApplicationModel.SuspendingEventArgs e) {
-            SaveSuspensionState();
+        private async void StandaloneChatPage_Suspending(object sender, Windows.ApplicationModel.SuspendingEventArgs e) {
+            // The app raises Suspending on its main window's thread; this page's controls live on
+            // its own window's thread, so the state is saved there before suspension goes on.
+            var deferral = e.SuspendingOperation.GetDeferral();
+            try {
+                await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, SaveSuspensionState);
+            }
+            finally {
+                deferral.Complete();
+            }
         }
         
         private void AddContextSummaryMessageToUI(ChatMessage message) {

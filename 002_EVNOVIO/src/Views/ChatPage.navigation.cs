@@ -47,6 +47,7 @@ namespace EVNOVIO.Views
             if (!CoreApplication.GetCurrentView().IsMain && !_isStandaloneSuspensionSubscribed)
             {
                 Application.Current.Suspending += StandaloneChatPage_Suspending;
+                Window.Current.Closed += StandaloneChatPage_Closed;
                 _isStandaloneSuspensionSubscribed = true;
             }
 
@@ -91,8 +92,23 @@ namespace EVNOVIO.Views
             if (_isStandaloneSuspensionSubscribed)
             {
                 Application.Current.Suspending -= StandaloneChatPage_Suspending;
+                Window.Current.Closed -= StandaloneChatPage_Closed;
                 _isStandaloneSuspensionSubscribed = false;
             }
+        }
+
+        /// <summary>
+        /// Closing a chat's own window navigates nowhere, so its page lets go of the shared
+        /// services here; a stream it started goes on on the server without it.
+        /// </summary>
+        private void StandaloneChatPage_Closed(object sender, CoreWindowEventArgs e)
+        {
+            _isNavigatedAway = true;
+            UnsubscribeChatService(keepStreamHandlers: false);
+            _toolPermissionTcs?.TrySetResult(ToolPermissionDecision.Ignored);
+            _directoryPermissionTcs?.TrySetResult("permission:ignored");
+            Application.Current.Suspending -= StandaloneChatPage_Suspending;
+            _isStandaloneSuspensionSubscribed = false;
         }
 
         private void SubscribeChatService()
@@ -172,7 +188,17 @@ namespace EVNOVIO.Views
                 return;
             }
 
-            var messages = await ChatService.Instance.GetSessionMessagesAsync(sessionScope.sessionId);
+            List<ChatMessage> messages;
+            try
+            {
+                messages = await ChatService.Instance.GetSessionMessagesAsync(sessionScope.sessionId);
+            }
+            catch
+            {
+                // Its callers do not await it (SessionReloadScope); a failed fetch keeps what is shown.
+                return;
+            }
+
             if (messages == null)
             {
                 return;
