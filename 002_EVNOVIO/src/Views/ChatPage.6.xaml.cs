@@ -410,7 +410,8 @@ namespace EVNOVIO.Views
                 if (_isNavigatedAway) return;
                 ShowModeSwitchHintWithoutNotification("当前会话已被删除");
                 await Task.Delay(800);
-                MainPage.Current?.ContentFrame?.Navigate(typeof(HomePage));
+                // The page's own frame: MainPage's content frame, or the frame of a chat's own window.
+                Frame?.Navigate(typeof(HomePage));
             });
         }
 
