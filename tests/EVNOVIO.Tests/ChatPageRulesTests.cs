@@ -13,7 +13,7 @@ namespace EVNOVIO.Tests
     /// <summary>
     /// The rules ChatPage's jobs rest on: ordinals in replies, which history goes to the model,
     /// research progress kept across a reload, the quoted-message preview and attachment naming,
-    /// and which page's prompt answers a tool permission request.
+    /// which page's prompt answers a tool permission request, and how an explanation reports failure.
     /// </summary>
     [Collection("ChatService events")]
     public class ChatPageRulesTests
@@ -155,6 +155,15 @@ namespace EVNOVIO.Tests
             }
 
             Assert.Contains("\"permission_decision\":\"denied\"", Assert.Single(sent));
+        }
+
+        [Fact]
+        public async Task ExplainingASelectionReportsAFailureInMessageWhichThePageShows()
+        {
+            var result = await ChatService.Instance.GetSelectionExplanationAsync("  ", "上下文", "session");
+
+            Assert.False(result.Success);
+            Assert.Equal("没有可询问的选区内容。", result.Message);
         }
     }
 }

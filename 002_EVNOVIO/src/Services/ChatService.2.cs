@@ -359,51 +359,11 @@ namespace EVNOVIO.Services
             return fileName.Trim();
         }
 
-        /// <summary>
-        /// Asks for an explanation of the selected text, creating a new session when none is given.
-        /// A failed session creation falls back to a random GUID. onPartial is invoked only on
-        /// exception.
-        /// </summary>
-        public async Task<SelectionExplanationResult> GetSelectionExplanationAsync(string selectedText, string context, string sessionId = null, Action<string> onPartial = null)
-        {
-            try
-            {
-                string userMsg;
-                if (string.IsNullOrEmpty(context))
-                {
-                    userMsg = $"言 Help me remember: {selectedText}";
-                }
-                else
-                {
-                    userMsg = $"涓婁笅鏂囷細{context}\n\n鍒掔嚎磻：{selectedText}";
-                }
-
-                var localSessionId = sessionId;
-                if (string.IsNullOrEmpty(localSessionId))
-                {
-                    var createRes = await CreateSessionAsync(
-                        "" + (selectedText.Length > 10 ? selectedText.Substring(0, 10) + "..." : selectedText),
-                        "flash");
-                    localSessionId = createRes ?? Guid.NewGuid().ToString();
-                }
-
-                var customResult = await SendTranslationPromptAsync(
-                    localSessionId,
-                    userMsg,
-                    "overall",
-                    "explanation",
-                    false
-                );
-                DebugLog("custom selection explanation");
-                return customResult?.Result ?? new SelectionExplanationResult { Success = false };
-            }
-            catch (Exception ex)
-            {
-                DebugLog("exception: " + ex.Message);
-                onPartial?.Invoke("锛堣В閲婁笉鍙敤锛?");
-                return new SelectionExplanationResult { Success = false, Content = "解释鐨?" + ex.Message };
-            }
-        }
+        // ExplainSelectionAsync (ChatService.6.cs) does this job against the server's selection
+        // explanation stream, with its errors in Message as the callers read them; the first body,
+        // which sent it through the translation prompt, is kept in ChatService.2.unbuilt.cs.
+        public Task<SelectionExplanationResult> GetSelectionExplanationAsync(string selectedText, string context, string sessionId = null, Action<string> onPartial = null)
+            => ExplainSelectionAsync(selectedText, context, sessionId, onPartial);
 
         /// <summary>
         /// Tries the custom prompt path first. The direct stream below is used only when that path
