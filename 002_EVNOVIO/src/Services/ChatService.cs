@@ -92,57 +92,11 @@ namespace EVNOVIO.Services
         private const string SessionsCacheKeyPrefix = "LORLEVEL_SessionsCache_";
         private const string LegacySessionsCacheKey = "LORLEVEL_SessionsCache";
 
-        public async Task<UploadResult> UploadFileAsync(StorageFile file, CancellationToken cancellationToken = default)
-        {
-            try
-            {
-                using (IInputStream readStream = await file.OpenSequentialReadAsync().AsTask(cancellationToken))
-                using (StreamContent streamContent = new StreamContent(readStream.AsStreamForRead()))
-                using (var request = CreateRequest(HttpMethod.Post, "/api/chat/upload"))
-                using (var formData = new MultipartFormDataContent())
-                {
-                    streamContent.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-                    formData.Add(streamContent, "file", file.Name);
-                    request.Content = formData;
-
-                    using (var response = await _httpClient.SendAsync(request, cancellationToken))
-                    {
-                        string jsonStr = await response.Content.ReadAsStringAsync();
-                        if (response.IsSuccessStatusCode)
-                        {
-                            return JsonConvert.DeserializeObject<UploadResult>(jsonStr);
-                        }
-                        else
-                        {
-                            string serverError = null;
-                            try
-                            {
-                                var failure = JsonConvert.DeserializeObject<UploadErrorResponse>(jsonStr);
-                                serverError = failure?.Error;
-                            }
-                            catch (JsonException)
-                            {
-                                // 非 JSON 响应（通常是 413 等网关错误），按 HTTP 状态码返回
-                            }
-
-                            return new UploadResult
-                            {
-                                Success = false,
-                                ErrorMessage = BuildUploadErrorMessage((int)response.StatusCode, serverError)
-                            };
-                        }
-                    }
-                }
-            }
-            catch (OperationCanceledException)
-            {
-                return new UploadResult { Success = false, ErrorMessage = "上传已取消" };
-            }
-            catch (Exception ex)
-            {
-                return new UploadResult { Success = false, ErrorMessage = GetUploadExceptionMessage(ex) };
-            }
-        }
+        // UploadSingleFileReportedAsync (ChatService.11.cs) does this job with the program's own upload
+        // types (the server's {file} answer, the 20 MB cap, the account scope); the first commit's
+        // body, written for another UploadResult, is kept in ChatService.unbuilt.cs.
+        public Task<UploadResult> UploadFileAsync(StorageFile file, CancellationToken cancellationToken = default)
+            => UploadSingleFileReportedAsync(file, cancellationToken);
 
         private static string BuildUploadErrorMessage(int statusCode, string serverError)
         {

@@ -30,6 +30,58 @@ namespace EVNOVIO.Services
     public partial class ChatService
     {
 
+        public async Task<UploadResult> UploadFileAsync(StorageFile file, CancellationToken cancellationToken = default)
+        {
+            try
+            {
+                using (IInputStream readStream = await file.OpenSequentialReadAsync().AsTask(cancellationToken))
+                using (StreamContent streamContent = new StreamContent(readStream.AsStreamForRead()))
+                using (var request = CreateRequest(HttpMethod.Post, "/api/chat/upload"))
+                using (var formData = new MultipartFormDataContent())
+                {
+                    streamContent.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+                    formData.Add(streamContent, "file", file.Name);
+                    request.Content = formData;
+
+                    using (var response = await _httpClient.SendAsync(request, cancellationToken))
+                    {
+                        string jsonStr = await response.Content.ReadAsStringAsync();
+                        if (response.IsSuccessStatusCode)
+                        {
+                            return JsonConvert.DeserializeObject<UploadResult>(jsonStr);
+                        }
+                        else
+                        {
+                            string serverError = null;
+                            try
+                            {
+                                var failure = JsonConvert.DeserializeObject<UploadErrorResponse>(jsonStr);
+                                serverError = failure?.Error;
+                            }
+                            catch (JsonException)
+                            {
+                                // 非 JSON 响应（通常是 413 等网关错误），按 HTTP 状态码返回
+                            }
+
+                            return new UploadResult
+                            {
+                                Success = false,
+                                ErrorMessage = BuildUploadErrorMessage((int)response.StatusCode, serverError)
+                            };
+                        }
+                    }
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                return new UploadResult { Success = false, ErrorMessage = "上传已取消" };
+            }
+            catch (Exception ex)
+            {
+                return new UploadResult { Success = false, ErrorMessage = GetUploadExceptionMessage(ex) };
+            }
+        }
+
         public async Task<int> ClearGeneratedImageCacheAsync()
         {
             try
