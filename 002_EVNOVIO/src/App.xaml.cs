@@ -174,6 +174,8 @@ namespace EVNOVIO
                 }
             }
             Window.Current.Activate();
+            // A .crf opened while the app is closed starts it, so the helper services start here too.
+            _ = rootFrame.Dispatcher.RunAsync(CoreDispatcherPriority.Low, StartBackgroundServices);
         }
 
         /// <summary>

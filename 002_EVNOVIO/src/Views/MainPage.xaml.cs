@@ -82,6 +82,9 @@ namespace EVNOVIO.Views
             InitializeComponent();
             Current = this;
             _defaultTopBarBackground = TopBar.Background;
+            // The personalization settings (sidebar acrylic, picture behind the sidebar and title bar) act on these two.
+            BackgroundPersonalizationService.RegisterSidebarSurface(SidebarPanel);
+            BackgroundPersonalizationService.RegisterTitleBarSurface(TopBar);
             // The sections open as the sidebar settings left them.
             _areFoldersExpanded = ServerConfig.GetFoldersExpanded();
             _arePinnedSessionsExpanded = ServerConfig.GetPinnedConversationHeightMode() != "collapsed";
