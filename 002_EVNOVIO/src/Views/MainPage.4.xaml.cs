@@ -264,8 +264,9 @@ namespace EVNOVIO.Views
             OpenSession(session);
         }
 
-        // saveVisit and restoreScroll are what some callers ask for; the chat page keeps the
-        // last-opened chat and its own scroll position, so they change nothing here.
+        // saveVisit keeps a server session as the last-opened one that the "last chat" start
+        // destination reopens; restoreScroll changes nothing here, the chat page keeps its own
+        // scroll position.
         private void OpenSession(SessionInfo session, bool keepSidebarOpen = false, bool saveVisit = true, bool restoreScroll = false)
         {
             if (session == null || string.IsNullOrWhiteSpace(session.Id))
@@ -293,6 +294,8 @@ namespace EVNOVIO.Views
             // The active Id is set before refreshing visuals, since the background choice compares
             // against it.
             _activeSessionId = session.Id;
+            if (saveVisit && !string.Equals(session.SessionKind, "custom_local", System.StringComparison.OrdinalIgnoreCase))
+                ServerConfig.SetLastOpenedCloudSessionId(session.Id);
             UpdateSessionSelectionVisuals();
             SetTopBarTitle(session.Title ?? "对话", session.SessionKind);
             SetCurrentChatRefreshVisible(true);
