@@ -22,16 +22,13 @@ namespace EVNOVIO.Services
         private static readonly object UnreadLock = new object();
         private static string _unreadKey;
         private static HashSet<string> _unreadSessionIds = new HashSet<string>(StringComparer.Ordinal);
-        private static bool _generationPending;
 
         /// <summary>
         /// A finished reply the user cannot see right now: the session is marked unread for the
-        /// badge, and the reply toast is shown. It also ends the pending generation, so the
-        /// completion check that may follow does not toast the same reply again.
+        /// badge, and the reply toast is shown.
         /// </summary>
         public static void NotifyUnviewedReply(string sessionId)
         {
-            _generationPending = false;
             if (!string.IsNullOrEmpty(sessionId))
             {
                 UpdateUnread(ids => ids.Add(sessionId));
@@ -67,28 +64,6 @@ namespace EVNOVIO.Services
             lock (UnreadLock)
             {
                 return LoadUnread().Contains(sessionId);
-            }
-        }
-
-        public static void MarkGenerationStarted()
-        {
-            _generationPending = true;
-        }
-
-        /// <summary>
-        /// Called when the open chat's reply completes: toasts once per started generation, and
-        /// only when the window is not in the foreground.
-        /// </summary>
-        public static void NotifyReplyCompletedIfNeeded()
-        {
-            if (!_generationPending)
-            {
-                return;
-            }
-            _generationPending = false;
-            if (ServerConfig.GetReplyWindowsNotificationEnabled() && !IsWindowInForeground())
-            {
-                Show("reply", "AI 回复已完成", "回复已生成，返回应用即可查看。");
             }
         }
 
