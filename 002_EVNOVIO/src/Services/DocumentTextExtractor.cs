@@ -66,7 +66,7 @@ namespace EVNOVIO.Services
             }
         }
 
-        private static string GetExtension(string fileName)
+        internal static string GetExtension(string fileName)
         {
             if (string.IsNullOrWhiteSpace(fileName)) return string.Empty;
             int idx = fileName.LastIndexOf('.');

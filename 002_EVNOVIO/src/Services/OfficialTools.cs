@@ -511,17 +511,12 @@ namespace EVNOVIO.Services
             catch { return string.Empty; }
         }
 
-        // The fragments' argument, result and extension helpers, as ToolCallEngine,
-        // SettingsToolService and DocumentTextExtractor write them.
+        // The fragments' argument and result helpers, as ToolCallEngine and SettingsToolService
+        // write them; extensions as DocumentTextExtractor reads them.
         private static string Value(JObject? args, string key) => args?[key]?.Value<string>() ?? string.Empty;
 
         private static string Json(object value) => JsonConvert.SerializeObject(value);
 
-        private static string GetExtension(string fileName)
-        {
-            if (string.IsNullOrWhiteSpace(fileName)) return string.Empty;
-            int idx = fileName.LastIndexOf('.');
-            return idx < 0 ? string.Empty : fileName.Substring(idx).ToLowerInvariant();
-        }
+        private static string GetExtension(string fileName) => DocumentTextExtractor.GetExtension(fileName);
     }
 }
