@@ -5,7 +5,8 @@ using Windows.Storage;
 namespace EVNOVIO.Extensions
 {
     /// <summary>
-    /// Whole-file byte read and in-place rewrite for the OOXML edits of OfficialTools.
+    /// Whole-file byte read and in-place rewrite for the OOXML edits of OfficialTools (the read
+    /// also for the slide images of DocumentWriter).
     /// </summary>
     internal static class StorageFileExtensions
     {

@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using EVNOVIO.Extensions;
 using Windows.Graphics.Imaging;
 using Windows.Storage;
 
@@ -102,12 +103,8 @@ namespace EVNOVIO.Services
                         width = decoder.PixelWidth;
                         height = decoder.PixelHeight;
                     }
-                    using (var stream = await file.OpenStreamForReadAsync())
-                    using (var memory = new MemoryStream())
-                    {
-                        await stream.CopyToAsync(memory);
-                        if (width > 0 && height > 0) images[path] = (memory.ToArray(), width, height);
-                    }
+                    var bytes = await file.ReadBytesAsync();
+                    if (width > 0 && height > 0) images[path] = (bytes, width, height);
                 }
                 catch
                 {
