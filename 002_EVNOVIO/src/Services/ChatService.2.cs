@@ -360,8 +360,7 @@ namespace EVNOVIO.Services
         }
 
         // ExplainSelectionAsync (ChatService.6.cs) does this job against the server's selection
-        // explanation stream, with its errors in Message as the callers read them; the first body,
-        // which sent it through the translation prompt, is kept in ChatService.2.unbuilt.cs.
+        // explanation stream, with its errors in Message as the callers read them.
         public Task<SelectionExplanationResult> GetSelectionExplanationAsync(string selectedText, string context, string sessionId = null, Action<string> onPartial = null)
             => ExplainSelectionAsync(selectedText, context, sessionId, onPartial);
 

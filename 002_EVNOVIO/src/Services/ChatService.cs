@@ -93,8 +93,7 @@ namespace EVNOVIO.Services
         private const string LegacySessionsCacheKey = "LORLEVEL_SessionsCache";
 
         // UploadSingleFileReportedAsync (ChatService.11.cs) does this job with the program's own upload
-        // types (the server's {file} answer, the 20 MB cap, the account scope); the first commit's
-        // body, written for another UploadResult, is kept in ChatService.unbuilt.cs.
+        // types (the server's {file} answer, the 20 MB cap, the account scope).
         public Task<UploadResult> UploadFileAsync(StorageFile file, CancellationToken cancellationToken = default)
             => UploadSingleFileReportedAsync(file, cancellationToken);
 
@@ -713,8 +712,7 @@ namespace EVNOVIO.Services
         }
 
         // ── SendMessageAsync: SSE 流式接收 ──
-        // StartStreamAsync (ChatService.10.cs) does this job; the first commit's body, written for
-        // another set of stream and tool classes, is kept in ChatService.unbuilt.cs.
+        // StartStreamAsync (ChatService.10.cs) does this job.
         public Task SendMessageAsync(Guid streamId, string sessionId, List<ChatMessage> messages, string model = "auto", bool internetMode = false, bool temporaryChat = false, string quotedContent = null, string quotedRole = null, string workingDirectoryContext = null, ResearchOptions researchOptions = null)
             => StartStreamAsync(streamId, sessionId, messages, model, quotedContent, quotedRole, workingDirectoryContext, researchOptions, temporaryChat, internetMode);
 
