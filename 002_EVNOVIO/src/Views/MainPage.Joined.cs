@@ -59,14 +59,6 @@ namespace EVNOVIO.Views
             ConversationShareService.ShowAsync(session, revoke: !share);
 
         /// <summary>
-        /// A regenerated answer was saved, so the session moved up; the sidebar is drawn again.
-        /// </summary>
-        public void NotifyChatRegenerationPairUpdated()
-        {
-            RefreshSessionList(SearchBox.Text);
-        }
-
-        /// <summary>
         /// Translations of selected text are saved into the pinned translation session (ChatService.
         /// EnsurePinnedTranslationSessionAsync): the list is reloaded, and that chat, when open, shows them.
         /// </summary>

@@ -71,16 +71,9 @@ namespace EVNOVIO.Views
         private bool _navigationErrorVisible;
         private string _activeTopBarSessionKind;
 
-        /// <summary>
-        /// The page the window shows after sign-in; pages and services reach the sidebar and the
-        /// content frame through it.
-        /// </summary>
-        public static MainPage Current { get; private set; }
-
         public MainPage()
         {
             InitializeComponent();
-            Current = this;
             _defaultTopBarBackground = TopBar.Background;
             // The personalization settings (sidebar acrylic, picture behind the sidebar and title bar) act on these two.
             BackgroundPersonalizationService.RegisterSidebarSurface(SidebarPanel);
