@@ -26,8 +26,6 @@ namespace EVNOVIO.Views
             InitializeComponent();
             ConfigureDesktopMenus();
             SetSelectedModel(ServerConfig.GetDefaultModel());
-            SynchronizeCustomModelMenuItem();
-            SynchronizeAttachMenuState();
             UpdatePreviewLayout();
         }
 
