@@ -128,7 +128,7 @@ namespace EVNOVIO.Views
                 }
 
                 // Reads the thinking flag before binding so a hint can be shown when binding
-                // turned it off. This assumes BindWorkingDirectoryAsync disables thinking mode the
+                // turned it off. This assumes ApplyWorkingDirectoryAsync disables thinking mode the
                 // same way ApplyLocalComputerBindingAsync does.
                 bool thinkingAutoDisabled = ServerConfig.GetThinkingModeEnabled();
                 await ApplyWorkingDirectoryAsync(folder);

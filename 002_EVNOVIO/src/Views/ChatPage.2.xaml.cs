@@ -267,7 +267,7 @@ namespace EVNOVIO.Views
                 case "local":
                     // The switch is flipped with Toggled suppressed, then the handler is called
                     // directly. Without the suppression, the Toggled event would run
-                    // HandleLocalComputerToggleAsync a second time.
+                    // ApplyLocalComputerToggleAsync a second time.
                     SetLocalComputerToggle(!LocalComputerToggleSwitch.IsOn);
                     _ = ApplyLocalComputerToggleAsync();
                     break;

@@ -113,7 +113,7 @@ namespace EVNOVIO.Views
 
             ToolTipService.SetToolTip(button, $"用默认应用打开 {targetFile.Name}");
 
-            // The save button carries the resolved StorageFile in Tag; ArtifactSaveButton_Click
+            // The save button carries the resolved StorageFile in Tag; SaveAsFile_ClickAsync
             // reads it from there.
             var saveButton = new Button
             {
