@@ -3,7 +3,8 @@ using Windows.UI.Xaml.Controls;
 namespace EVNOVIO.Views
 {
     /// <summary>
-    /// Shown in MainPage's content frame when the open chat's session was deleted.
+    /// Shown in place of a chat whose session was deleted, in MainPage's content frame or in the
+    /// chat's own window.
     /// </summary>
     public sealed partial class HomePage : Page
     {

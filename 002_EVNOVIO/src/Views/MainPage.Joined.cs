@@ -13,7 +13,8 @@ using Windows.UI.Xaml.Media;
 namespace EVNOVIO.Views
 {
     /// <summary>
-    /// The members and row-action types the other MainPage files call and that none of them holds.
+    /// The tags of the sidebar's row actions, saved temporary chats, sharing, the translation
+    /// history refresh and the approval of another device's QR sign-in.
     /// </summary>
     public sealed partial class MainPage
     {
