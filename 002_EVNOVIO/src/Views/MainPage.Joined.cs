@@ -13,7 +13,8 @@ using Windows.UI.Xaml.Media;
 namespace EVNOVIO.Views
 {
     /// <summary>
-    /// The members and row-action types the other MainPage files call and that none of them holds.
+    /// The tags of the sidebar's row actions, saved temporary chats, sharing, the translation
+    /// history refresh and the approval of another device's QR sign-in.
     /// </summary>
     public sealed partial class MainPage
     {
@@ -57,14 +58,6 @@ namespace EVNOVIO.Views
         /// <summary>Shares the session by a public link, or revokes it; the service asks first.</summary>
         private static Task SetSessionShareAsync(SessionInfo session, bool share) =>
             ConversationShareService.ShowAsync(session, revoke: !share);
-
-        /// <summary>
-        /// A regenerated answer was saved, so the session moved up; the sidebar is drawn again.
-        /// </summary>
-        public void NotifyChatRegenerationPairUpdated()
-        {
-            RefreshSessionList(SearchBox.Text);
-        }
 
         /// <summary>
         /// Translations of selected text are saved into the pinned translation session (ChatService.
