@@ -248,7 +248,7 @@ namespace EVNOVIO
                 operation.ReportDataRetrieved();
                 // The share operation completes only if the protocol launch was accepted;
                 // otherwise the source app receives an error.
-                if (await Windows.System.Launcher.LaunchUriAsync(new Uri("evnovio:share")))
+                if (await Windows.System.Launcher.LaunchUriAsync(new Uri("evnovio://share")))
                 {
                     operation.ReportCompleted();
                 }

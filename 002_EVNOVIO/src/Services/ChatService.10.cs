@@ -136,12 +136,7 @@ namespace EVNOVIO.Services
                 // cannot be sent twice, and the auth retry may resend.
                 HttpResponseMessage response = await ApiRequestHelper.SendWithAuthRetryAsync(
                     _streamHttpClient,
-                    () =>
-                    {
-                        var req = new HttpRequestMessage(HttpMethod.Post, url);
-                        req.Content = new StringContent(json, Encoding.UTF8, "application/json");
-                        return req;
-                    },
+                    () => CreatePostStreamRequest(url, json, streamId),
                     HttpCompletionOption.ResponseHeadersRead,
                     cancellationToken,
                     HandleUnauthorized).ConfigureAwait(false);

@@ -99,7 +99,7 @@ namespace EVNOVIO.Services
                     var errorBody = await response.Content.ReadAsStringAsync();
                     // HTTP failures are thrown rather than returned as an outcome, so the caller
                     // must handle both paths.
-                    throw new HttpRequestException(FormatServerErrorBody((int)response.StatusCode, errorBody));
+                    throw new HttpRequestException(FormatServerError(response.StatusCode, errorBody));
                 }
 
                 var receivedText = new StringBuilder();
@@ -109,7 +109,7 @@ namespace EVNOVIO.Services
                     while (!cancellationToken.IsCancellationRequested)
                     {
                         // A null diagnostic means translation streams are not logged line by line.
-                        var rawLine = await ReadStreamLineWithCancellationAsync(reader, cancellationToken, null);
+                        var rawLine = await ReadSseLineAsync(reader, cancellationToken, null);
                         if (rawLine == null) break;
                         if (rawLine.Length == 0 || !rawLine.StartsWith("data:", StringComparison.Ordinal)) continue;
 

@@ -49,10 +49,13 @@ namespace EVNOVIO.Services
                 var localSessionId = sessionId;
                 if (string.IsNullOrEmpty(localSessionId))
                 {
-                    var createRes = await CreateSessionAsync(
-                        "" + (selectedText.Length > 10 ? selectedText.Substring(0, 10) + "..." : selectedText),
-                        "flash");
-                    localSessionId = createRes ?? Guid.NewGuid().ToString();
+                    var createRes = await CreateSessionAsync(new CreateSessionRequest
+                    {
+                        Title = "" + (selectedText.Length > 10 ? selectedText.Substring(0, 10) + "..." : selectedText),
+                        ModelId = "flash",
+                        MaxRounds = 40
+                    });
+                    localSessionId = createRes?.SessionId ?? Guid.NewGuid().ToString();
                 }
 
                 var customResult = await SendTranslationPromptAsync(

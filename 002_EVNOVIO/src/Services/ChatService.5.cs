@@ -35,7 +35,7 @@ namespace EVNOVIO.Services
                 {
                     response = await ApiRequestHelper.SendWithAuthRetryAsync(
                         _httpClient,
-                        () => new HttpRequestMessage(HttpMethod.Get, imageUrl),
+                        () => CreateImageRequest(imageUrl),
                         HttpCompletionOption.ResponseHeadersRead,
                         CancellationToken.None,
                         HandleUnauthorized);

@@ -63,10 +63,7 @@ namespace EVNOVIO.Services
                     + "\",\"result\":" + resultJson + "}";
                 using var response = await ApiRequestHelper.SendWithAuthRetryAsync(
                     _httpClient,
-                    () => new HttpRequestMessage(HttpMethod.Post, url)
-                    {
-                        Content = new StringContent(body, Encoding.UTF8, "application/json"),
-                    },
+                    () => CreatePostJsonRequest(url, body),
                     HttpCompletionOption.ResponseContentRead,
                     cancellationToken,
                     HandleUnauthorized).ConfigureAwait(false);
@@ -152,9 +149,11 @@ namespace EVNOVIO.Services
                 var url = serverUrl + "/api/sessions/" + Uri.EscapeDataString(sessionId);
                 using var response = await ApiRequestHelper.SendWithAuthRetryAsync(
                     _httpClient,
-                    () => new HttpRequestMessage(HttpMethod.Patch, url)
+                    () =>
                     {
-                        Content = new StringContent(JsonConvert.SerializeObject(new { title }), System.Text.Encoding.UTF8, "application/json")
+                        var request = CreateRequest(HttpMethod.Patch, url);
+                        request.Content = new StringContent(JsonConvert.SerializeObject(new { title }), System.Text.Encoding.UTF8, "application/json");
+                        return request;
                     },
                     HttpCompletionOption.ResponseContentRead,
                     CancellationToken.None,

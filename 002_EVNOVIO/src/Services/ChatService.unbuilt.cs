@@ -55,7 +55,7 @@ namespace EVNOVIO.Services
                             string serverError = null;
                             try
                             {
-                                var failure = JsonConvert.DeserializeObject<UploadErrorResponse>(jsonStr);
+                                var failure = JsonConvert.DeserializeObject<UploadResult>(jsonStr);
                                 serverError = failure?.Error;
                             }
                             catch (JsonException)
@@ -66,7 +66,7 @@ namespace EVNOVIO.Services
                             return new UploadResult
                             {
                                 Success = false,
-                                ErrorMessage = BuildUploadErrorMessage((int)response.StatusCode, serverError)
+                                Error = BuildUploadErrorMessage((int)response.StatusCode, serverError)
                             };
                         }
                     }
@@ -74,11 +74,11 @@ namespace EVNOVIO.Services
             }
             catch (OperationCanceledException)
             {
-                return new UploadResult { Success = false, ErrorMessage = "上传已取消" };
+                return new UploadResult { Success = false, Error = "上传已取消" };
             }
             catch (Exception ex)
             {
-                return new UploadResult { Success = false, ErrorMessage = GetUploadExceptionMessage(ex) };
+                return new UploadResult { Success = false, Error = GetUploadExceptionMessage(ex) };
             }
         }
 

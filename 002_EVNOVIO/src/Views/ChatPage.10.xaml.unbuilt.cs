@@ -43,14 +43,14 @@ namespace EVNOVIO.Views
 
                     if (files.Length > 1)
                     {
-                        await ShowAttachmentErrorAsync("目前每条消息支持一个附件，请每次拖入或粘贴一个文件。");
+                        await ShowClipboardAttachmentErrorAsync("目前每条消息支持一个附件，请每次拖入或粘贴一个文件。");
                         return;
                     }
 
                     StorageFile single = files.FirstOrDefault();
                     if (single != null)
                     {
-                        await ImportAttachmentAsync(single);
+                        await SetClipboardFileAttachmentAsync(single);
                         e.Handled = true;
                         return;
                     }
@@ -59,14 +59,14 @@ namespace EVNOVIO.Views
                 // A file takes precedence over a bitmap when both formats are present.
                 if (dataView.Contains(StandardDataFormats.Bitmap))
                 {
-                    await PasteBitmapFromClipboardAsync(dataView);
+                    await SetClipboardBitmapAttachmentAsync(dataView);
                     e.Handled = true;
                     return;
                 }
             }
             catch
             {
-                await ShowAttachmentErrorAsync("无法读取剪贴板附件，请重试。");
+                await ShowClipboardAttachmentErrorAsync("无法读取剪贴板附件，请重试。");
             }
         }
     }
