@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using BelleNix;
 using Xunit;
 
 namespace BelleNix.Tests

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
-using BelleNix;
 using Microsoft.Win32;
 using Xunit;
 

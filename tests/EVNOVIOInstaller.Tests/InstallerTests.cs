@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
-using EVNOVIOInstaller;
 using Microsoft.Win32;
 using Xunit;
 
@@ -59,7 +58,7 @@ public sealed class InstallerTests : IDisposable
 
     public void Dispose()
     {
-        using (X509Certificate2 cert = new(Encoding(CertificatePem)))
+        using (X509Certificate2 cert = new(System.Text.Encoding.ASCII.GetBytes(CertificatePem)))
         {
             X509Store store = new(StoreName.TrustedPeople, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadWrite);
@@ -184,6 +183,4 @@ public sealed class InstallerTests : IDisposable
         Assert.True(File.Exists(Path.Combine(_installed, Path.GetFileName(_bundle) + ".installed")));
         Assert.True(File.Exists(_bundle));
     }
-
-    private static byte[] Encoding(string pem) => System.Text.Encoding.ASCII.GetBytes(pem);
 }
