@@ -123,8 +123,12 @@ namespace EVNOVIO.Views
             }
             catch
             {
-                // Without the server the list falls back to the cached sessions (MainPage_Loaded).
-                LoadCachedSessionsImmediately();
+                // Without the server an empty list falls back to the cached sessions; a list already
+                // shown is kept as it is, so a failed timer refresh does not redraw it.
+                if (_sessions.Count == 0)
+                {
+                    LoadCachedSessionsImmediately();
+                }
                 ShowLoading(false);
             }
             finally
