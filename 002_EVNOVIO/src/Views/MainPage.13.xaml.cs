@@ -100,8 +100,9 @@ namespace EVNOVIO.Views
                     // The camera pauses while the picker is open, and hiding the window for it
                     // does not end the approval (QrWindow_VisibilityChanged).
                     _qrPickingFile = true;
-                    var selected = await picker.PickSingleFileAsync();
-                    _qrPickingFile = false;
+                    StorageFile selected;
+                    try { selected = await picker.PickSingleFileAsync(); }
+                    finally { _qrPickingFile = false; }
                     if (selected != null)
                     {
                         var value = await DecodeQrFileAsync(selected);
