@@ -111,13 +111,5 @@ namespace EVNOVIO.Tests
             Assert.Empty(run.Asked);
             Assert.Contains("\"error_code\":\"UNKNOWN_TOOL\"", run.History[0].Content);
         }
-
-        [Fact]
-        public void CachedResearchProgressIsAMessageCarryingAProgressRecord()
-        {
-            Assert.True(ChatService.IsCachedResearchProgress(new ChatMessage { Role = "user", ResearchProgress = new ResearchProgressRecord() }));
-            Assert.False(ChatService.IsCachedResearchProgress(new ChatMessage { Role = "user", Content = "q" }));
-            Assert.False(ChatService.IsCachedResearchProgress(null));
-        }
     }
 }

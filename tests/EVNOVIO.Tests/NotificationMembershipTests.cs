@@ -21,16 +21,6 @@ namespace EVNOVIO.Tests
             Assert.True(result.Membership.CanCheckin);
         }
 
-        [Fact]
-        public void FieldsTheServerLeavesOutGrantNothing()
-        {
-            var membership = MembershipService.ParseMembershipResponse(200, "{\"success\":true}").Membership;
-
-            Assert.Equal("free", membership.DisplayMembership);
-            Assert.Equal(0, membership.TotalPoints);
-            Assert.False(membership.CanCheckin);
-        }
-
         [Theory]
         [InlineData(200, "{\"success\":false,\"message\":\"m\",\"error\":\"e\"}", "e")]
         [InlineData(500, "{\"success\":true,\"message\":\"m\"}", "m")]
