@@ -204,12 +204,6 @@ namespace EVNOVIO.Views
             public TextBox? TextBox { get; set; }
         }
 
-        private sealed class GeneratedFileContext
-        {
-            public string Url { get; set; }
-            public string FileName { get; set; }
-        }
-
         /// <summary>
         /// Holds one setting's name and its previous value.
         /// </summary>
