@@ -103,7 +103,7 @@ namespace EVNOVIO.Views
         {
             _isNavigatedAway = true;
             UnsubscribeChatService(keepStreamHandlers: false);
-            _toolPermissionTcs?.TrySetResult(ToolPermissionDecision.Ignored);
+            CompleteToolPermission(ToolPermissionDecision.Ignored);
             _directoryPermissionTcs?.TrySetResult("permission:ignored");
             Application.Current.Suspending -= StandaloneChatPage_Suspending;
             _isStandaloneSuspensionSubscribed = false;
