@@ -38,5 +38,11 @@ namespace EVNOVIO.Views
             _thinkingStatusText.MaxLines = _thinkingStatusExpanded ? 0 : 2;
             _thinkingStatusToggle.Content = _thinkingStatusExpanded ? "收起" : "展开";
         }
+
+        private sealed class GeneratedFileContext
+        {
+            public string Url { get; set; }
+            public string FileName { get; set; }
+        }
     }
 }
