@@ -511,8 +511,8 @@ namespace EVNOVIO.Services
             catch { return string.Empty; }
         }
 
-        // The fragments' argument and result helpers, as ToolCallEngine and SettingsToolService
-        // write them; extensions as DocumentTextExtractor reads them.
+        // A tool argument as text (empty when absent) and a tool result as JSON; a file name's
+        // extension as DocumentTextExtractor reads it.
         private static string Value(JObject? args, string key) => args?[key]?.Value<string>() ?? string.Empty;
 
         private static string Json(object value) => JsonConvert.SerializeObject(value);
