@@ -6,6 +6,7 @@ using System.Net.Http;
 using Windows.Storage;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using EVNOVIO.Models;
 
 namespace EVNOVIO.Services
 {
@@ -48,8 +49,12 @@ namespace EVNOVIO.Services
             try
             {
                 var json = Newtonsoft.Json.JsonConvert.SerializeObject(config);
-                using var response = await _httpClient.SendWithAuthRetryAsync(
-                    () => CreatePostJsonRequest("/api/users/me/update-config", json), onUnauthorized: HandleUnauthorized);
+                using var response = await _httpClient.SendWithAuthRetryAsync(() =>
+                {
+                    var req = new HttpRequestMessage(HttpMethod.Post, new Uri(ServerConfig.GetServerUrl() + "/api/users/me/update-config", UriKind.Absolute));
+                    req.Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
+                    return req;
+                }, onUnauthorized: HandleUnauthorized);
                 var body = await response.Content.ReadAsStringAsync();
                 var parsed = Newtonsoft.Json.JsonConvert.DeserializeObject<MemoryResponse>(body);
                 // Success needs both a 2xx status and Success == true in the body; a 2xx without
