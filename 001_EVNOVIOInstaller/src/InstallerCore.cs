@@ -97,7 +97,7 @@ internal static class InstallerCore
 
     internal static void ScheduleDelete(int processId)
     {
-        if (_usedPackageFiles == null || _usedPackageFiles.Length == 0)
+        if (_usedPackageFiles == null)
         {
             return;
         }
