@@ -277,7 +277,7 @@ namespace EVNOVIO.Services
         public async Task<FolderSessionsResponse> GetFolderSessionsCompleteAsync(string folderId, string expectedVersion = null)
         {
             const int pageSize = 100;
-            var complete = new FolderSessionsResponse { Sessions = new List<SessionInfo>(), Version = expectedVersion };
+            var complete = new FolderSessionsResponse { Sessions = new List<SessionInfo>() };
             var seen = new HashSet<string>(StringComparer.Ordinal);
             try
             {

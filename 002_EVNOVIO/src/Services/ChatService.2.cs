@@ -579,7 +579,7 @@ namespace EVNOVIO.Services
         /// Success tells whether the translation finished with non-empty text. Exceptions become a
         /// failed Result and are not rethrown.
         /// </summary>
-        private async Task<TranslationPromptOutcome> SendTranslationPromptAsync(
+        private async Task<TranslationStreamOutcome> SendTranslationPromptAsync(
             string sessionId,
             string text,
             string sourceName,
@@ -625,7 +625,7 @@ namespace EVNOVIO.Services
                             ? "Session missing (404)."
                             : "Session gone (410).";
                         LogTranslation("Translation session: " + errMsg);
-                        return new TranslationPromptOutcome { SessionInvalid = true };
+                        return new TranslationStreamOutcome { SessionInvalid = true };
                     }
                     if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
@@ -637,7 +637,7 @@ namespace EVNOVIO.Services
                     if (IsTransientServerError(response.StatusCode))
                     {
                         LogTranslation("Server temporarily unavailable: " + (int)response.StatusCode);
-                        return new TranslationPromptOutcome
+                        return new TranslationStreamOutcome
                         {
                             Result = new SelectionExplanationResult
                             {
@@ -690,7 +690,7 @@ namespace EVNOVIO.Services
 
                 if (!completed)
                 {
-                    return new TranslationPromptOutcome
+                    return new TranslationStreamOutcome
                     {
                         Result = new SelectionExplanationResult
                         {
@@ -703,7 +703,7 @@ namespace EVNOVIO.Services
                 var translation = sb.ToString().Trim();
                 if (string.IsNullOrWhiteSpace(translation))
                 {
-                    return new TranslationPromptOutcome
+                    return new TranslationStreamOutcome
                     {
                         Result = new SelectionExplanationResult
                         {
@@ -713,7 +713,7 @@ namespace EVNOVIO.Services
                     };
                 }
 
-                return new TranslationPromptOutcome
+                return new TranslationStreamOutcome
                 {
                     Result = new SelectionExplanationResult
                     {
@@ -726,7 +726,7 @@ namespace EVNOVIO.Services
             catch (Exception ex)
             {
                 DebugLog("Translation exception: " + ex.Message);
-                return new TranslationPromptOutcome
+                return new TranslationStreamOutcome
                 {
                     Result = new SelectionExplanationResult
                     {
@@ -741,7 +741,7 @@ namespace EVNOVIO.Services
         /// Separates "the session is gone, try another path" from an ordinary failed or successful
         /// result.
         /// </summary>
-        private sealed class TranslationPromptOutcome
+        private sealed class TranslationStreamOutcome
         {
             public SelectionExplanationResult Result;
             public bool SessionInvalid;

@@ -337,7 +337,7 @@ namespace EVNOVIO.Services
             }
         }
 
-        public async Task<(UserConfig config, string error)> GetUserConfigAsync()
+        public async Task<(UserConfig Config, string ErrorMessage)> GetUserConfigAsync()
         {
             var request = CreateRequest(HttpMethod.Get, "/api/user/config");
             var response = await _httpClient.SendAsync(request);

@@ -50,10 +50,10 @@ namespace EVNOVIO.Views
                 // touch controls or raise a dialog for a page the user has left.
                 if (_isNavigatedAway) return;
 
-                _userConfig = result.config;
+                _userConfig = result.Config;
                 if (_userConfig == null)
                 {
-                    await ShowMessageAsync("LORLEVEL 记忆不可用", result.error ?? "无法加载记忆设置，请检查网络后重试。");
+                    await ShowMessageAsync("LORLEVEL 记忆不可用", result.ErrorMessage ?? "无法加载记忆设置，请检查网络后重试。");
                     return;
                 }
 
@@ -89,13 +89,13 @@ namespace EVNOVIO.Views
                 return false;
             }
 
-            _userConfig = result.config;
+            _userConfig = result.Config;
             if (_userConfig != null)
             {
                 return true;
             }
 
-            await ShowMessageAsync("LORLEVEL 记忆不可用", result.error ?? "无法加载记忆设置，请检查网络后重试。");
+            await ShowMessageAsync("LORLEVEL 记忆不可用", result.ErrorMessage ?? "无法加载记忆设置，请检查网络后重试。");
             return false;
         }
 
