@@ -1,11 +1,8 @@
-using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using System.Threading;
 using System.Threading.Tasks;
 using EVNOVIO.Services;
 using EVNOVIO.Views;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace EVNOVIO.Tests
@@ -13,9 +10,8 @@ namespace EVNOVIO.Tests
     /// <summary>
     /// The rules ChatPage's jobs rest on: ordinals in replies, which history goes to the model,
     /// research progress kept across a reload, the quoted-message preview and attachment naming,
-    /// which page's prompt answers a tool permission request, and how an explanation reports failure.
+    /// and how an explanation reports failure.
     /// </summary>
-    [Collection("ChatService events")]
     public class ChatPageRulesTests
     {
         [UnsafeAccessor(UnsafeAccessorKind.StaticMethod, Name = "SanitizeToolHistory")]
@@ -126,35 +122,6 @@ namespace EVNOVIO.Tests
             Assert.Equal("2 MB", BuildAttachmentMetaText(null, new ChatAttachment { Size = 2 * 1048576 }));
             Assert.Equal("512 B", BuildAttachmentMetaText(null, new ChatAttachment { Size = 512 }));
             Assert.Equal(string.Empty, BuildAttachmentMetaText(null, new ChatAttachment()));
-        }
-
-        [Fact]
-        public async Task ToolPermissionIsAnsweredByThePageThatStreamsNotByTheLastOpened()
-        {
-            var service = ChatService.Instance;
-            var streamId = Guid.NewGuid();
-            var sent = new List<string>();
-            Func<string, string, string, Task<ToolPermissionDecision>> streamingPage = (tool, description, detail) => Task.FromResult(ToolPermissionDecision.Denied);
-            Func<string, string, string, Task<ToolPermissionDecision>> idlePage = (tool, description, detail) => Task.FromResult(ToolPermissionDecision.Ignored);
-            Action<Guid, ChatMessage> record = (id, message) => { if (id == streamId) sent.Add(message.Content); };
-            service.OnToolPermissionRequested += streamingPage;
-            service.OnToolPermissionRequested += idlePage;
-            service.OnToolHistoryMessage += record;
-            try
-            {
-                await service.HandlePendingClientToolAsync(streamId, "session", new ChatEvent
-                {
-                    Type = "tool_pending_client", Tool = "delete_file", ToolCallId = "call", RequestId = "req", Parameters = new JObject { ["file_id"] = "a.txt" }
-                }, CancellationToken.None);
-            }
-            finally
-            {
-                service.OnToolPermissionRequested -= streamingPage;
-                service.OnToolPermissionRequested -= idlePage;
-                service.OnToolHistoryMessage -= record;
-            }
-
-            Assert.Contains("\"permission_decision\":\"denied\"", Assert.Single(sent));
         }
 
         [Fact]

@@ -69,6 +69,18 @@ namespace EVNOVIO.Tests
         }
 
         [Fact]
+        public async Task ToolPermissionIsAnsweredByThePageThatStreamsNotByTheLastOpened()
+        {
+            using var run = new ToolRun(ToolPermissionDecision.Denied);
+            Func<string, string, string, Task<ToolPermissionDecision>> idlePage = (tool, description, detail) => Task.FromResult(ToolPermissionDecision.Ignored);
+            ChatService.Instance.OnToolPermissionRequested += idlePage;
+            try { await run.RunAsync("delete_file", new JObject { ["file_id"] = "a.txt" }); }
+            finally { ChatService.Instance.OnToolPermissionRequested -= idlePage; }
+
+            Assert.Contains("\"permission_decision\":\"denied\"", Assert.Single(run.History).Content);
+        }
+
+        [Fact]
         public async Task ARefusalAnswersTheStreamsLaterSensitiveToolsWithoutAsking()
         {
             using var run = new ToolRun(ToolPermissionDecision.TimedOut);

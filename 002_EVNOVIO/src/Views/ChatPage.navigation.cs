@@ -290,7 +290,7 @@ namespace EVNOVIO.Views
             return merged;
         }
 
-        internal static List<ChatMessage> DeepCopyMessages(List<ChatMessage> messages)
+        private static List<ChatMessage> DeepCopyMessages(List<ChatMessage> messages)
         {
             return JsonConvert.DeserializeObject<List<ChatMessage>>(JsonConvert.SerializeObject(messages ?? new List<ChatMessage>()))
                 ?? new List<ChatMessage>();
