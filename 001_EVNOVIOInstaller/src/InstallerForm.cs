@@ -8,7 +8,7 @@ namespace EVNOVIOInstaller;
 
 /// <summary>
 /// The window cannot be closed until installation ends, because the control box and close button
-/// stay off until success or failure.
+/// stay off and user close requests are refused until success or failure.
 /// </summary>
 internal sealed class InstallerForm : Form
 {
@@ -116,6 +116,16 @@ internal sealed class InstallerForm : Form
         // Fire-and-forget is used because InstallAsync catches every exception itself and reports
         // it in the log.
         _ = InstallAsync();
+    }
+
+    protected override void OnFormClosing(FormClosingEventArgs e)
+    {
+        if (e.CloseReason == CloseReason.UserClosing && !_closeButton.Enabled)
+        {
+            e.Cancel = true;
+        }
+
+        base.OnFormClosing(e);
     }
 
     private async Task InstallAsync()
