@@ -185,8 +185,9 @@ namespace EVNOVIO
         private static Brush GetThemeBrush(string resourceKey, Windows.UI.Color fallback)
         {
             // Missing keys or non-brush resources fall back to a solid brush of the given color.
-            return Application.Current.Resources[resourceKey] as Brush ??
-                new SolidColorBrush(fallback);
+            return Application.Current.Resources.TryGetValue(resourceKey, out var resource) && resource is Brush brush
+                ? brush
+                : new SolidColorBrush(fallback);
         }
     }
 }

@@ -1655,8 +1655,9 @@ namespace EVNOVIO.Helpers
         /// </summary>
         private static Brush GetThemeBrush(string resourceKey, Windows.UI.Color fallbackColor)
         {
-            return Application.Current.Resources[resourceKey] as Brush
-                   ?? new SolidColorBrush(fallbackColor);
+            return Application.Current.Resources.TryGetValue(resourceKey, out var resource) && resource is Brush brush
+                ? brush
+                : new SolidColorBrush(fallbackColor);
         }
 
         /// <summary>

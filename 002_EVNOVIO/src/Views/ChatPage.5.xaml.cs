@@ -541,7 +541,7 @@ namespace EVNOVIO.Views
         private static Brush GetThemeBrush(string resourceKey, Color fallbackColor)
         {
             // Missing theme keys fall back to a plain brush of the given colour.
-            if (Application.Current.Resources[resourceKey] is Brush brush)
+            if (Application.Current.Resources.TryGetValue(resourceKey, out var resource) && resource is Brush brush)
             {
                 return brush;
             }
