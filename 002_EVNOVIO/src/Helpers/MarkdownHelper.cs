@@ -1069,6 +1069,8 @@ namespace EVNOVIO.Helpers
             if (line[start] == '$' && !IsEscaped(line, start))
             {
                 var isDisplayMath = start + 1 < line.Length && line[start + 1] == '$';
+                // A single "$" followed by a digit is an amount, as in the inline pattern, not math.
+                if (!isDisplayMath && start + 1 < line.Length && char.IsDigit(line[start + 1])) return start;
                 var closingIndex = FindMathClose(line, start + (isDisplayMath ? 2 : 1), isDisplayMath ? "$$" : "$", false);
                 return closingIndex >= 0 ? closingIndex + (isDisplayMath ? 2 : 1) : line.Length;
             }
