@@ -466,6 +466,11 @@ namespace EVNOVIO.Services
                 try
                 {
                     await EnsureBlurredImageSourceAsync(file, radius);
+                    lock (BrushCacheLock)
+                    {
+                        CachedBackgroundBrush = null;
+                        CachedBackgroundKey = null;
+                    }
                 }
                 catch
                 {
