@@ -75,7 +75,7 @@ namespace EVNOVIO.Services
         /// </summary>
         private static bool IsSensitiveClientTool(string toolName, JObject parameters)
         {
-            if (toolName == "evnovio_setting")
+            if (string.Equals(toolName, "evnovio_setting", StringComparison.OrdinalIgnoreCase))
             {
                 var action = parameters?["action"]?.Value<string>() ?? string.Empty;
                 var name = parameters?["name"]?.Value<string>() ?? string.Empty;
@@ -97,7 +97,7 @@ namespace EVNOVIO.Services
         /// </summary>
         private static string BuildClientToolPermissionDescription(string toolName, JObject parameters)
         {
-            if (toolName == "evnovio_setting")
+            if (string.Equals(toolName, "evnovio_setting", StringComparison.OrdinalIgnoreCase))
             {
                 var action = parameters?["action"]?.Value<string>() ?? "?";
                 var name = parameters?["name"]?.Value<string>() ?? "?";
