@@ -174,7 +174,7 @@ namespace EVNOVIO.Services
                 var payload = JToken.Parse(body);
                 // The server may wrap the thread list under "threads" or "data", or return it
                 // bare. Anything that isn't an array counts as no records.
-                var threads = (payload["threads"] ?? payload["data"] ?? payload) as JArray;
+                var threads = payload as JArray ?? (payload["threads"] ?? payload["data"]) as JArray;
                 if (threads == null)
                 {
                     result.Message = "服务器未返回解释记录。";
@@ -196,7 +196,7 @@ namespace EVNOVIO.Services
                     using var nodesResponse = await _httpClient.SendAsync(nodesRequest);
                     if (!nodesResponse.IsSuccessStatusCode) continue;
                     var nodesToken = JToken.Parse(await nodesResponse.Content.ReadAsStringAsync());
-                    var nodes = (nodesToken["nodes"] ?? nodesToken["cards"] ?? nodesToken) as JArray;
+                    var nodes = nodesToken as JArray ?? (nodesToken["nodes"] ?? nodesToken["cards"]) as JArray;
                     if (nodes == null) continue;
                     foreach (var node in nodes.OfType<JObject>())
                     {
