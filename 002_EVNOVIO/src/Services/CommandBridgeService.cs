@@ -800,19 +800,29 @@ namespace EVNOVIO.Services
         {
             try
             {
-                // The content travels as base64, so quotes, newlines and any bytes survive script
-                // quoting and are written exactly.
-                string encoded = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(content ?? string.Empty));
-                string script =
-                    "try { " +
-                        "$p = " + ToPowerShellStringExpression(absolutePath) + "; " +
-                        "$d = [IO.Path]::GetDirectoryName($p); " +
-                        "if ($d -and -not (Test-Path -LiteralPath $d)) { New-Item -ItemType Directory -Path $d -Force | Out-Null }; " +
-                        "[IO.File]::WriteAllBytes($p, [Convert]::FromBase64String('" + encoded + "')); " +
-                        "Write-Output 'OK' " +
-                    "} catch { Write-Error $_.Exception.Message; exit 1 }";
-                string result = await RunElevatedPowerShellAsync(script, cancellationToken).ConfigureAwait(false);
-                return result;
+                // The content is staged as UTF-8 bytes in a bridge temp file and copied from there,
+                // so quotes, newlines and any bytes survive and the command line stays short.
+                var stageFolder = await GetBridgeFolderAsync(true).ConfigureAwait(false);
+                string stageName = "write-" + Guid.NewGuid().ToString("N") + ".tmp";
+                var stageFile = await stageFolder.CreateFileAsync(stageName, CreationCollisionOption.ReplaceExisting).AsTask(cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await FileIO.WriteBytesAsync(stageFile, System.Text.Encoding.UTF8.GetBytes(content ?? string.Empty)).AsTask(cancellationToken).ConfigureAwait(false);
+                    string script =
+                        "try { " +
+                            "$p = " + ToPowerShellStringExpression(absolutePath) + "; " +
+                            "$d = [IO.Path]::GetDirectoryName($p); " +
+                            "if ($d -and -not (Test-Path -LiteralPath $d)) { New-Item -ItemType Directory -Path $d -Force | Out-Null }; " +
+                            "[IO.File]::WriteAllBytes($p, [IO.File]::ReadAllBytes(" + ToPowerShellStringExpression(stageFile.Path) + ")); " +
+                            "Write-Output 'OK' " +
+                        "} catch { Write-Error $_.Exception.Message; exit 1 }";
+                    string result = await RunElevatedPowerShellAsync(script, cancellationToken).ConfigureAwait(false);
+                    return result;
+                }
+                finally
+                {
+                    await DeleteSilentlyAsync(stageFolder, stageName).ConfigureAwait(false);
+                }
             }
             catch (OperationCanceledException)
             {
