@@ -100,7 +100,7 @@ namespace EVNOVIO.Services
             {
                 var json = JObject.Parse(payload);
                 // Stream chunks nest content under choices[0].delta; a complete message uses choices[0].message.
-                var message = json["choices"]?[0]?["delta"] ?? json["choices"]?[0]?["message"];
+                var message = json["choices"]?.First?["delta"] ?? json["choices"]?.First?["message"];
                 // An untyped payload that carries choices is treated as content; anything else is
                 // "other".
                 var type = Text(json["type"]) ?? (message != null ? "content" : "other");
@@ -111,10 +111,10 @@ namespace EVNOVIO.Services
                 if (json["error"] != null && json["error"].Type != Newtonsoft.Json.Linq.JTokenType.Null) metrics.Observe("error", 0, 0);
                 if (message?["tool_calls"] is Newtonsoft.Json.Linq.JArray) metrics.Observe("tool", 0, 0);
                 var model = Text(json["model"]); if (model != null) trace.Model = DiagnosticPolicy.Model(model);
-                var usage = json["usage"];
+                var usage = json["usage"] as JObject;
                 metrics.Usage(Number(usage?["prompt_tokens"] ?? usage?["input_tokens"]),
                     Number(usage?["completion_tokens"] ?? usage?["output_tokens"]),
-                    Number(usage?["prompt_cache_hit_tokens"] ?? usage?["prompt_tokens_details"]?["cached_tokens"] ?? usage?["input_tokens_details"]?["cached_tokens"]));
+                    Number(usage?["prompt_cache_hit_tokens"] ?? (usage?["prompt_tokens_details"] as JObject)?["cached_tokens"] ?? (usage?["input_tokens_details"] as JObject)?["cached_tokens"]));
                 // A complete non-streamed reply marks itself done, since no [DONE] line will
                 // follow.
                 if (completeJson) metrics.Observe("done", 0, 0);
