@@ -28,7 +28,7 @@ namespace EVNOVIO.Services
         private static readonly XNamespace RelationshipsNamespace = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
 
         private static readonly Regex PdfTextRegex = new Regex(
-            @"\(((?:[^()\\]|\\.)*)\)\s*Tj|\[((?:[^()\\]|\\.|\[|\])*)\]\s*TJ",
+            @"\(((?:[^()\\]|\\.)*)\)\s*Tj|\[((?:\((?:[^()\\]|\\.)*\)|[^\[\]()])*)\]\s*TJ",
             RegexOptions.Compiled);
 
         public static bool IsSupportedDocument(string fileName)
@@ -227,6 +227,7 @@ namespace EVNOVIO.Services
                 var target = (string)rel.Attribute("Target");
                 if (string.IsNullOrEmpty(target)) return null;
 
+                if (target.StartsWith("/", StringComparison.Ordinal)) return target.TrimStart('/');
                 target = target.Replace('/', '\\');
                 // Target 通常为相对路径 worksheets/sheet1.xml
                 return target.StartsWith("worksheets\\", StringComparison.OrdinalIgnoreCase) ? "xl/" + target.Replace('\\', '/')
@@ -428,8 +429,13 @@ namespace EVNOVIO.Services
             foreach (Match m in PdfTextRegex.Matches(streamText))
             {
                 // Tj：(…) Tj；TJ：[ (…) (…) ] TJ
-                string captured = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
-                sb.Append(DecodePdfString(captured));
+                if (m.Groups[1].Success)
+                {
+                    sb.Append(DecodePdfString(m.Groups[1].Value));
+                    continue;
+                }
+                foreach (Match part in Regex.Matches(m.Groups[2].Value, @"\(((?:[^()\\]|\\.)*)\)"))
+                    sb.Append(DecodePdfString(part.Groups[1].Value));
             }
             return sb.ToString();
         }
