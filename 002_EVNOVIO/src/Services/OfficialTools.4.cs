@@ -55,6 +55,7 @@ namespace EVNOVIO.Services
                     pixelWidth = decoder.PixelWidth;
                     pixelHeight = decoder.PixelHeight;
 
+                    imageStream.Seek(0);
                     using (var ms = new MemoryStream())
                     {
                         await imageStream.AsStreamForRead().CopyToAsync(ms);
@@ -354,9 +355,16 @@ namespace EVNOVIO.Services
                 XNamespace a = "http://schemas.openxmlformats.org/drawingml/2006/main";
                 XNamespace pr = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
 
+                var shapeId = 1;
+                foreach (var el in slideDoc.Descendants().Where(e => e.Name.LocalName == "cNvPr"))
+                {
+                    if (int.TryParse((string)el.Attribute("id"), out var existingId) && existingId >= shapeId)
+                        shapeId = existingId + 1;
+                }
+
                 var newPic = new XElement(p + "pic",
                     new XElement(p + "nvPicPr",
-                        new XElement(p + "cNvPr", new XAttribute("id", "Picture " + rIdNum), new XAttribute("name", "Picture " + rIdNum)),
+                        new XElement(p + "cNvPr", new XAttribute("id", shapeId), new XAttribute("name", "Picture " + rIdNum)),
                         new XElement(p + "cNvPicPr")),
                     new XElement(p + "blipFill",
                         new XElement(a + "blip", new XAttribute(pr + "embed", rIdAttr)),
