@@ -23,14 +23,22 @@ namespace EVNOVIO.Services
             try
             {
                 Dictionary<string, byte[]> entries = ReadZipEntries(pptxBytes);
-                // Slide parts are ordered by SlideNumber, and that order decides which part counts
-                // as page N.
+                // Slide parts follow the slide list in presentation.xml (falling back to SlideNumber
+                // order), and that order decides which part counts as page N.
                 List<string> slides = entries.Keys
                     .Where(key => key.StartsWith("ppt/slides/slide", StringComparison.OrdinalIgnoreCase)
                         && key.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)
                         && !key.Contains("_rels/"))
                     .OrderBy(part => SlideNumber(part))
                     .ToList();
+                List<string> presented = PresentationSlideOrder(entries)
+                    .Select(part => slides.FirstOrDefault(s => string.Equals(s, part, StringComparison.OrdinalIgnoreCase)))
+                    .Where(part => part != null)
+                    .ToList();
+                if (presented.Count > 0)
+                {
+                    slides = presented;
+                }
                 if (slides.Count == 0)
                 {
                     return Json(new { success = false, code = "INVALID_PPTX", message = "不是有效的 PPT 演示文稿" });
@@ -200,6 +208,47 @@ namespace EVNOVIO.Services
             {
                 return Json(new { success = false, code = "INSERT_FAILED", message = ex.Message });
             }
+        }
+
+        // Returns slide part names in presentation order, read from presentation.xml and its rels.
+        private static List<string> PresentationSlideOrder(Dictionary<string, byte[]> entries)
+        {
+            var order = new List<string>();
+            if (!entries.TryGetValue("ppt/presentation.xml", out byte[] presBytes)
+                || !entries.TryGetValue("ppt/_rels/presentation.xml.rels", out byte[] presRelsBytes))
+            {
+                return order;
+            }
+            XDocument pres;
+            XDocument presRels;
+            using (var stream = new MemoryStream(presBytes))
+            {
+                pres = XDocument.Load(stream);
+            }
+            using (var stream = new MemoryStream(presRelsBytes))
+            {
+                presRels = XDocument.Load(stream);
+            }
+            XNamespace r = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+            var targets = new Dictionary<string, string>();
+            foreach (XElement rel in presRels.Descendants().Where(e => e.Name.LocalName == "Relationship"))
+            {
+                string id = (string)rel.Attribute("Id");
+                string target = (string)rel.Attribute("Target");
+                if (id != null && target != null)
+                {
+                    targets[id] = target;
+                }
+            }
+            foreach (XElement sldId in pres.Descendants().Where(e => e.Name.LocalName == "sldId"))
+            {
+                string rid = (string)sldId.Attribute(r + "id");
+                if (rid != null && targets.TryGetValue(rid, out string target))
+                {
+                    order.Add(target.StartsWith("/") ? target.TrimStart('/') : "ppt/" + target);
+                }
+            }
+            return order;
         }
 
         // 列出工作文件夹（或其下相对路径）中的子目录与文件。
