@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using EVNOVIO.Models;
 using EVNOVIO.Views;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Windows.ApplicationModel.Core;
 using Windows.Storage;
@@ -85,7 +86,8 @@ namespace EVNOVIO.Services
                         try
                         {
                             var raw = await FileIO.ReadTextAsync(file);
-                            var token = JObject.Parse(raw).Value<string>("time");
+                            var token = JsonConvert.DeserializeObject<JObject>(raw,
+                                new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })?.Value<string>("time");
                             if (DateTimeOffset.TryParse(token, out var requestedAt))
                                 shouldQuit = requestedAt >= _shutdownWatchStartedUtc;
                         }
@@ -236,7 +238,8 @@ namespace EVNOVIO.Services
                     return;
                 }
 
-                var json = JObject.Parse(raw);
+                var json = JsonConvert.DeserializeObject<JObject>(raw,
+                    new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
 
                 // 可见性同步请求
                 if (json["visible"]?.Type == Newtonsoft.Json.Linq.JTokenType.Boolean)
