@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using EVNOVIO.Models;
@@ -130,14 +131,15 @@ namespace EVNOVIO.Services
                         {
                             // The dictionary is replaced, not cleared, so readers that already
                             // hold the old reference keep iterating a complete snapshot.
-                            _registry = new Dictionary<string, JObject>(StringComparer.OrdinalIgnoreCase);
+                            var fresh = new Dictionary<string, JObject>(StringComparer.OrdinalIgnoreCase);
                             foreach (var prop in items)
                             {
                                 if (prop.Value is JObject og)
                                 {
-                                    _registry[prop.Key] = og;
+                                    fresh[prop.Key] = og;
                                 }
                             }
+                            _registry = fresh;
                             _registryVersion = version;
                             _lastFetchUtc = DateTimeOffset.UtcNow;
                             PersistRegistryCache();
@@ -525,9 +527,9 @@ namespace EVNOVIO.Services
                 cacheType = "images";
             else if (ContainsAny(lowered, "会话消息", "历史消息", "消息缓存", "聊天记录", "message"))
                 cacheType = "messages";
-            else if (ContainsAny(lowered, "第三方", "本地对话", "custom"))
+            else if (ContainsAny(lowered, "第三方", "本地对话") || (ContainsAny(lowered, "custom") && !ContainsAny(lowered, "api")))
                 cacheType = "custom";
-            else if (ContainsAny(lowered, "全部缓存", "所有缓存", "all"))
+            else if (ContainsAny(lowered, "全部缓存", "所有缓存") || (ContainsAny(lowered, "all") && ContainsAny(lowered, "cache")))
                 cacheType = "all";
             else if (ContainsAny(lowered, "缓存", "cache", "清除"))
                 cacheType = "images";
@@ -618,9 +620,9 @@ namespace EVNOVIO.Services
         {
             var lower = intent.ToLowerInvariant();
             // "关" is checked before "开", so text holding both (e.g. "关闭开机自启") yields false; "no"
-            // and "on" match as substrings, so "none" or "notification" count as a switch word.
-            if (ContainsAny(lower, "关", "关闭", "禁用", "off", "no")) return false;
-            if (ContainsAny(lower, "开", "开启", "启用", "打开", "on", "yes")) return true;
+            // and "on" match only as whole words, and "开机" alone does not count as a switch word.
+            if (ContainsAny(lower, "关", "关闭", "禁用", "off") || Regex.IsMatch(lower, @"\bno\b")) return false;
+            if (ContainsAny(lower.Replace("开机", String.Empty), "开", "开启", "启用", "打开", "yes") || Regex.IsMatch(lower, @"\bon\b")) return true;
             return null;
         }
 
