@@ -1307,7 +1307,7 @@ namespace EVNOVIO.Services
                 case "move_file": return "move_file:" + Value(args, "from");
                 case "edit_file": return "edit_file:" + Value(args, "file_id");
                 case "create_artifact": return "create_artifact:" + Value(args, "format");
-                case "sandbox_exec": return "sandbox_exec";
+                case "sandbox_exec": return "sandbox_exec:" + Value(args, "elevated") + ":" + Value(args, "script");
                 case "insert_image": return "insert_image:" + Value(args, "file_id");
                 case "update_sheet": return "update_sheet:" + Value(args, "file_id");
                 case "run_command": string command = Value(args, "command"); return "run_command:" + command;
