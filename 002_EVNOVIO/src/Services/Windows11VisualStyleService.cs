@@ -608,7 +608,8 @@ public static class Windows11VisualStyleService
             Background = key.Background,
             Foreground = key.Foreground,
             BorderBrush = key.BorderBrush,
-            BorderThickness = key.BorderThickness
+            BorderThickness = key.BorderThickness,
+            CornerRadius = key.CornerRadius
         });
 
         if (!IsMicaEnabled)
