@@ -291,6 +291,13 @@ namespace EVNOVIO.Views
                 // come at the decoded size.
                 var outputWidth = transform.ScaledWidth == 0 ? width : transform.ScaledWidth;
                 var outputHeight = transform.ScaledHeight == 0 ? height : transform.ScaledHeight;
+                // A 90 or 270 degree EXIF rotation swaps the sides of the returned pixels.
+                if (decoder.OrientedPixelWidth != width)
+                {
+                    var swappedWidth = outputWidth;
+                    outputWidth = outputHeight;
+                    outputHeight = swappedWidth;
+                }
 
                 return SoftwareBitmap.CreateCopyFromBuffer(
                     pixelData.DetachPixelData().AsBuffer(),
