@@ -140,6 +140,7 @@ namespace EVNOVIO.Views
 
                 using var source = await sourceFile.OpenStreamForReadAsync();
                 using var destination = await destinationFile.OpenStreamForWriteAsync();
+                destination.SetLength(0);
                 await source.CopyToAsync(destination);
                 await destination.FlushAsync();
             }
