@@ -93,13 +93,15 @@ namespace EVNOVIO.Views
                     return;
                 }
 
-                serverMsgs = await ChatService.Instance.GetSessionMessagesAsync(_sessionId!);
+                var requestedSessionId = _sessionId!;
+                serverMsgs = await ChatService.Instance.GetSessionMessagesAsync(requestedSessionId);
                  
                 if (serverMsgs != null)
                 {
                     // State is checked again after the await, because streaming, sending or
                     // navigation may have started meanwhile.
-                    if (!_isNavigatedAway && !_isStreaming && !_isSending)
+                    if (!_isNavigatedAway && !_isStreaming && !_isSending &&
+                        string.Equals(requestedSessionId, _sessionId, StringComparison.Ordinal))
                     {
                         await ChatService.Instance.SaveSessionMessagesToCacheAsync(_sessionId!, serverMsgs);
 
