@@ -219,7 +219,7 @@ namespace EVNOVIO.Views
         {
             // A TextBlock selection takes precedence. The TextBox is used only when the TextBlock
             // gives no text.
-            string selected = context?.TextBlock?.SelectedText ?? context?.TextBox?.SelectedText;
+            string selected = !string.IsNullOrEmpty(context?.TextBlock?.SelectedText) ? context.TextBlock.SelectedText : context?.TextBox?.SelectedText;
             return selected?.Trim();
         }
 
