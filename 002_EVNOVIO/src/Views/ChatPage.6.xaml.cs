@@ -371,9 +371,9 @@ namespace EVNOVIO.Views
             var explainsLocalImageLimit = Regex.IsMatch(
                 safeContent,
                 "(无法|不能|没有).{0,40}(图片|照片)|(图片|照片).{0,40}(无法|不能)");
-            var builder = new StringBuilder(explainsLocalImageLimit
-                ? "找到这些网络图片："
-                : safeContent.TrimEnd() + "\n\n相关网络图片：");
+            var builder = new StringBuilder(safeContent.TrimEnd() + (explainsLocalImageLimit
+                ? "\n\n找到这些网络图片："
+                : "\n\n相关网络图片："));
             for (var i = 0; i < images.Count; i++)
             {
                 builder.Append("\n\n![网络图片")
