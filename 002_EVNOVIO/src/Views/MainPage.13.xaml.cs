@@ -148,7 +148,10 @@ namespace EVNOVIO.Views
                 // Order matters: stop the pump via the token, wait for it to finish, then stop the
                 // camera, so the pump never reads frames from a stopped camera.
                 scan.Cancel();
-                if (scanPump != null) await scanPump;
+                if (scanPump != null)
+                {
+                    try { await scanPump; } catch (OperationCanceledException) { }
+                }
                 await camera.StopAsync();
                 if (scanner.IsPrimaryButtonEnabled) scanner.Hide();
                 // Awaiting the show task ensures the dialog has fully closed before the code is
