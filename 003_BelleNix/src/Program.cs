@@ -183,7 +183,7 @@ namespace BelleNix
                 string json = CommandEngine.ReadFileWithRetry(e.FullPath, 3);
                 if (string.IsNullOrWhiteSpace(json)) return;
                 CommandRequest request = CommandEngine.ParseRequest(json);
-                if (string.IsNullOrEmpty(request.Id)) return;
+                if (string.IsNullOrEmpty(request.Id) || request.Id.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return;
                 string responsePath = Path.Combine(_bridgeDirectory, request.Id + ".resp.json");
                 string response = CommandEngine.Execute(request);
                 CommandEngine.WriteFileWithRetry(responsePath, response, 5);
