@@ -102,13 +102,15 @@ namespace EVNOVIO.Tests
             await run.RunAsync("copy_file", "not json", Guid.NewGuid());
             await run.RunAsync("edit_file", "[1]", Guid.NewGuid());
             await run.RunAsync("evnovio_setting", new JObject { ["action"] = "set", ["name"] = "custom_api", ["value"] = "x" }, Guid.NewGuid());
+            await run.RunAsync("Evnovio_Setting", new JObject { ["action"] = "set", ["name"] = "custom_api", ["value"] = "y" }, Guid.NewGuid());
 
             Assert.Equal(new[]
             {
                 "copy_file|复制文件：a.docx → b.docx（工作目录）|",
                 "copy_file|复制文件：? → ?（工作目录）|",
                 "edit_file|修改文件：?（工作目录）|",
-                "evnovio_setting|修改应用设置：custom_api = x（涉及联网同步，请确认）|"
+                "evnovio_setting|修改应用设置：custom_api = x（涉及联网同步，请确认）|",
+                "Evnovio_Setting|修改应用设置：custom_api = y（涉及联网同步，请确认）|"
             }, run.Asked);
         }
 

@@ -85,6 +85,9 @@ namespace EVNOVIO.Tests
             var deck = DocumentWriter.Build("多页.pptx", string.Join("\n---\n", Enumerable.Range(1, 11).Select(i => "第" + i + "页")));
             Assert.Equal(Enumerable.Range(1, 11).Select(i => "第" + i + "页"),
                 Lines(DocumentTextExtractor.ExtractPptx(new MemoryStream(deck))).Where(l => !l.StartsWith("【")));
+            // A PDF's text arrays hold the strings between kerning numbers: [(Hel) -20 (lo)] TJ.
+            var pdf = typeof(DocumentTextExtractor).GetMethod("ExtractPdf", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            Assert.Equal("Hi Hello", pdf.Invoke(null, new object[] { Encoding.ASCII.GetBytes("BT (Hi ) Tj [(Hel) -20 (lo)] TJ ET") }));
 
             // edit_file replaces text in the prefixed w:t / a:t runs of Word and PowerPoint parts.
             var replace = typeof(OfficialTools).GetMethod("ReplaceInEntries", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);

@@ -48,5 +48,13 @@ namespace EVNOVIO.Tests
             var unclosed = "```\ncode\n``";
             Assert.Equal(unclosed.Length, MarkdownHelper.FindMarkdownFenceEnd(unclosed, 0, '`', 3));
         }
+
+        [Fact]
+        public void TableCellsSplitAtPipesOutsideMathButNotAtAmounts()
+        {
+            var cells = typeof(MarkdownHelper).GetMethod("GetTableCells", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            Assert.Equal(new[] { "苹果", "$5", "$6" }, cells.Invoke(null, new object[] { "| 苹果 | $5 | $6 |" }));
+            Assert.Equal(new[] { "$a|b$", "c" }, cells.Invoke(null, new object[] { "| $a|b$ | c |" }));
+        }
     }
 }

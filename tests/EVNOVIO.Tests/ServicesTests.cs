@@ -18,6 +18,17 @@ namespace EVNOVIO.Tests
         }
 
         [Fact]
+        public void SettingIntentsReadOnAndOffAsWords()
+        {
+            var onOff = typeof(SettingsToolService).GetMethod("ExtractOnOff", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            Assert.Equal(true, onOff.Invoke(null, new object[] { "turn notifications on" }));
+            Assert.Equal(false, onOff.Invoke(null, new object[] { "no notifications" }));
+            Assert.Equal(false, onOff.Invoke(null, new object[] { "关闭开机自启" }));
+            Assert.Null(onOff.Invoke(null, new object[] { "开机自启状态" }));
+            Assert.Equal(true, onOff.Invoke(null, new object[] { "打开开机自启" }));
+        }
+
+        [Fact]
         public void CachedResearchProgressReturnsOnlyToTheSameUserMessage()
         {
             var progress = new ResearchProgressRecord { Summary = "found", Steps = new ResearchProgressStep[0] };

@@ -64,6 +64,14 @@ namespace EVNOVIO.Tests
         }
 
         [Fact]
+        public void ApprovingOneScriptDoesNotApproveAnother()
+        {
+            string Key(string script) => (string)Call(typeof(ToolCallEngine), "BuildPermissionKey", "sandbox_exec", new Newtonsoft.Json.Linq.JObject { ["script"] = script });
+            Assert.Equal(Key("dir"), Key("dir"));
+            Assert.NotEqual(Key("dir"), Key("Get-Date"));
+        }
+
+        [Fact]
         public void CsvBecomesAMarkdownTableWithQuotedCellsAndPaddedRows()
         {
             var table = (string)Call(typeof(OfficialTools), "CsvToMarkdown", "名称,说明\r\n\"苹果, 红\",\"说 \"\"甜\"\"\"\n香蕉\nA|B,x");
