@@ -43,7 +43,7 @@ namespace BelleNix
 
                 AppLifetimeMonitor.Start(_bridgeDirectory, () => Environment.Exit(0));
                 StartHeartbeat();
-                WatchBridgeDirectory();
+                WatchAdminDirectory();
                 ProcessPendingRequests();
                 return IdleMonitor();
             }
@@ -113,7 +113,7 @@ namespace BelleNix
             catch { }
         }
 
-        private static void WatchBridgeDirectory()
+        private static void WatchAdminDirectory()
         {
             _watcher = new FileSystemWatcher(_adminDirectory, "*.req.json")
             {

@@ -134,7 +134,7 @@ namespace BelleNix
             {
                 CreateParams cp = base.CreateParams;
                 // WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE：不出现在任务栏，也不抢走点击所在窗口的前台焦点。
-                cp.ExStyle |= unchecked((int)0x08000080);
+                cp.ExStyle |= 0x08000080;
                 return cp;
             }
         }

@@ -387,8 +387,7 @@ namespace BelleNix
                             if (!string.IsNullOrEmpty(partialContent) && !string.Equals(partialContent, lastPartial, StringComparison.Ordinal))
                             {
                                 lastPartial = partialContent;
-                                var captured = partialContent;
-                                BeginInvoke(new Action(() => ApplyPartialContent(captured)));
+                                BeginInvoke(new Action(() => ApplyPartialContent(partialContent)));
                             }
                         }
                     }
