@@ -39,7 +39,6 @@ namespace BelleNix.Tests
         /// <summary>Starts BelleNix.exe as the app does (no arguments) and waits for its first heartbeat.</summary>
         public Process StartHelper(bool asNobody = false)
         {
-            string exe = HelperExe;
             ProcessStartInfo info;
             if (asNobody)
             {
@@ -48,10 +47,10 @@ namespace BelleNix.Tests
                 string xauthority = Environment.GetEnvironmentVariable("XAUTHORITY");
                 if (xauthority != null) File.Copy(xauthority, Path.Combine(Root, "Xauthority"));
                 Process.Start("chmod", "-R 777 " + Root).WaitForExit();
-                info = new ProcessStartInfo("setpriv", "--reuid=65534 --regid=65534 --clear-groups mono \"" + exe + "\"");
+                info = new ProcessStartInfo("setpriv", "--reuid=65534 --regid=65534 --clear-groups mono \"" + HelperExe + "\"");
                 if (xauthority != null) info.EnvironmentVariables["XAUTHORITY"] = Path.Combine(Root, "Xauthority");
             }
-            else info = new ProcessStartInfo(exe);
+            else info = new ProcessStartInfo(HelperExe);
             info.UseShellExecute = false;
             info.EnvironmentVariables["XDG_DATA_HOME"] = Root;
             info.EnvironmentVariables["HOME"] = Root;

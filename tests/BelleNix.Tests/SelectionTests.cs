@@ -59,14 +59,14 @@ namespace BelleNix.Tests
                             ComboBox[] combos = Controls(first).OfType<ComboBox>().ToArray();
                             combos[0].SelectedIndex = combos[0].FindStringExact("日语");
                             combos[1].SelectedIndex = combos[1].FindStringExact("法语");
-                            ((Button)first.AcceptButton).PerformClick();
+                            first.AcceptButton.PerformClick();
                         }));
                         first.ShowForLanguages(new Point(50, 50), (input, output) => chosen = input + ">" + output);
                     }
                     Assert.Equal("ja>fr", chosen);
                     using (var second = new SelectionLanguageForm())
                     {
-                        second.Shown += (s, e) => second.BeginInvoke(new Action(() => ((Button)second.AcceptButton).PerformClick()));
+                        second.Shown += (s, e) => second.BeginInvoke(new Action(() => second.AcceptButton.PerformClick()));
                         second.ShowForLanguages(new Point(50, 50), (input, output) => chosen = "again " + input + ">" + output);
                     }
                     Assert.Equal("again ja>fr", chosen);

@@ -26,10 +26,10 @@ namespace EVNOVIO.Tests
         [Fact]
         public void OlderMessagesBeyondTheKeptOnesMustBeEnoughUnlessASummaryExists()
         {
-            Assert.False(ContextCompressionService.CanCompress(Messages(12 + 5)));
-            Assert.True(ContextCompressionService.CanCompress(Messages(12 + 6)));
+            Assert.False(ContextCompressionService.CanCompress(Messages(ContextCompressionService.KeepRecentMessages + ContextCompressionService.MinimumMessagesToCompress - 1)));
+            Assert.True(ContextCompressionService.CanCompress(Messages(ContextCompressionService.KeepRecentMessages + ContextCompressionService.MinimumMessagesToCompress)));
 
-            var withSummary = Messages(12 + 2);
+            var withSummary = Messages(ContextCompressionService.KeepRecentMessages + 2);
             withSummary[0].IsContextSummary = true;
             Assert.Equal(0, ContextCompressionService.FindSummaryIndex(withSummary));
             Assert.True(ContextCompressionService.CanCompress(withSummary));

@@ -6,7 +6,7 @@ namespace EVNOVIO.Tests
 {
     // ReplyNotificationService reads its switches from LocalSettings and shows WinRT toasts, so
     // none of its rules can run here; these cover the membership client's own rules.
-    public class NotificationMembershipTests
+    public class MembershipServiceTests
     {
         [Fact]
         public void MembershipIsReadFromTheSameObjectAsSuccess()
