@@ -387,7 +387,7 @@ namespace EVNOVIO.Services
                 var targetName = GetLanguageName(outputLower, "English");
                 LogTranslation("Custom translation prompt " + sourceName + " -> " + targetName);
 
-                var localSessionId = await FindOrCreateTranslationSessionAsync();
+                var localSessionId = await CreateTranslationSessionAsync();
                 var customResult = await SendTranslationPromptAsync(
                     localSessionId,
                     text,
@@ -529,7 +529,7 @@ namespace EVNOVIO.Services
         /// Always creates a new translation session and never looks up an existing one. Any failure
         /// returns a random GUID, so callers always get a non-null id.
         /// </summary>
-        private async Task<string> FindOrCreateTranslationSessionAsync()
+        private async Task<string> CreateTranslationSessionAsync()
         {
             try
             {

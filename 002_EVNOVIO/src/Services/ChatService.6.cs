@@ -226,15 +226,15 @@ namespace EVNOVIO.Services
 
                 var sb = new System.Text.StringBuilder();
                 var result = new SelectionExplanationResult();
-                using var trace = DiagnosticLog.Stream(DiagnosticTrace.FromResponse(response), cts.Token);
+                using var diagnostic = DiagnosticLog.Stream(DiagnosticTrace.FromResponse(response), cts.Token);
                 using var stream = await response.Content.ReadAsStreamAsync();
                 using var reader = new System.IO.StreamReader(stream, Encoding.UTF8);
                 // The timeout token also bounds the read loop. When it fires, whatever content has
                 // arrived so far is still returned.
                 while (!cts.IsCancellationRequested)
                 {
-                    var line = await ReadStreamLineWithCancellationAsync(reader, cts.Token, trace);
-                    trace.ObserveLine(line);
+                    var line = await ReadStreamLineWithCancellationAsync(reader, cts.Token, diagnostic);
+                    diagnostic.ObserveLine(line);
                     // A null line marks the end of the stream; blank lines and non-data fields
                     // such as comments are skipped.
                     if (line == null) break;

@@ -526,11 +526,11 @@ namespace EVNOVIO.Services
                     {
                         var shutdown = JsonConvert.DeserializeObject<JObject>(await FileIO.ReadTextAsync(shutdownFile).AsTask().ConfigureAwait(false),
                             new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-                        var knownApp = shutdown.Value<long?>("pid");
+                        var requestedPid = shutdown.Value<long?>("pid");
                         // A shutdown request counts only if it names this process id and is
                         // stamped at or after this process started. A file left over from an
                         // earlier run with a reused pid is ignored.
-                        if (knownApp == appProcessId && DateTimeOffset.TryParse(shutdown.Value<string>("time"), out var shutdownTime) && shutdownTime >= _lifetimeStartedUtc)
+                        if (requestedPid == appProcessId && DateTimeOffset.TryParse(shutdown.Value<string>("time"), out var shutdownTime) && shutdownTime >= _lifetimeStartedUtc)
                         {
                             // From here the publish below reports closed=true, so the helper sees
                             // the shutdown acknowledged before the app exits.

@@ -417,8 +417,8 @@ namespace EVNOVIO.Services
 
             // The head is 16,000 characters and the tail is 48,000 − 16,000 = 32,000, so recent
             // context gets the larger share.
-            int head = MaxTranscriptChars - 16_000;
-            return result.Substring(0, 16_000) + "\n…（中间内容过长已省略）…\n" + result.Substring(result.Length - head);
+            int tailLength = MaxTranscriptChars - 16_000;
+            return result.Substring(0, 16_000) + "\n…（中间内容过长已省略）…\n" + result.Substring(result.Length - tailLength);
         }
 
         private static string BuildFallbackSummary(string previousSummary, List<ChatMessage> older)

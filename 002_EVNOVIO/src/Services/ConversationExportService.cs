@@ -54,8 +54,8 @@ namespace EVNOVIO.Services
 
             // A 401 or 403 triggers exactly one refresh and one retry; if that retry is refused
             // again, Content stays null and the generic message below is thrown.
-            var firstAttempt = await SendOfficialExportRequestAsync(sessionId, asJson, token);
-            if (firstAttempt.Unauthorized)
+            var attempt = await SendOfficialExportRequestAsync(sessionId, asJson, token);
+            if (attempt.Unauthorized)
             {
                 var refreshed = await AuthService.Instance.TryRefreshAuthenticationAsync();
                 if (refreshed)
@@ -63,19 +63,19 @@ namespace EVNOVIO.Services
                     token = ServerConfig.GetToken();
                     if (!string.IsNullOrWhiteSpace(token))
                     {
-                        firstAttempt = await SendOfficialExportRequestAsync(sessionId, asJson, token);
+                        attempt = await SendOfficialExportRequestAsync(sessionId, asJson, token);
                     }
                 }
             }
 
             // An empty body counts as failure even on a 2xx response, so a blank file is never
             // written.
-            if (string.IsNullOrWhiteSpace(firstAttempt.Content))
+            if (string.IsNullOrWhiteSpace(attempt.Content))
             {
-                throw new InvalidOperationException(firstAttempt.ErrorMessage ?? "无法从服务器导出对话，请稍后重试。");
+                throw new InvalidOperationException(attempt.ErrorMessage ?? "无法从服务器导出对话，请稍后重试。");
             }
 
-            await WriteTextAsync(file, firstAttempt.Content);
+            await WriteTextAsync(file, attempt.Content);
         }
 
         public static async Task<ConversationExportResult> ExportThirdPartyJsonAsync(

@@ -373,8 +373,8 @@ namespace EVNOVIO.Services
             // The cache key includes the signature server URL with every non-alphanumeric
             // character replaced by '_', so keys fetched from different servers never mix under
             // the same id.
-            var host = new string(ServerConfig.GetCrfSignatureServerUrl().Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
-            return PublicKeyCachePrefix + host + "_" + keyId;
+            var sanitizedServerUrl = new string(ServerConfig.GetCrfSignatureServerUrl().Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
+            return PublicKeyCachePrefix + sanitizedServerUrl + "_" + keyId;
         }
 
         private static bool IsValidPublicKey(string der)

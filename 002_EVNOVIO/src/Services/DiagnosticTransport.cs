@@ -17,8 +17,8 @@ namespace EVNOVIO.Services
         {
             // Reuses the trace attached to the request by SendAsync, so operation and client ids
             // carry over to the response log.
-            var request = response?.RequestMessage != null && response.RequestMessage.Properties.TryGetValue("lorlevel.diagnostic-trace", out var value) ? value as DiagnosticTrace : null;
-            var trace = request ?? new DiagnosticTrace { OperationId = operationId };
+            var attachedTrace = response?.RequestMessage != null && response.RequestMessage.Properties.TryGetValue("lorlevel.diagnostic-trace", out var value) ? value as DiagnosticTrace : null;
+            var trace = attachedTrace ?? new DiagnosticTrace { OperationId = operationId };
             if (response != null)
             {
                 // Server ids are overwritten on every call and set to null when the header is

@@ -172,7 +172,7 @@ namespace EVNOVIO.Services
                 }
 
                 // 4) 按行/单元格串联，单元格之间以制表符分隔
-                var sinks = new StringBuilder();
+                var sb = new StringBuilder();
 
                 for (int i = 0; i < sheetFiles.Count; i++)
                 {
@@ -180,7 +180,7 @@ namespace EVNOVIO.Services
                     var entry = zip.GetEntry(sheetFiles[i]);
                     if (entry == null) continue;
 
-                    sinks.AppendLine($"【工作表：{(i < sheetNames.Count ? sheetNames[i] : $"Sheet{i + 1}")}】");
+                    sb.AppendLine($"【工作表：{(i < sheetNames.Count ? sheetNames[i] : $"Sheet{i + 1}")}】");
                     using (var s = entry.Open())
                     {
                         var doc = LoadXml(s);
@@ -199,11 +199,11 @@ namespace EVNOVIO.Services
                                 cols.RemoveAt(cols.Count - 1);
 
                             if (cols.Count > 0)
-                                sinks.AppendLine(string.Join("\t", cols));
+                                sb.AppendLine(string.Join("\t", cols));
                         }
                     }
                 }
-                return sinks.ToString();
+                return sb.ToString();
             }
         }
 

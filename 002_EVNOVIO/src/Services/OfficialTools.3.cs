@@ -30,7 +30,7 @@ namespace EVNOVIO.Services
                     case "create_artifact": return await CreateArtifactAsync(args, workingFolder, cancellationToken);
                     case "sandbox_exec": return await RunScriptAsync(workingFolder, args, cancellationToken);
                     case "list_files": return await ListFolderAsync(args, workingFolder);
-                    case "write_file": return await writeTextToRealAsync(args, workingFolder, cancellationToken);
+                    case "write_file": return await WriteTextFileAsync(args, workingFolder, cancellationToken);
                     case "copy_file": return await CopyFileAsync(args, workingFolder);
                     case "move_file": return await MoveFileAsync(args, workingFolder);
                     case "delete_file": return await DeleteFileAsync(args, workingFolder, cancellationToken);

@@ -120,7 +120,7 @@ namespace EVNOVIO.Services
                     }
                     // This is the largest row index among the existing cells, or 0 on an empty
                     // sheet. Charts without a position start two rows below it, at column 0.
-                    int end = usedCells.Count == 0 ? 0 : usedCells.Max(u => u.Item2);
+                    int lastUsedRow = usedCells.Count == 0 ? 0 : usedCells.Max(u => u.Item2);
 
                     var occupied = new List<Tuple<int, int, int, int>>();
 
@@ -197,7 +197,7 @@ namespace EVNOVIO.Services
                         else
                         {
                             colStart = 0;
-                            rowStart = end + 2;
+                            rowStart = lastUsedRow + 2;
                         }
                         // 平移直到不与数据区及已有图表重叠。
                         for (int guard = 0; guard < 80 && OverlapsData(usedCells, occupied, colStart, rowStart, spanW, spanH); guard++)

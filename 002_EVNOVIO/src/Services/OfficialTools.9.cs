@@ -18,7 +18,7 @@ namespace EVNOVIO.Services
         /// 写入文本文件的公共实现。
         /// 目标在工作文件夹内时先走无提权路径；否则或写入失败时，再走 UAC 提权。
         /// </summary>
-        private static async Task<string> writeTextToRealAsync(
+        private static async Task<string> WriteTextFileAsync(
             JObject args, StorageFolder workingFolder, CancellationToken cancellationToken)
         {
             string filePath = Value(args, "file_id");

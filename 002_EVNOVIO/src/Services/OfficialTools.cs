@@ -468,9 +468,9 @@ namespace EVNOVIO.Services
                     using (var input = new MemoryStream(relsBytes))
                         relsDoc = XDocument.Load(input);
                     XNamespace rel = "http://schemas.openxmlformats.org/package/2006/relationships";
-                    var rel2 = relsDoc.Root?.Elements(rel + "Relationship")
+                    var relationship = relsDoc.Root?.Elements(rel + "Relationship")
                         .FirstOrDefault(e => (string?)e.Attribute("Id") == rId);
-                    targetPath = (string?)rel2?.Attribute("Target");
+                    targetPath = (string?)relationship?.Attribute("Target");
                 }
                 catch { return null; }
             }

@@ -194,8 +194,8 @@ namespace EVNOVIO.Services
         {
             if (!Models.ServerConfig.GetPetEnabled())
                 return;
-            var prefs = Models.ServerConfig.GetPetChatterFrequency();
-            if (prefs == "off")
+            var frequency = Models.ServerConfig.GetPetChatterFrequency();
+            if (frequency == "off")
                 return;
             // Fire-and-forget: if the request fails or returns no text, no greeting is shown and
             // nothing is retried.
@@ -206,8 +206,8 @@ namespace EVNOVIO.Services
         {
             try
             {
-                var prefs = Models.ServerConfig.GetPetChatterFrequency();
-                if (prefs == "off" || !Models.ServerConfig.GetPetEnabled())
+                var frequency = Models.ServerConfig.GetPetChatterFrequency();
+                if (frequency == "off" || !Models.ServerConfig.GetPetEnabled())
                     return;
                 // Due times are not pushed back while quiet; once streaming or typing ends, any
                 // overdue line fires on the next tick.
@@ -217,8 +217,8 @@ namespace EVNOVIO.Services
                 var now = DateTime.UtcNow;
                 // "both" enables both sources; any value other than "local", "ai", "both" or "off"
                 // makes ticks do nothing.
-                var wantLocal = prefs == "local" || prefs == "both";
-                var wantAi = prefs == "ai" || prefs == "both";
+                var wantLocal = frequency == "local" || frequency == "both";
+                var wantAi = frequency == "ai" || frequency == "both";
 
                 if (wantLocal && now >= _nextLocalUtc)
                 {

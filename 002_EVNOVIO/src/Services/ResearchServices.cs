@@ -116,11 +116,11 @@ namespace EVNOVIO.Services
             var cachedUsers = cached.Where(m => m != null && string.Equals(m.Role, "user", StringComparison.OrdinalIgnoreCase)).ToList();
             // Counts only non-null messages whose role is "user" in any casing; the assistant
             // messages between them do not affect the pairing.
-            var records = incomingUsers.Count == cachedUsers.Count;
-            // Recomputed per pair: records stays true only if both lists hold the same number of
+            var sameUserSequence = incomingUsers.Count == cachedUsers.Count;
+            // Recomputed per pair: sameUserSequence stays true only if both lists hold the same number of
             // user messages with identical content in the same order; the first mismatch ends the
             // loop and leaves it false.
-            for (var i = 0; records && i < incomingUsers.Count; i++) records = string.Equals(incomingUsers[i].Content, cachedUsers[i].Content, StringComparison.Ordinal);
+            for (var i = 0; sameUserSequence && i < incomingUsers.Count; i++) sameUserSequence = string.Equals(incomingUsers[i].Content, cachedUsers[i].Content, StringComparison.Ordinal);
             foreach (var message in incomingUsers)
             {
                 ChatMessage cachedMessage = null;
@@ -129,7 +129,7 @@ namespace EVNOVIO.Services
                 if (!string.IsNullOrEmpty(message.Id)) cachedMessage = cachedUsers.FirstOrDefault(m => !string.IsNullOrEmpty(m.Id) && string.Equals(m.Id, message.Id, StringComparison.Ordinal) && string.Equals(m.Content, message.Content, StringComparison.Ordinal));
                 // Only a unique same-content pair in an identical ordered user
                 // sequence joins when one/both IDs are absent.
-                if (cachedMessage is null && records && incomingUsers.Count(m => string.Equals(m.Content, message.Content, StringComparison.Ordinal)) == 1 && cachedUsers.Count(m => string.Equals(m.Content, message.Content, StringComparison.Ordinal)) == 1)
+                if (cachedMessage is null && sameUserSequence && incomingUsers.Count(m => string.Equals(m.Content, message.Content, StringComparison.Ordinal)) == 1 && cachedUsers.Count(m => string.Equals(m.Content, message.Content, StringComparison.Ordinal)) == 1)
                 {
                     var index = incomingUsers.IndexOf(message);
                     var candidate = cachedUsers[index];

@@ -74,14 +74,14 @@ namespace EVNOVIO.Services
 
         private async Task RestoreStoredStateAsync()
         {
-            bool e = ServerConfig.GetSelectionExplainEnabled();
-            bool t = ServerConfig.GetSelectionTranslateEnabled();
+            bool explainEnabled = ServerConfig.GetSelectionExplainEnabled();
+            bool translateEnabled = ServerConfig.GetSelectionTranslateEnabled();
             // When both features are off, nothing is pushed to the helper at startup.
-            if (!e && !t) return;
+            if (!explainEnabled && !translateEnabled) return;
             try
             {
                 CommandBridgeService.SelectionFeatureStateResult result =
-                    await CommandBridgeService.Instance.SetSelectionStateAsync(e, t, CancellationToken.None);
+                    await CommandBridgeService.Instance.SetSelectionStateAsync(explainEnabled, translateEnabled, CancellationToken.None);
                 // The values the helper reports are stored, which may differ from the values
                 // requested.
                 if (result.Success)

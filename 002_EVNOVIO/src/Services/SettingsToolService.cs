@@ -134,9 +134,9 @@ namespace EVNOVIO.Services
                             var fresh = new Dictionary<string, JObject>(StringComparer.OrdinalIgnoreCase);
                             foreach (var prop in items)
                             {
-                                if (prop.Value is JObject og)
+                                if (prop.Value is JObject entry)
                                 {
-                                    fresh[prop.Key] = og;
+                                    fresh[prop.Key] = entry;
                                 }
                             }
                             _registry = fresh;
@@ -176,9 +176,9 @@ namespace EVNOVIO.Services
                 var fresh = new Dictionary<string, JObject>(StringComparer.OrdinalIgnoreCase);
                 foreach (var prop in items)
                 {
-                    if (prop.Value is JObject og)
+                    if (prop.Value is JObject entry)
                     {
-                        fresh[prop.Key] = og;
+                        fresh[prop.Key] = entry;
                     }
                 }
                 _registry = fresh;
@@ -925,8 +925,8 @@ namespace EVNOVIO.Services
                 {
                     return Json(new { success = false, error_code = "INVALID_ARGS", error = "custom_api 需要 {\"action\":\"add|remove\",...}" });
                 }
-                var lsub = o.Value<string>("action").ToLowerInvariant();
-                if (lsub == "add")
+                var subAction = o.Value<string>("action").ToLowerInvariant();
+                if (subAction == "add")
                 {
                     // Both camelCase and snake_case keys are accepted; camelCase wins when both
                     // are present.
@@ -948,7 +948,7 @@ namespace EVNOVIO.Services
                     var msg = $"已新增自定义 API：{displayName}（当前共 {count} 个）";
                     return Json(new { success = true, name, action = "set", value = count, old_value = $"added:{newId}", confirmed = $"added:{newId}", permission_check_needed = true, available_options = msg, message = msg });
                 }
-                if (lsub == "remove")
+                if (subAction == "remove")
                 {
                     var id = o.Value<string>("id") ?? String.Empty;
                     if (string.IsNullOrWhiteSpace(id))

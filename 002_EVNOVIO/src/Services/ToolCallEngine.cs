@@ -1008,10 +1008,10 @@ namespace EVNOVIO.Services
                 // evnovio_setting 是 App 内置配置工具，不需要工作目录
                 if (string.Equals(name, "evnovio_setting", System.StringComparison.OrdinalIgnoreCase))
                 {
-                    string settingsResult0 = await OfficialTools.ExecuteAsync(name, args, null, cancellationToken).ConfigureAwait(false);
-                    bool settingsFailed0 = settingsResult0.Contains("\"success\":false");
-                    _progressCallback?.Invoke(settingsFailed0 ? "error" : "result", name, SummarizeArgs(name, args), argsJson, settingsResult0);
-                    return settingsResult0;
+                    string settingResult = await OfficialTools.ExecuteAsync(name, args, null, cancellationToken).ConfigureAwait(false);
+                    bool settingFailed = settingResult.Contains("\"success\":false");
+                    _progressCallback?.Invoke(settingFailed ? "error" : "result", name, SummarizeArgs(name, args), argsJson, settingResult);
+                    return settingResult;
                 }
 
                 // 其余工具均需工作目录（通过 AI 来源配置）；未设置则提示 set_working_directory
