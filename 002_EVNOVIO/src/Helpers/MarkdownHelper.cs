@@ -1195,7 +1195,7 @@ namespace EVNOVIO.Helpers
                 }
             }
 
-            var scrollViewer = new ScrollViewer
+            return new ScrollViewer
             {
                 Content = grid,
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
@@ -1204,8 +1204,6 @@ namespace EVNOVIO.Helpers
                 VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
                 VerticalScrollMode = ScrollMode.Disabled
             };
-
-            return scrollViewer;
         }
 
         private static FrameworkElement CreateHorizontalRule()

@@ -1547,15 +1547,13 @@ namespace EVNOVIO.Services
                 ? Windows.UI.Color.FromArgb(0xFF, 0x20, 0x20, 0x20)
                 : Windows.UI.Color.FromArgb(0xFF, 0xF3, 0xF3, 0xF3);
 
-            var acrylic = new Windows.UI.Xaml.Media.AcrylicBrush
+            return new Windows.UI.Xaml.Media.AcrylicBrush
             {
                 BackgroundSource = Windows.UI.Xaml.Media.AcrylicBackgroundSource.HostBackdrop,
                 FallbackColor = baseColor,
                 TintColor = baseColor,
                 TintOpacity = 1.0 - Models.ServerConfig.GetSidebarAcrylicTransparency()
             };
-
-            return acrylic;
         }
 
         private static void ApplyHeaderSurface(FrameworkElement header)
@@ -1633,8 +1631,7 @@ namespace EVNOVIO.Services
             Brush customBrush;
             if (TryGetBrush(out customBrush))
             {
-                Brush targetBrush = IsRootPage(page) ? customBrush : TransparentBrush;
-                page.Background = targetBrush;
+                page.Background = IsRootPage(page) ? customBrush : TransparentBrush;
                 state.Applied = true;
                 return;
             }

@@ -70,10 +70,9 @@ namespace EVNOVIO.Services
                 }
                 var researchFields = ResearchOptions.RequestFields(effectiveModel, researchOptions);
                 var latestUserMessage = GetLatestUserMessage(messages);
-                var basePrompt = await BaselinePromptService.Instance
+                var systemPrompt = await BaselinePromptService.Instance
                     .BuildPromptAsync(effectiveModel, latestUserMessage, includeMemory: !temporaryChat, cancellationToken)
                     .ConfigureAwait(false);
-                var systemPrompt = basePrompt;
                 var requestMessages = new List<ChatMessage>(messages ?? new List<ChatMessage>());
                 var hasWorkingDirectory = await LocalComputerService.Instance
                     .TryGetWorkingDirectoryAsync(sessionId ?? string.Empty) != null;

@@ -22,11 +22,8 @@ namespace EVNOVIO.Services
             await _messageCacheLock.WaitAsync();
             try
             {
-                var messagesToSave = messages;
                 var cachedMessages = await ReadSessionMessagesCacheCoreAsync(sessionId);
-                // messagesToSave is the same list instance as messages, so whatever MergeHistory
-                // does to it is exactly what gets serialized below.
-                ResearchHistoryPolicy.MergeHistory(messagesToSave, cachedMessages);
+                ResearchHistoryPolicy.MergeHistory(messages, cachedMessages);
                 var folder = await GetSessionMessagesCacheFolderAsync(createIfMissing: true);
                 // This return still runs the finally block, so the lock is released even when no
                 // folder is available.

@@ -218,7 +218,7 @@ namespace EVNOVIO.Services
                     return null;
 
                 var properties = await file.GetBasicPropertiesAsync();
-                if (properties.Size == 0 || properties.Size > (ulong)MaximumGeneratedImageSize)
+                if (properties.Size == 0 || properties.Size > MaximumGeneratedImageSize)
                 {
                     await file.DeleteAsync(StorageDeleteOption.PermanentDelete);
                     return null;

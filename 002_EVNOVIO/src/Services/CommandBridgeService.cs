@@ -818,8 +818,7 @@ namespace EVNOVIO.Services
                             "[IO.File]::WriteAllBytes($p, [IO.File]::ReadAllBytes(" + ToPowerShellStringExpression(stageFile.Path) + ")); " +
                             "Write-Output 'OK' " +
                         "} catch { Write-Error $_.Exception.Message; exit 1 }";
-                    string result = await RunElevatedPowerShellAsync(script, cancellationToken).ConfigureAwait(false);
-                    return result;
+                    return await RunElevatedPowerShellAsync(script, cancellationToken).ConfigureAwait(false);
                 }
                 finally
                 {

@@ -113,7 +113,7 @@ namespace EVNOVIO.Services
             {
                 if (m == null) continue;
                 chars += 20;
-                chars += ((string)m.Value<string>("content") ?? string.Empty).Length;
+                chars += (m.Value<string>("content") ?? string.Empty).Length;
                 if (m["tool_calls"] is JArray toolCalls)
                 {
                     foreach (JToken tc in toolCalls)
@@ -433,7 +433,7 @@ namespace EVNOVIO.Services
             // Up to 28 messages are all used. Beyond that, the first 8 and the last 20 are used,
             // for example 8 + 20 out of 50.
             IEnumerable<ChatMessage> picks = older.Count <= 28
-                ? (IEnumerable<ChatMessage>)older
+                ? older
                 : older.Take(8).Concat(older.Skip(older.Count - 20));
 
             foreach (ChatMessage m in picks)

@@ -197,8 +197,7 @@ namespace EVNOVIO.Services
                     {
                         try
                         {
-                            string content = await ReadContentAsync(output);
-                            jobj["content"] = content;
+                            jobj["content"] = await ReadContentAsync(output);
                         }
                         catch
                         {

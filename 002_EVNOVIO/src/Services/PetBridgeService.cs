@@ -265,8 +265,7 @@ namespace EVNOVIO.Services
                 }
 
                 // 点击动作必须运行在 UI 主线程
-                var capturedAction = action;
-                _ = LogAsync("宠物点击动作开始执行：action=" + capturedAction);
+                _ = LogAsync("宠物点击动作开始执行：action=" + action);
                 // Dispatched without awaiting. ProcessRequestAsync returns, and the request file
                 // is deleted, as soon as the work is queued, not when the action finishes. The
                 // per-file timeout therefore does not cover the action itself.
@@ -275,12 +274,12 @@ namespace EVNOVIO.Services
                     {
                         try
                         {
-                            await ExecuteActionAsync(capturedAction);
-                            _ = LogAsync("宠物点击动作执行完成：action=" + capturedAction);
+                            await ExecuteActionAsync(action);
+                            _ = LogAsync("宠物点击动作执行完成：action=" + action);
                         }
                         catch (Exception ex)
                         {
-                            _ = LogAsync("宠物点击动作执行异常：action=" + capturedAction + "，" + ex.Message);
+                            _ = LogAsync("宠物点击动作执行异常：action=" + action + "，" + ex.Message);
                         }
                     });
             }

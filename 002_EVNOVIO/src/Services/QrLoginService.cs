@@ -39,7 +39,7 @@ namespace EVNOVIO.Services {
             code = null;
             // Whitespace, control characters and text over 512 characters are rejected before any
             // URI parsing.
-            if (string.IsNullOrWhiteSpace(text) || text.Length > 512 || text.Any(c => (int)c <= 32 || (int)c == 127)) return false;
+            if (string.IsNullOrWhiteSpace(text) || text.Length > 512 || text.Any(c => c <= 32 || c == 127)) return false;
             Uri uri, serverUri; if (!Uri.TryCreate(text, UriKind.Absolute, out uri) || !Uri.TryCreate(server, UriKind.Absolute, out serverUri)) return false;
             // Both URIs must use https, and the code may carry no user info or query string.
             if (uri.Scheme != "https" || serverUri.Scheme != "https" || !string.IsNullOrEmpty(uri.UserInfo) || !string.IsNullOrEmpty(uri.Query)) return false;

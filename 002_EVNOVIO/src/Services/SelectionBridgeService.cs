@@ -358,7 +358,7 @@ namespace EVNOVIO.Services
                 // Only explain requests stream partial content. Translate requests pass a null
                 // callback and never produce .partial.json files.
                 Action<string> partialCallback = isTranslate
-                    ? (Action<string>) null
+                    ? null
                     : new Action<string>(partial =>
                     {
                         _partialContents[id] = partial;

@@ -1310,7 +1310,7 @@ namespace EVNOVIO.Services
                 case "sandbox_exec": return "sandbox_exec:" + Value(args, "elevated") + ":" + Value(args, "script");
                 case "insert_image": return "insert_image:" + Value(args, "file_id");
                 case "update_sheet": return "update_sheet:" + Value(args, "file_id");
-                case "run_command": string command = Value(args, "command"); return "run_command:" + command;
+                case "run_command": return "run_command:" + Value(args, "command");
                 default: return name;
             }
         }
