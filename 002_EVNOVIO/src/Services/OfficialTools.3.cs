@@ -67,9 +67,8 @@ namespace EVNOVIO.Services
             try
             {
                 var props = await file.GetBasicPropertiesAsync();
-                // 10485760 bytes is 10 × 1024 × 1024, so a file of exactly 10 MiB is still
-                // accepted.
-                if (props.Size > 10485760UL) return Json(new { success = false, error_code = "FILE_TOO_LARGE", message = "文件超过 10MB 限制" });
+                // A file of exactly 10 MiB is still accepted.
+                if (props.Size > MaximumFileSize) return Json(new { success = false, error_code = "FILE_TOO_LARGE", message = "文件超过 10MB 限制" });
                 string ext = GetExtension(file.Name);
                 int replaced;
                 switch (ext)

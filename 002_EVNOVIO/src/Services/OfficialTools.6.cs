@@ -19,9 +19,8 @@ namespace EVNOVIO.Services
         private static async Task<string> ReadContentAsync(StorageFile file)
         {
             var basic = await file.GetBasicPropertiesAsync();
-            // 10485760 is 10 × 1024 × 1024. The size is checked before any extraction or read is
-            // started.
-            if (basic.Size > 10485760)
+            // The size is checked before any extraction or read is started.
+            if (basic.Size > MaximumFileSize)
             {
                 throw new InvalidDataException("文件超过 10MB 限制");
             }

@@ -35,7 +35,7 @@ namespace EVNOVIO.Services
                 var size = (await file.GetBasicPropertiesAsync()).Size;
                 // The limit is 10 MiB (10,485,760 bytes); the whole package is held in memory,
                 // first as the raw bytes and then as unpacked entries.
-                if (size > 10u * 1024 * 1024)
+                if (size > MaximumFileSize)
                     return Json(new { success = false, error = "FILE_TOO_LARGE", hint = "文件超过 10MB 限制" });
 
                 byte[] bytes;
