@@ -141,8 +141,8 @@ namespace EVNOVIO.Services
             try
             {
                 var props = await file.GetBasicPropertiesAsync();
-                // The size limit is checked before any network work. With a limit of 10485760
-                // bytes the message says 10 MB; the integer division rounds partial megabytes
+                // The size limit is checked before any network work. With the limit of 20971520
+                // bytes the message says 20 MB; the integer division rounds partial megabytes
                 // down.
                 if (props.Size > MaximumUploadSize)
                 {

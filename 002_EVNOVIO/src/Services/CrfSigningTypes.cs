@@ -1,7 +1,7 @@
 namespace EVNOVIO.Services
 {
     /// <summary>
-    /// Outcome of exporting a case report form; IsSigned records whether the export carries a
+    /// Outcome of exporting a conversation as a .crf file; IsSigned records whether the export carries a
     /// signature.
     /// </summary>
     public sealed class CrfExportResult
@@ -10,7 +10,7 @@ namespace EVNOVIO.Services
     }
 
     /// <summary>
-    /// Result of checking a form's signature: status, the key identifier and its timestamp.
+    /// Result of checking a .crf file's signature: status, the key identifier and its timestamp.
     /// </summary>
     internal sealed class CrfSignatureVerificationResult
     {

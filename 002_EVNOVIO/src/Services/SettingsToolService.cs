@@ -17,7 +17,7 @@ using Windows.Storage;
 namespace EVNOVIO.Services
 {
     /// <summary>
-    /// evnovio_settings 工具的执行后端。
+    /// evnovio_setting 工具的执行后端。
     ///
     /// 目录（registry）从服务器接口 /api/evnovio/settings-registry 拉取并缓存
     /// （本地 LocalSettings 一份，进程内一份）。每条带 type / desc / desktop / mobile，
@@ -964,7 +964,7 @@ namespace EVNOVIO.Services
                 return Json(new { success = false, error_code = "INVALID_ARGS", error = "action 仅支持 add / remove" });
             }
 
-            // 未实现的 list 改为报错
+            // 未实现的 list 返回错误
             return Json(new { success = false, error_code = "SETTING_NOT_IMPLEMENTED", error = $"暂不支持该列表：{name}" });
         }
 
@@ -996,7 +996,7 @@ namespace EVNOVIO.Services
                 }));
             }
 
-            // 未实现的 list 改为报错
+            // 未实现的 list 返回错误
             return Task.FromResult(Json(new { success = false, error_code = "SETTING_NOT_IMPLEMENTED", error = $"暂不支持该列表：{name}" }));
         }
 

@@ -18,7 +18,7 @@ namespace EVNOVIO.Services
     /// </summary>
     internal sealed class ToolCallEngine
     {
-        // 提高上限以支持多文件操作（读/改多个文件容易超 20 步）；连续相同调用会被下面的重复检测拦截。
+        // 上限较高以支持多文件操作（读/改多个文件常需几十步）；连续相同调用会被下面的重复检测拦截。
         private const int MaxTurns = 200;
         // 连续相同工具调用达到该次数则终止循环，防止模型陷入重复循环空耗。
         private const int MaxRepeatedIdenticalTurns = 10;
@@ -1479,7 +1479,7 @@ namespace EVNOVIO.Services
                 || string.Equals(name, "sandbox_exec", StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>移动端工具被触发时的哨兵返回值：提示 ConversationEngine 终止本次回复。</summary>
+        /// <summary>移动端工具被触发时的哨兵返回值：提示 RunAsync 终止本次回复。</summary>
         private const string UnsupportedMobileStopMarker = "__MOBILE_UNSUPPORTED_STOP__";
 
         /// <summary>
