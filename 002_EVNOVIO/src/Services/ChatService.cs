@@ -92,7 +92,7 @@ namespace EVNOVIO.Services
         private const string SessionsCacheKeyPrefix = "LORLEVEL_SessionsCache_";
         private const string LegacySessionsCacheKey = "LORLEVEL_SessionsCache";
 
-        // UploadSingleFileReportedAsync (ChatService.11.cs) does this job with the program's own upload
+        // UploadSingleFileReportedAsync (ChatService.LocalContextAndUpload.cs) does this job with the program's own upload
         // types (the server's {file} answer, the 20 MB cap, the account scope).
         public Task<UploadResult> UploadFileAsync(StorageFile file, CancellationToken cancellationToken = default)
             => UploadSingleFileReportedAsync(file, cancellationToken);
@@ -712,7 +712,7 @@ namespace EVNOVIO.Services
         }
 
         // ── SendMessageAsync: SSE 流式接收 ──
-        // StartStreamAsync (ChatService.10.cs) does this job.
+        // StartStreamAsync (ChatService.StartStream.cs) does this job.
         public Task SendMessageAsync(Guid streamId, string sessionId, List<ChatMessage> messages, string model = "auto", bool internetMode = false, bool temporaryChat = false, string quotedContent = null, string quotedRole = null, string workingDirectoryContext = null, ResearchOptions researchOptions = null)
             => StartStreamAsync(streamId, sessionId, messages, model, quotedContent, quotedRole, workingDirectoryContext, researchOptions, temporaryChat, internetMode);
 

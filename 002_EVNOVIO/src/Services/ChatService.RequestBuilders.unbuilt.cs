@@ -1,6 +1,6 @@
-// Kept out of the build (EVNOVIO.csproj): members of ChatService.3.cs moved here unchanged, because another
+// Kept out of the build (EVNOVIO.csproj): members of ChatService.RequestBuilders.cs moved here unchanged, because another
 // member does their job or their body was written for classes this program lacks (a stand-in
-// in ChatService.3.cs then says so). The README lists each.
+// in ChatService.RequestBuilders.cs then says so). The README lists each.
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;

@@ -1,4 +1,4 @@
-// Kept out of the build (EVNOVIO.csproj): members of ChatPage.15.xaml.cs moved here unchanged, because another
+// Kept out of the build (EVNOVIO.csproj): members of ChatPage.SessionRestore.xaml.cs moved here unchanged, because another
 // member does their job or their body was written for classes this program lacks. The README
 // lists each.
 using System;

@@ -1,6 +1,6 @@
-// Kept out of the build (EVNOVIO.csproj): members of ChatService.8.cs moved here unchanged, because another
+// Kept out of the build (EVNOVIO.csproj): members of ChatService.MessageCache.cs moved here unchanged, because another
 // member does their job or their body was written for classes this program lacks (a stand-in
-// in ChatService.8.cs then says so). The README lists each.
+// in ChatService.MessageCache.cs then says so). The README lists each.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

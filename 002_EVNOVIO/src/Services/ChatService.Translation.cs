@@ -359,7 +359,7 @@ namespace EVNOVIO.Services
             return fileName.Trim();
         }
 
-        // ExplainSelectionAsync (ChatService.6.cs) does this job against the server's selection
+        // ExplainSelectionAsync (ChatService.SelectionExplanation.cs) does this job against the server's selection
         // explanation stream, with its errors in Message as the callers read them.
         public Task<SelectionExplanationResult> GetSelectionExplanationAsync(string selectedText, string context, string sessionId = null, Action<string> onPartial = null)
             => ExplainSelectionAsync(selectedText, context, sessionId, onPartial);
