@@ -4,7 +4,7 @@ namespace EVNOVIO.Views
 {
     public sealed partial class ChatPage : global::Windows.UI.Xaml.Controls.Page, global::Windows.UI.Xaml.Markup.IComponentConnector, global::Windows.UI.Xaml.Markup.IComponentConnector2
     {
-        private sealed partial class gi
+        private sealed partial class StreamEventScope
         {
             /// <summary>
             /// Adds or refreshes one collapsible row in the stream activity panel for the current
@@ -16,7 +16,7 @@ namespace EVNOVIO.Views
                 // A stale callback from an earlier stream, or one that arrives after leaving the
                 // page, must not touch the panel. The stream id check drops events whose stream is
                 // no longer the active one.
-                if (bid._isNavigatedAway || streamId != bid._activeStreamId || bid._streamActivityPanel == null)
+                if (page._isNavigatedAway || streamId != page._activeStreamId || page._streamActivityPanel == null)
                 {
                     return;
                 }
@@ -28,11 +28,11 @@ namespace EVNOVIO.Views
                 string rowKey = ((chatEvent.Type == "stream_warning") ? "warning" : string.Concat(chatEvent.ToolCallId ?? chatEvent.RequestId ?? "", ":", chatEvent.Tool ?? "tool"));
                 global::System.Tuple<global::Windows.UI.Xaml.Controls.TextBlock, global::Windows.UI.Xaml.Controls.TextBlock> row;
                 string detailText;
-                if (!bid._streamToolRows.TryGetValue(rowKey, out row))
+                if (!page._streamToolRows.TryGetValue(rowKey, out row))
                 {
                     // Caps the panel at 64 rows. Once full, events for new keys are dropped
                     // silently, while existing rows keep updating.
-                    if (bid._streamToolRows.Count >= 64)
+                    if (page._streamToolRows.Count >= 64)
                     {
                         return;
                     }
@@ -60,7 +60,7 @@ namespace EVNOVIO.Views
                     stackPanel = new global::Windows.UI.Xaml.Controls.StackPanel();
                     stackPanel.Children.Add(button2);
                     stackPanel.Children.Add(detail);
-                    global::Windows.UI.Xaml.Controls.UIElementCollection children = bid._streamActivityPanel.Children;
+                    global::Windows.UI.Xaml.Controls.UIElementCollection children = page._streamActivityPanel.Children;
                     global::Windows.UI.Xaml.Controls.Border border = new global::Windows.UI.Xaml.Controls.Border();
                     border.Child = stackPanel;
                     border.Padding = new global::Windows.UI.Xaml.Thickness(8.0);
@@ -69,7 +69,7 @@ namespace EVNOVIO.Views
                     border.Background = global::EVNOVIO.Views.ChatPage.GetThemeBrush("SystemControlBackgroundBaseLowBrush", global::Windows.UI.Colors.Transparent);
                     children.Add(border);
                     row = global::System.Tuple.Create<global::Windows.UI.Xaml.Controls.TextBlock, global::Windows.UI.Xaml.Controls.TextBlock>(title, detail);
-                    bid._streamToolRows.Add(rowKey, row);
+                    page._streamToolRows.Add(rowKey, row);
                 }
                 // Title and detail text are rewritten on every event, whether the row is new or
                 // not. The status falls back to the event type when Status is null.
@@ -90,7 +90,7 @@ namespace EVNOVIO.Views
 
             public string toolDetail;
 
-            public global::EVNOVIO.Views.ChatPage.gi eventScope;
+            public global::EVNOVIO.Views.ChatPage.StreamEventScope eventScope;
 
             /// <summary>
             /// Mirrors the latest tool event into the single thinking status line. Statuses other
@@ -100,7 +100,7 @@ namespace EVNOVIO.Views
             {
                 // Once the stream is finished, _thinkingStatusText is nulled, and a queued update
                 // then does nothing.
-                if (eventScope.bid._isNavigatedAway || eventScope.bid._thinkingStatusText == null)
+                if (eventScope.page._isNavigatedAway || eventScope.page._thinkingStatusText == null)
                 {
                     return;
                 }
@@ -109,18 +109,18 @@ namespace EVNOVIO.Views
                     // With no detail the label ends in "...", giving for example "Search...".
                     // Otherwise the detail follows after a space.
                     string text = global::EVNOVIO.Services.ChatPresentationPolicy.ToolLabel(toolName) + (string.IsNullOrEmpty(toolDetail) ? "..." : (" " + toolDetail));
-                    eventScope.bid._thinkingStatusText.Text = text;
-                    eventScope.bid.UpdateThinkingStatusCollapse(text);
+                    eventScope.page._thinkingStatusText.Text = text;
+                    eventScope.page.UpdateThinkingStatusCollapse(text);
                 }
                 else if (string.Equals(toolStatus, "result", global::System.StringComparison.OrdinalIgnoreCase))
                 {
-                    eventScope.bid._thinkingStatusText.Text = global::EVNOVIO.Services.ChatPresentationPolicy.ToolLabel(toolName) + "已完成";
-                    eventScope.bid.UpdateThinkingStatusCollapse(eventScope.bid._thinkingStatusText.Text);
+                    eventScope.page._thinkingStatusText.Text = global::EVNOVIO.Services.ChatPresentationPolicy.ToolLabel(toolName) + "已完成";
+                    eventScope.page.UpdateThinkingStatusCollapse(eventScope.page._thinkingStatusText.Text);
                 }
                 else if (string.Equals(toolStatus, "error", global::System.StringComparison.OrdinalIgnoreCase))
                 {
-                    eventScope.bid._thinkingStatusText.Text = global::EVNOVIO.Services.ChatPresentationPolicy.ToolLabel(toolName) + "未完成";
-                    eventScope.bid.UpdateThinkingStatusCollapse(eventScope.bid._thinkingStatusText.Text);
+                    eventScope.page._thinkingStatusText.Text = global::EVNOVIO.Services.ChatPresentationPolicy.ToolLabel(toolName) + "未完成";
+                    eventScope.page.UpdateThinkingStatusCollapse(eventScope.page._thinkingStatusText.Text);
                 }
             }
         }

@@ -131,7 +131,7 @@ namespace EVNOVIO.Views
                 });
             }
 
-            var eventScope = new gi { bid = this, streamId = streamId, chatEvent = chatEvent };
+            var eventScope = new StreamEventScope { page = this, streamId = streamId, chatEvent = chatEvent };
             if (chatEvent.Type == "tool_status" || chatEvent.Type == "tool" || chatEvent.Type == "tool_pending_client" || chatEvent.Type == "stream_warning")
             {
                 Dispatcher.RunAsync(CoreDispatcherPriority.Normal, eventScope.UpdateToolActivity);

@@ -138,9 +138,9 @@ namespace EVNOVIO.Views
         private static bool IsOcrAvailable => ApiInformation.IsTypePresent("Windows.Media.Ocr.OcrEngine");
 
         /// <summary>流式事件闭包：页面、流 id 与事件。</summary>
-        private sealed partial class gi
+        private sealed partial class StreamEventScope
         {
-            public ChatPage bid;
+            public ChatPage page;
 
             public Guid streamId;
 
