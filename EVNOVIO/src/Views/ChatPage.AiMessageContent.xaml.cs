@@ -336,7 +336,7 @@ namespace EVNOVIO.Views
                 Height = 32,
                 Padding = new Thickness(10, 0, 10, 0)
             };
-            downloadBtn.Click += PopulateAttachment_Click;
+            downloadBtn.Click += SaveAttachmentAs_Click;
             ToolTipService.SetToolTip(downloadBtn, "下载 " + fileName + " 到设备");
 
             var panel = new StackPanel

@@ -30,7 +30,7 @@ namespace EVNOVIO.Views
         /// from the server via a temporary cached download. The button shows progress and is
         /// restored in the finally block on every path.
         /// </summary>
-        private async void PopulateAttachment_Click(object sender, RoutedEventArgs e)
+        private async void SaveAttachmentAs_Click(object sender, RoutedEventArgs e)
         {
             var button = sender as Button;
             var attachment = (button?.Tag as ChatAttachment);

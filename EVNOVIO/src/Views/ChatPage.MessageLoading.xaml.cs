@@ -126,7 +126,7 @@ namespace EVNOVIO.Views
             var newAssistantMessageId = pendingAssistantMessageId;
             if (string.IsNullOrEmpty(newAssistantMessageId))
             {
-                newAssistantMessageId = await PersistAssistantMessageAsync(_sessionId, aiContent ?? string.Empty);
+                newAssistantMessageId = await FindAssistantMessageIdAsync(_sessionId, aiContent ?? string.Empty);
             }
 
             var marked = await ChatService.Instance.MarkMessageRegeneratedAsync(_sessionId, replyId, newAssistantMessageId);

@@ -118,7 +118,7 @@ namespace EVNOVIO.Views
                             && !CustomApiConfig.IsCustomModelId(_selectedModel))
                         {
                             var (resolvedUserMessageId, resolvedReplyMessageId) =
-                                await PersistUserMessageAsync(_sessionId, originalEditedContent);
+                                await FindUserMessageIdsAsync(_sessionId, originalEditedContent);
                             // Ids already known locally take precedence over resolved ones.
                             if (string.IsNullOrEmpty(originalUserMessageId))
                             {

@@ -181,7 +181,7 @@ namespace EVNOVIO.Views
         /// trimmed content equals aiContent, and returns its id. It returns null if no match turns
         /// up after the third try or any call throws. Worst case is about 1.5 s plus three fetches.
         /// </summary>
-        private async Task<string> PersistAssistantMessageAsync(string sessionId, string aiContent)
+        private async Task<string> FindAssistantMessageIdAsync(string sessionId, string aiContent)
         {
             try
             {
@@ -217,7 +217,7 @@ namespace EVNOVIO.Views
         /// reply. assistantId is null when the user message is last or is followed by another role,
         /// and both ids are null when nothing matches or a call throws.
         /// </summary>
-        private async Task<(string userId, string assistantId)> PersistUserMessageAsync(string sessionId, string originalContent)
+        private async Task<(string userId, string assistantId)> FindUserMessageIdsAsync(string sessionId, string originalContent)
         {
             try
             {

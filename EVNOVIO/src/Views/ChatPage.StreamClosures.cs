@@ -448,7 +448,7 @@ namespace EVNOVIO.Views
                 // non-temporary sessions after every stream.
                 if (!page._isCustomLocalChat && (reloadAfterStream || (global::EVNOVIO.Views.ChatPage.IsMobileDevice && !page._isTemporaryChat && !string.IsNullOrEmpty(page._sessionId))))
                 {
-                    page.ReloadSessionMessagesAfterStreamAsync(page._sessionId);
+                    page.ReloadSessionMessagesAfterStream(page._sessionId);
                 }
                 if (!string.IsNullOrEmpty(content))
                 {

@@ -390,7 +390,7 @@ namespace EVNOVIO.Views
             ShowModeSwitchHintWithoutNotification(message);
         }
 
-        private void ReloadSessionMessagesAfterStreamAsync(string sessionId)
+        private void ReloadSessionMessagesAfterStream(string sessionId)
         {
             new SessionReloadScope { page = this, sessionId = sessionId }.ReloadAfterDelay();
         }

@@ -213,7 +213,7 @@ namespace EVNOVIO.Views
         /// Fills the in-memory decoration caches for a session and redraws it when it is
         /// the current one. This never writes files and does not mutate any message.
         /// </summary>
-        private async Task WarmupPlayedSessionDecorationsAsync(string sessionId)
+        private async Task WarmupSessionDecorationsAsync(string sessionId)
         {
             // HashSet.Add returns false when this session is already warming, so concurrent calls
             // for the same session bail out instead of loading twice; the finally block removes

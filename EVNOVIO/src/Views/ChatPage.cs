@@ -288,7 +288,7 @@ namespace EVNOVIO.Views
                 button.Tag = attachment;
                 Button saveButton = button;
                 Button button2 = saveButton;
-                button2.Click += PopulateAttachment_Click;
+                button2.Click += SaveAttachmentAs_Click;
                 ToolTipService.SetToolTip(saveButton, "把附件保存到其他位置");
                 stackPanel.Children.Add(saveButton);
                 card.Child = stackPanel;

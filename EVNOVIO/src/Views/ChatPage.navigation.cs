@@ -257,7 +257,7 @@ namespace EVNOVIO.Views
             // The warm-up redraws the list, so it waits while a message is being sent or streamed.
             if (!decorated && !string.IsNullOrEmpty(_sessionId) && !_isSending && !_isStreaming)
             {
-                _ = WarmupPlayedSessionDecorationsAsync(_sessionId);
+                _ = WarmupSessionDecorationsAsync(_sessionId);
             }
         }
 

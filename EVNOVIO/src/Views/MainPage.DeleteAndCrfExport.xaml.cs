@@ -21,10 +21,10 @@ namespace EVNOVIO.Views
     public sealed partial class MainPage
     {
         /// <summary>
-        /// Despite its name, this handler deletes the folder in the item's Tag. The dialog says the
-        /// chats in it stay in the conversation list.
+        /// Deletes the folder in the item's Tag. The dialog says the chats in it stay in the
+        /// conversation list.
         /// </summary>
-        private async void MoveSessionToFolder_Click(object sender, RoutedEventArgs e)
+        private async void DeleteFolderMenuItem_Click(object sender, RoutedEventArgs e)
         {
             if (sender is MenuFlyoutItem item && item.Tag is ChatFolder folder)
             {

@@ -37,7 +37,7 @@ namespace EVNOVIO.Views;
 
 public sealed partial class MainPage
 {
-    private async void OnExportImportClick(object sender, RoutedEventArgs e)
+    private async void ExportVerifiableConversation_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not MenuFlyoutItem menuItem || menuItem.Tag is not SessionInfo session || string.IsNullOrWhiteSpace(session.Id)) return;
 

@@ -264,10 +264,10 @@ namespace EVNOVIO.Views
         public void RefreshActiveChatAfterResume()
         {
             // Fire-and-forget. The resume caller does not wait for the chat to refresh.
-            _ = RefreshAuthenticationAndChatAsync();
+            _ = RefreshCurrentChatAsync();
         }
 
-        private Task RefreshAuthenticationAndChatAsync()
+        private Task RefreshCurrentChatAsync()
         {
 	            if (ContentFrame.Content is ChatPage chat)
 	            {

@@ -29,7 +29,7 @@ namespace EVNOVIO.Views
                 Text = "导出可验证对话",
                 Tag = session
             };
-            exportVerifiableItem.Click += OnExportImportClick;
+            exportVerifiableItem.Click += ExportVerifiableConversation_Click;
             menu.Items.Add(exportVerifiableItem);
 
             MenuFlyoutItem exportCrfItem = new MenuFlyoutItem

@@ -232,7 +232,7 @@ namespace EVNOVIO.Views
             MenuFlyoutItem renameItem = new MenuFlyoutItem { Text = "重命名", Tag = folder };
             renameItem.Click += RenameFolderMenuItem_Click;
             MenuFlyoutItem deleteItem = new MenuFlyoutItem { Text = "删除文件夹", Tag = folder };
-            deleteItem.Click += MoveSessionToFolder_Click;
+            deleteItem.Click += DeleteFolderMenuItem_Click;
             flyout.Items.Add(renameItem);
             flyout.Items.Add(deleteItem);
             Windows11VisualStyleService.StyleMenuFlyout(flyout);
