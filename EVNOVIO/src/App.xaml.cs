@@ -459,11 +459,11 @@ namespace EVNOVIO
                         // MainPage is shown.
                         return;
                     }
-                    var (builtCapabilitiesValid, builtCapabilitiesError) =
+                    var (capabilitiesValid, capabilitiesError) =
                         await ClientIdentity.VerifyCapabilitiesAsync();
-                    if (!builtCapabilitiesValid)
+                    if (!capabilitiesValid)
                     {
-                        NavigateFromStartup(rootFrame, typeof(LoginPage), builtCapabilitiesError);
+                        NavigateFromStartup(rootFrame, typeof(LoginPage), capabilitiesError);
                         return;
                     }
                     // Verify the cached token when a cached session exists; otherwise fall back to password auto-login.

@@ -41,7 +41,7 @@ namespace EVNOVIO.Views
 
                 var byContent = await LoadSessionArtifactPayloadsAsync(sessionId);
                 var files = byContent.Item1;
-                var dependencyIds = byContent.Item2;
+                var legacyFileIds = byContent.Item2;
                 // A null content is stored under the empty-string key.
                 var key = content ?? string.Empty;
                 var current = new List<string>();
@@ -62,13 +62,13 @@ namespace EVNOVIO.Views
                         Content = kvp.Key,
                         Files = kvp.Value
                     });
-                // Dependency ids are written back as a separate batch with empty Content so the
-                // next load returns them again.
-                if (dependencyIds.Count > 0)
+                // Ids tied to no message are written back as a separate batch with empty Content
+                // so the next load returns them again.
+                if (legacyFileIds.Count > 0)
                     batches.Add(new ArtifactBatch
                     {
                         Content = string.Empty,
-                        Files = dependencyIds
+                        Files = legacyFileIds
                     });
 
                 var folder = await ApplicationData.Current.LocalCacheFolder

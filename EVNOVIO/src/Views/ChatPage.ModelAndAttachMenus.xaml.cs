@@ -71,12 +71,12 @@ namespace EVNOVIO.Views
         {
             // Below 480 px the button shows only a glyph from the icon font. The full model name
             // remains available in the tooltip.
-            var mobile = ActualWidth > 0 && ActualWidth < 480;
-            ModelSelectorButton.Content = mobile ? "\uE8F2" : _selectedModelDisplayName;
-            ModelSelectorButton.FontFamily = mobile
+            var narrow = ActualWidth > 0 && ActualWidth < 480;
+            ModelSelectorButton.Content = narrow ? "\uE8F2" : _selectedModelDisplayName;
+            ModelSelectorButton.FontFamily = narrow
                 ? new FontFamily("Segoe MDL2 Assets")
                 : new FontFamily("Segoe UI");
-            ModelSelectorButton.FontSize = mobile ? 16 : 12;
+            ModelSelectorButton.FontSize = narrow ? 16 : 12;
             ToolTipService.SetToolTip(ModelSelectorButton, $"当前模型: {_selectedModelDisplayName}");
         }
 

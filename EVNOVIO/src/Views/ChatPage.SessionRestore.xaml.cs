@@ -130,9 +130,9 @@ namespace EVNOVIO.Views
                 // Reads the thinking flag before binding so a hint can be shown when binding
                 // turned it off. This assumes ApplyWorkingDirectoryAsync disables thinking mode the
                 // same way ApplyLocalComputerBindingAsync does.
-                bool thinkingAutoDisabled = ServerConfig.GetThinkingModeEnabled();
+                bool thinkingWasEnabled = ServerConfig.GetThinkingModeEnabled();
                 await ApplyWorkingDirectoryAsync(folder);
-                if (thinkingAutoDisabled)
+                if (thinkingWasEnabled)
                 {
                     ShowModeSwitchHint("文件操作需关闭深度思考，已自动切换");
                 }

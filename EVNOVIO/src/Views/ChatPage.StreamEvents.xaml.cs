@@ -455,10 +455,10 @@ namespace EVNOVIO.Views
         private static string GetFileIconUri(string fileName)
         {
             var ext = System.IO.Path.GetExtension(fileName ?? string.Empty);
-            var fileName2 = "other.png";
+            var iconFileName = "other.png";
             if (!string.IsNullOrEmpty(ext) && FileIconMap.TryGetValue(ext, out var name))
-                fileName2 = name;
-            return "ms-appx:///Assets/File%20icon/" + fileName2;
+                iconFileName = name;
+            return "ms-appx:///Assets/File%20icon/" + iconFileName;
         }
 
         private static string SanitizeSessionFileName(string sessionId)

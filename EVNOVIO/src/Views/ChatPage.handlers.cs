@@ -197,7 +197,7 @@ namespace EVNOVIO.Views
             // the pending attachment cannot change mid-send.
             if (this._isSending || this._isStreaming || !(sender is FrameworkElement frameworkElement))
                 return;
-            string text = ((FrameworkElement)frameworkElement)?.Tag?.ToString();
+            string tag = ((FrameworkElement)frameworkElement)?.Tag?.ToString();
             try
             {
                 // Hiding the flyout is best effort; a failure here must not stop the picker from
@@ -212,7 +212,7 @@ namespace EVNOVIO.Views
                 FileOpenPicker picker = new FileOpenPicker();
                 // Only the Tag value "image" limits the picker to image types; any other or
                 // missing Tag allows all files and stores the attachment type as "file".
-                if (text == "image")
+                if (tag == "image")
                 {
                     ((ICollection<string>)picker.FileTypeFilter).Add(".png");
                     ((ICollection<string>)picker.FileTypeFilter).Add(".jpg");
@@ -230,18 +230,18 @@ namespace EVNOVIO.Views
                     // Only one attachment is pending at a time; the earlier one is cleared before
                     // the new file replaces it.
                     await this.ClearPendingAttachmentAsync();
-                    string text2 = ((text == "image") ? "image" : "file");
+                    string attachmentType = ((tag == "image") ? "image" : "file");
                     // Both FileName and OriginalName start as the picked file's name.
                     this._pendingAttachment = new ChatAttachment
                     {
-                        Type = text2,
+                        Type = attachmentType,
                         FileName = file.Name,
                         OriginalName = file.Name,
                         MimeType = file.ContentType,
                         Size = (long)(await file.GetBasicPropertiesAsync()).Size
                     };
                     this._pendingFile = file;
-                    await this.ShowAttachmentPreviewAsync(file, text2);
+                    await this.ShowAttachmentPreviewAsync(file, attachmentType);
                 }
             }
             catch

@@ -317,7 +317,7 @@ namespace EVNOVIO.Views
             if (open && !safe.Contains(extension))
                 throw new InvalidOperationException("该格式不自动打开，请选择另存为后自行检查。");
             Status.Text = "下载中…";
-            var file2 = await ChatService.Instance.DownloadFileToCacheAsync(
+            var cachedFile = await ChatService.Instance.DownloadFileToCacheAsync(
                 ServerConfig.GetServerUrl().TrimEnd('/') + attachment.FilePath,
                 attachment.FileName, cancellationToken: Lifetime!.Token);
             // After the download the page may be gone or the account switched, so the file is
@@ -326,7 +326,7 @@ namespace EVNOVIO.Views
                 return;
             if (open)
             {
-                await Launcher.LaunchFileAsync(file2);
+                await Launcher.LaunchFileAsync(cachedFile);
                 Status.Text = "已交给系统打开";
             }
             else
@@ -340,7 +340,7 @@ namespace EVNOVIO.Views
                 if (target == null || !Active)
                     return;
                 // Copying over the chosen target replaces any existing file there.
-                await file2.CopyAndReplaceAsync(target);
+                await cachedFile.CopyAndReplaceAsync(target);
                 Status.Text = "已保存";
             }
         }

@@ -91,11 +91,11 @@ namespace EVNOVIO.Views
                     {
                         writer.WriteBytes(bytes);
                         await writer.StoreAsync();
-                        var image = new BitmapImage();
-                        await image.SetSourceAsync(stream);
+                        var bitmap = new BitmapImage();
+                        await bitmap.SetSourceAsync(stream);
                         // The decoded bitmap is assigned only if the dialog is still open. This is
                         // because SetSourceAsync yields.
-                        if (!closed) this.image.Source = image;
+                        if (!closed) image.Source = bitmap;
                     }
                     if (closed) return;
                     // The server's rotation hint is capped at 3000 ms, and the time already spent

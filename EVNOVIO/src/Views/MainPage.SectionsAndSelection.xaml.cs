@@ -326,11 +326,11 @@ namespace EVNOVIO.Views
                     if (!(item.Tag is SessionInfo itemSession))
                         continue;
 
-                    var isSelectedTemporary = string.Equals(
+                    var isSavedTemporary = string.Equals(
                         itemSession.SessionKind,
                         "temporary_saved",
                         System.StringComparison.OrdinalIgnoreCase);
-                    item.Background = GetSessionBackground(itemSession, isSelectedTemporary);
+                    item.Background = GetSessionBackground(itemSession, isSavedTemporary);
                 }
             }
 
@@ -343,11 +343,11 @@ namespace EVNOVIO.Views
             // tree under the folder panel.
             if (root is Border border && border.Tag is SessionInfo session)
             {
-                var isSelectedTemporary = string.Equals(
+                var isSavedTemporary = string.Equals(
                     session.SessionKind,
                     "temporary_saved",
                     System.StringComparison.OrdinalIgnoreCase);
-                border.Background = GetSessionBackground(session, isSelectedTemporary);
+                border.Background = GetSessionBackground(session, isSavedTemporary);
             }
 
             for (var i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)

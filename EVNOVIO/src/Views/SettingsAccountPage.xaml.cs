@@ -82,8 +82,8 @@ namespace EVNOVIO.Views
                 // between them: trailing slashes on the server URL are trimmed, so the path is
                 // expected to begin with '/'. If it doesn't, the two are concatenated with no
                 // separator.
-                var full = Uri.TryCreate(avatarUrl, UriKind.Absolute, out var d)
-                    ? d
+                var full = Uri.TryCreate(avatarUrl, UriKind.Absolute, out var absoluteUri)
+                    ? absoluteUri
                     : new Uri(ServerConfig.GetServerUrl().TrimEnd('/') + avatarUrl);
                 AvatarPreviewBorder.Background = new Windows.UI.Xaml.Media.ImageBrush
                 {
