@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using LinqSystemRegex = global::System.Text.RegularExpressions.Regex;
 using ZXing.Common;
 using ZXing;
 using Windows.Storage;

@@ -11,7 +11,6 @@ using Windows.UI.Text;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Documents;
-using Documents = Windows.UI.Xaml.Documents;
 using Windows.UI.Xaml.Input;
 using Windows.UI.Xaml.Markup;
 using Windows.UI.Xaml.Media;
@@ -28,7 +27,6 @@ using Windows.UI.StartScreen;
 using Windows.ApplicationModel.Core;
 using System.Runtime.InteropServices;
 
-using SysCancellationToken = System.Threading.CancellationToken;
 
 #nullable enable
 

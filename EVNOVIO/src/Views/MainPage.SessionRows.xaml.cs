@@ -28,7 +28,6 @@ using Windows.UI.Xaml.Shapes;
 using Windows.UI.Input.Inking;
 using Windows.UI.Text.Core;
 using Windows.Media.Ocr;
-using TableCellData = System.Collections.Generic.List<object>;
 
 namespace EVNOVIO.Views
 {

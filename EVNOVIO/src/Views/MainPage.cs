@@ -27,7 +27,6 @@ using Windows.UI.Xaml.Media.Imaging;
 using Windows.UI.Xaml.Shapes;
 using ZXing;
 using ZXing.Common;
-using http = System.Net.Http;
 using Windows.Storage.Search;
 using System.Security.Cryptography;
 
