@@ -64,7 +64,7 @@ namespace EVNOVIO.Views
             var panel = new StackPanel();
             var status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
             // A block without a "questions" array is treated as one question object.
-            var questions = ask["questions"] as JArray ?? new JArray((JToken)ask.DeepClone());
+            var questions = ask["questions"] as JArray ?? new JArray(ask.DeepClone());
             var answers = new List<Func<string>>();
             // Session and account are captured at build time so that a card left on screen cannot
             // submit into another session or account.

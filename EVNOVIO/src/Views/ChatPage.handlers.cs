@@ -36,7 +36,7 @@ namespace EVNOVIO.Views
     {
         private async void SaveAsFile_ClickAsync(object sender, RoutedEventArgs e)
         {
-            if (!(sender is Button btn) || !(((FrameworkElement)btn)?.Tag is StorageFile file))
+            if (!(sender is Button btn) || !(btn.Tag is StorageFile file))
                 return;
             string operationName = "写入文件数据";
             try
@@ -70,7 +70,7 @@ namespace EVNOVIO.Views
                     {
                         ContentDialog dlg = new ContentDialog();
                         dlg.Title = "另存为失败";
-                        ((ContentControl)dlg).Content = operationName + "时发生错误: " + ex.Message;
+                        dlg.Content = operationName + "时发生错误: " + ex.Message;
                         dlg.CloseButtonText = "确定";
                         await dlg.ShowAsync();
                     }
@@ -116,25 +116,22 @@ namespace EVNOVIO.Views
             {
                 bool dialogClosed = false;
                 StackPanel panel = new StackPanel();
-                Panel panelChildren = panel;
-                UIElementCollection children = panelChildren.Children;
                 TextBlock textBlock = new TextBlock();
                 textBlock.Text = "正在询问...";
                 textBlock.FontSize = this.ChatFontSize;
                 textBlock.Foreground = GetThemeBrush("SystemControlForegroundBaseMediumBrush", Colors.Gray);
-                ((FrameworkElement)textBlock).Margin = new Thickness(0, 0, 0, 12);
-                children.Add((UIElement)textBlock);
-                ContentDialog contentDialog = new ContentDialog();
-                ((ContentDialog)contentDialog).Title = "询问选区";
+                textBlock.Margin = new Thickness(0, 0, 0, 12);
+                panel.Children.Add(textBlock);
+                ContentDialog dialog = new ContentDialog();
+                dialog.Title = "询问选区";
                 ScrollViewer content = new ScrollViewer();
-                ((ContentControl)content).Content = (object)panel;
+                content.Content = panel;
                 content.MaxHeight = 480.0;
                 content.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
-                ((ContentControl)contentDialog).Content = (object)content;
-                contentDialog.CloseButtonText = "取消";
-                ContentDialog dialog = contentDialog;
+                dialog.Content = content;
+                dialog.CloseButtonText = "取消";
                 dialog.Closed += (_, _) => dialogClosed = true;
-                IAsyncOperation<ContentDialogResult> asyncOperation = ((ContentDialog)dialog).ShowAsync();
+                IAsyncOperation<ContentDialogResult> asyncOperation = dialog.ShowAsync();
                 // The dialog is shown without awaiting it, so the request runs while "正在询问..." is
                 // visible; the ShowAsync operation is awaited only after the panel has been
                 // filled.
@@ -155,33 +152,31 @@ namespace EVNOVIO.Views
                         // instead of true.
                         stackPanel = EVNOVIO.Helpers.MarkdownHelper.RenderMarkdown(NormalizeAiOrdinalEmojis(results.Content, true), this.ChatFontSize, false);
                         stackPanel.Margin = new Thickness(0.0, 0.0, 0.0, 12.0);
-                        panel.Children.Add((UIElement)stackPanel);
+                        panel.Children.Add(stackPanel);
                     }
                     catch
                     {
-                        UIElementCollection fallbackChildren = panel.Children;
                         TextBlock fallbackText = new TextBlock();
                         fallbackText.Text = NormalizeAiOrdinalEmojis(results.Content, false);
                         fallbackText.TextWrapping = TextWrapping.Wrap;
                         fallbackText.FontSize = this.ChatFontSize;
-                        ((FrameworkElement)fallbackText).Margin = new Thickness(0.0, 0.0, 0.0, 12.0);
-                        fallbackChildren.Add((UIElement)fallbackText);
+                        fallbackText.Margin = new Thickness(0.0, 0.0, 0.0, 12.0);
+                        panel.Children.Add(fallbackText);
                     }
                     // The close button changes from "取消" to "关闭" once a result, or an error, is
                     // shown.
-                    contentDialog.CloseButtonText = "关闭";
+                    dialog.CloseButtonText = "关闭";
                 }
                 else
                 {
-                    UIElementCollection errorChildren = panel.Children;
                     TextBlock errorText = new TextBlock();
                     errorText.Text = results.Message;
                     errorText.TextWrapping = TextWrapping.Wrap;
                     errorText.FontSize = this.ChatFontSize;
                     errorText.Foreground = GetThemeBrush("SystemControlForegroundBaseHighBrush", Colors.White);
-                    ((FrameworkElement)errorText).Margin = new Thickness(0.0, 0.0, 0.0, 12.0);
-                    errorChildren.Add((UIElement)errorText);
-                    contentDialog.CloseButtonText = "关闭";
+                    errorText.Margin = new Thickness(0.0, 0.0, 0.0, 12.0);
+                    panel.Children.Add(errorText);
+                    dialog.CloseButtonText = "关闭";
                 }
                 await asyncOperation;
             }
@@ -195,7 +190,7 @@ namespace EVNOVIO.Views
             // the pending attachment cannot change mid-send.
             if (this._isSending || this._isStreaming || !(sender is FrameworkElement frameworkElement))
                 return;
-            string tag = ((FrameworkElement)frameworkElement)?.Tag?.ToString();
+            string tag = frameworkElement.Tag?.ToString();
             try
             {
                 // Hiding the flyout is best effort; a failure here must not stop the picker from
@@ -212,15 +207,15 @@ namespace EVNOVIO.Views
                 // missing Tag allows all files and stores the attachment type as "file".
                 if (tag == "image")
                 {
-                    ((ICollection<string>)picker.FileTypeFilter).Add(".png");
-                    ((ICollection<string>)picker.FileTypeFilter).Add(".jpg");
-                    ((ICollection<string>)picker.FileTypeFilter).Add(".jpeg");
-                    ((ICollection<string>)picker.FileTypeFilter).Add(".gif");
-                    ((ICollection<string>)picker.FileTypeFilter).Add(".webp");
+                    picker.FileTypeFilter.Add(".png");
+                    picker.FileTypeFilter.Add(".jpg");
+                    picker.FileTypeFilter.Add(".jpeg");
+                    picker.FileTypeFilter.Add(".gif");
+                    picker.FileTypeFilter.Add(".webp");
                 }
                 else
                 {
-                    ((ICollection<string>)picker.FileTypeFilter).Add("*");
+                    picker.FileTypeFilter.Add("*");
                 }
                 StorageFile file = await picker.PickSingleFileAsync();
                 if (file != null)
@@ -250,7 +245,7 @@ namespace EVNOVIO.Views
         {
             this._workingDirectoryFolder = folder;
             this._workingDirectoryEnabled = true;
-            this._pendingWorkingDirectoryToken = (string)null;
+            this._pendingWorkingDirectoryToken = null;
             // Enabling a working directory always turns thinking mode off, both in the stored
             // setting and in the toggle.
             if (ServerConfig.GetThinkingModeEnabled())
@@ -263,7 +258,7 @@ namespace EVNOVIO.Views
             if (!string.IsNullOrEmpty(this._sessionId))
             {
                 LocalComputerService.Instance.SaveWorkingDirectory(this._sessionId, folder, null);
-                _ = ChatService.Instance.UpdateSessionLocalContextAsync(this._sessionId, new bool?(true), folder.Path);
+                _ = ChatService.Instance.UpdateSessionLocalContextAsync(this._sessionId, true, folder.Path);
             }
             else
             {

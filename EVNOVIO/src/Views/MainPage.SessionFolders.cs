@@ -245,7 +245,7 @@ namespace EVNOVIO.Views
         private void FolderHeaderButton_PointerEntered(object sender, PointerRoutedEventArgs e)
         {
             var button = sender as Button;
-            var folder = (button as FrameworkElement)?.Tag as ChatFolder;
+            var folder = button?.Tag as ChatFolder;
             if (folder != null && !folder.IsExpanded)
             {
                 button.Background = (Brush)Resources["SessionItemPointerOverBrush"];
@@ -258,7 +258,7 @@ namespace EVNOVIO.Views
             // highlight was applied, which is harmless because that brush is transparent either
             // way.
             var button = sender as Button;
-            var folder = (button as FrameworkElement)?.Tag as ChatFolder;
+            var folder = button?.Tag as ChatFolder;
             if (folder != null)
             {
                 button.Background = GetFolderHeaderBackground(folder);
