@@ -36,38 +36,33 @@ namespace EVNOVIO.Views
                     {
                         return;
                     }
-                    global::Windows.UI.Xaml.Controls.TextBlock textBlock = new global::Windows.UI.Xaml.Controls.TextBlock();
-                    textBlock.TextWrapping = global::Windows.UI.Xaml.TextWrapping.Wrap;
-                    global::Windows.UI.Xaml.Controls.TextBlock title = textBlock;
-                    global::Windows.UI.Xaml.Controls.TextBlock textBlock2 = new global::Windows.UI.Xaml.Controls.TextBlock();
-                    textBlock2.TextWrapping = global::Windows.UI.Xaml.TextWrapping.Wrap;
-                    textBlock2.Visibility = global::Windows.UI.Xaml.Visibility.Collapsed;
-                    textBlock2.Margin = new global::Windows.UI.Xaml.Thickness(8.0);
-                    global::Windows.UI.Xaml.Controls.TextBlock detail = textBlock2;
+                    global::Windows.UI.Xaml.Controls.TextBlock title = new global::Windows.UI.Xaml.Controls.TextBlock();
+                    title.TextWrapping = global::Windows.UI.Xaml.TextWrapping.Wrap;
+                    global::Windows.UI.Xaml.Controls.TextBlock detail = new global::Windows.UI.Xaml.Controls.TextBlock();
+                    detail.TextWrapping = global::Windows.UI.Xaml.TextWrapping.Wrap;
+                    detail.Visibility = global::Windows.UI.Xaml.Visibility.Collapsed;
+                    detail.Margin = new global::Windows.UI.Xaml.Thickness(8.0);
                     global::Windows.UI.Xaml.Controls.Button button = new global::Windows.UI.Xaml.Controls.Button();
                     button.Content = title;
                     button.HorizontalAlignment = global::Windows.UI.Xaml.HorizontalAlignment.Stretch;
                     button.HorizontalContentAlignment = global::Windows.UI.Xaml.HorizontalAlignment.Left;
-                    global::Windows.UI.Xaml.Controls.Button button2 = button;
                     global::Windows.UI.Xaml.Controls.StackPanel stackPanel;
-                    global::Windows.UI.Xaml.Controls.Button button3 = button2;
                     // The handler captures this row's own detail block, so each button toggles
                     // only its own row.
-                    button3.Click += delegate(object s, global::Windows.UI.Xaml.RoutedEventArgs args)
+                    button.Click += delegate(object s, global::Windows.UI.Xaml.RoutedEventArgs args)
                     {
                         detail.Visibility = (detail.Visibility == global::Windows.UI.Xaml.Visibility.Visible) ? global::Windows.UI.Xaml.Visibility.Collapsed : global::Windows.UI.Xaml.Visibility.Visible;
                     };
                     stackPanel = new global::Windows.UI.Xaml.Controls.StackPanel();
-                    stackPanel.Children.Add(button2);
+                    stackPanel.Children.Add(button);
                     stackPanel.Children.Add(detail);
-                    global::Windows.UI.Xaml.Controls.UIElementCollection children = page._streamActivityPanel.Children;
                     global::Windows.UI.Xaml.Controls.Border border = new global::Windows.UI.Xaml.Controls.Border();
                     border.Child = stackPanel;
                     border.Padding = new global::Windows.UI.Xaml.Thickness(8.0);
                     border.Margin = new global::Windows.UI.Xaml.Thickness(0.0, 4.0, 0.0, 4.0);
                     border.CornerRadius = new global::Windows.UI.Xaml.CornerRadius(10.0);
                     border.Background = global::EVNOVIO.Views.ChatPage.GetThemeBrush("SystemControlBackgroundBaseLowBrush", global::Windows.UI.Colors.Transparent);
-                    children.Add(border);
+                    page._streamActivityPanel.Children.Add(border);
                     row = global::System.Tuple.Create<global::Windows.UI.Xaml.Controls.TextBlock, global::Windows.UI.Xaml.Controls.TextBlock>(title, detail);
                     page._streamToolRows.Add(rowKey, row);
                 }

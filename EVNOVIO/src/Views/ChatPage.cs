@@ -108,38 +108,34 @@ namespace EVNOVIO.Views
         private void AddContextSummaryMessageToUI(ChatMessage message) {
             try {
                 RefreshEmptyState();
-                StackPanel stackPanel = new StackPanel();
-                UIElementCollection children = stackPanel.Children;
-                TextBlock item = new TextBlock();
-                item.Text = "上下文已压缩";
-                item.FontSize = 12.0;
-                item.FontWeight = FontWeights.SemiBold;
-                item.Foreground = GetThemeBrush("SystemControlHighlightAccentBrush", Windows.UI.Color.FromArgb(byte.MaxValue, 0, 120, 215));
-                item.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
-                children.Add(item);
-                UIElementCollection children2 = stackPanel.Children;
-                TextBlock item2 = new TextBlock();
-                item2.Text = (message.Content ?? string.Empty);
-                item2.TextWrapping = TextWrapping.Wrap;
-                item2.FontSize = 13.0;
-                item2.Foreground = GetThemeBrush("SystemControlForegroundBaseMediumHighBrush", Windows.UI.Color.FromArgb(byte.MaxValue, 170, 170, 170));
-                children2.Add(item2);
-                StackPanel stackPanel2 = new StackPanel();
-                stackPanel2.Margin = new Thickness(0.0, 8.0, 0.0, 8.0);
-                stackPanel2.MaxWidth = 600.0;
-                stackPanel2.HorizontalAlignment = HorizontalAlignment.Left;
-                StackPanel stackPanel3 = stackPanel2;
-                UIElementCollection children3 = stackPanel3.Children;
-                Border item3 = new Border();
-                item3.Background = GetThemeBrush("SystemControlBackgroundBaseLowBrush", Windows.UI.Color.FromArgb(byte.MaxValue, 32, 32, 32));
-                item3.BorderBrush = GetThemeBrush("SystemControlForegroundBaseLowBrush", Windows.UI.Color.FromArgb(byte.MaxValue, 90, 90, 90));
-                item3.BorderThickness = new Thickness(1.0);
-                item3.CornerRadius = new CornerRadius(4.0);
-                item3.Padding = new Thickness(12.0, 10.0, 12.0, 10.0);
-                item3.MaxWidth = 600.0;
-                item3.Child = stackPanel;
-                children3.Add(item3);
-                MessagePanel.Children.Add(stackPanel3);
+                StackPanel bubbleContent = new StackPanel();
+                TextBlock title = new TextBlock();
+                title.Text = "上下文已压缩";
+                title.FontSize = 12.0;
+                title.FontWeight = FontWeights.SemiBold;
+                title.Foreground = GetThemeBrush("SystemControlHighlightAccentBrush", Windows.UI.Color.FromArgb(byte.MaxValue, 0, 120, 215));
+                title.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
+                bubbleContent.Children.Add(title);
+                TextBlock body = new TextBlock();
+                body.Text = (message.Content ?? string.Empty);
+                body.TextWrapping = TextWrapping.Wrap;
+                body.FontSize = 13.0;
+                body.Foreground = GetThemeBrush("SystemControlForegroundBaseMediumHighBrush", Windows.UI.Color.FromArgb(byte.MaxValue, 170, 170, 170));
+                bubbleContent.Children.Add(body);
+                StackPanel row = new StackPanel();
+                row.Margin = new Thickness(0.0, 8.0, 0.0, 8.0);
+                row.MaxWidth = 600.0;
+                row.HorizontalAlignment = HorizontalAlignment.Left;
+                Border bubble = new Border();
+                bubble.Background = GetThemeBrush("SystemControlBackgroundBaseLowBrush", Windows.UI.Color.FromArgb(byte.MaxValue, 32, 32, 32));
+                bubble.BorderBrush = GetThemeBrush("SystemControlForegroundBaseLowBrush", Windows.UI.Color.FromArgb(byte.MaxValue, 90, 90, 90));
+                bubble.BorderThickness = new Thickness(1.0);
+                bubble.CornerRadius = new CornerRadius(4.0);
+                bubble.Padding = new Thickness(12.0, 10.0, 12.0, 10.0);
+                bubble.MaxWidth = 600.0;
+                bubble.Child = bubbleContent;
+                row.Children.Add(bubble);
+                MessagePanel.Children.Add(row);
                 ScrollToBottom();
             }
             catch {
@@ -149,17 +145,15 @@ namespace EVNOVIO.Views
         private void AddUserMessageToUI(ChatMessage message, string displayContent = null) {
             try {
                 RefreshEmptyState();
-                StackPanel stackPanel = new StackPanel();
-                stackPanel.Margin = new Thickness(0.0, 5.0, 0.0, 5.0);
-                stackPanel.MaxWidth = 600.0;
-                stackPanel.HorizontalAlignment = HorizontalAlignment.Right;
-                StackPanel bubbleRow = stackPanel;
-                Border border = new Border();
-                border.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(byte.MaxValue, 0, 120, 215));
-                border.CornerRadius = new CornerRadius(0.0);
-                border.Padding = new Thickness(12.0, 8.0, 12.0, 8.0);
-                border.MaxWidth = 600.0;
-                Border bubbleBorder = border;
+                StackPanel bubbleRow = new StackPanel();
+                bubbleRow.Margin = new Thickness(0.0, 5.0, 0.0, 5.0);
+                bubbleRow.MaxWidth = 600.0;
+                bubbleRow.HorizontalAlignment = HorizontalAlignment.Right;
+                Border bubbleBorder = new Border();
+                bubbleBorder.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(byte.MaxValue, 0, 120, 215));
+                bubbleBorder.CornerRadius = new CornerRadius(0.0);
+                bubbleBorder.Padding = new Thickness(12.0, 8.0, 12.0, 8.0);
+                bubbleBorder.MaxWidth = 600.0;
                 EVNOVIO.Services.Windows11VisualStyleService.StyleUserMessageBubble(bubbleBorder);
                 // Without text selection support a compatible text box is used, and no attachment
                 // cards are shown. Attachment cards are added only on the TextBlock path.
@@ -173,17 +167,16 @@ namespace EVNOVIO.Views
                     ScrollToBottom();
                 }
                 else {
-                    StackPanel stackPanel2 = new StackPanel();
-                    AddMessageAttachmentsToUI(stackPanel2, message, false);
-                    TextBlock textBlock = new TextBlock();
-                    textBlock.Text = (displayContent ?? message.Content);
-                    textBlock.TextWrapping = TextWrapping.Wrap;
-                    textBlock.Foreground = new SolidColorBrush(Colors.White);
-                    textBlock.FontSize = ChatFontSize;
-                    TextBlock selectableTextBlock = textBlock;
+                    StackPanel bubbleContent = new StackPanel();
+                    AddMessageAttachmentsToUI(bubbleContent, message, false);
+                    TextBlock selectableTextBlock = new TextBlock();
+                    selectableTextBlock.Text = (displayContent ?? message.Content);
+                    selectableTextBlock.TextWrapping = TextWrapping.Wrap;
+                    selectableTextBlock.Foreground = new SolidColorBrush(Colors.White);
+                    selectableTextBlock.FontSize = ChatFontSize;
                     EnableSelectionActions(selectableTextBlock, message, false);
-                    stackPanel2.Children.Add(selectableTextBlock);
-                    bubbleBorder.Child = stackPanel2;
+                    bubbleContent.Children.Add(selectableTextBlock);
+                    bubbleBorder.Child = bubbleContent;
                     if (IsContextFlyoutAvailable) {
                         bubbleBorder.ContextFlyout = CreateMessageContextMenu(message, false);
                     }
@@ -232,7 +225,7 @@ namespace EVNOVIO.Views
                 card.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
                 card.MaxWidth = 480.0;
                 card.HorizontalAlignment = HorizontalAlignment.Stretch;
-                StackPanel stackPanel = new StackPanel();
+                StackPanel cardContent = new StackPanel();
                 Grid grid = new Grid();
                 grid.ColumnDefinitions.Add(new ColumnDefinition
                 {
@@ -246,52 +239,47 @@ namespace EVNOVIO.Views
                 {
                     Width = GridLength.Auto
                 });
-                Image image = new Image();
-                image.Source = new BitmapImage(FileIconHelper.GetIconUri(fileName));
-                image.Width = 20.0;
-                image.Height = 20.0;
-                image.VerticalAlignment = VerticalAlignment.Center;
-                image.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
-                Image icon = image;
+                Image icon = new Image();
+                icon.Source = new BitmapImage(FileIconHelper.GetIconUri(fileName));
+                icon.Width = 20.0;
+                icon.Height = 20.0;
+                icon.VerticalAlignment = VerticalAlignment.Center;
+                icon.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
                 Grid.SetColumn(icon, 0);
                 grid.Children.Add(icon);
-                TextBlock textBlock = new TextBlock();
-                textBlock.Text = fileName;
-                textBlock.FontSize = ChatFontSize;
-                textBlock.TextTrimming = TextTrimming.CharacterEllipsis;
-                textBlock.VerticalAlignment = VerticalAlignment.Center;
-                textBlock.Foreground = GetThemeBrush("SystemControlForegroundBaseHighBrush", Colors.White);
-                TextBlock nameBlock = textBlock;
+                TextBlock nameBlock = new TextBlock();
+                nameBlock.Text = fileName;
+                nameBlock.FontSize = ChatFontSize;
+                nameBlock.TextTrimming = TextTrimming.CharacterEllipsis;
+                nameBlock.VerticalAlignment = VerticalAlignment.Center;
+                nameBlock.Foreground = GetThemeBrush("SystemControlForegroundBaseHighBrush", Colors.White);
                 Grid.SetColumn(nameBlock, 1);
                 grid.Children.Add(nameBlock);
-                string text = BuildAttachmentMetaText(attachment);
-                if (!string.IsNullOrEmpty(text)) {
-                    TextBlock textBlock2 = new TextBlock();
-                    textBlock2.Text = text;
-                    textBlock2.FontSize = 11.0;
-                    textBlock2.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
-                    textBlock2.VerticalAlignment = VerticalAlignment.Center;
-                    textBlock2.Foreground = GetThemeBrush("SystemControlForegroundBaseMediumBrush", Colors.Gray);
-                    TextBlock meta = textBlock2;
+                string metaText = BuildAttachmentMetaText(attachment);
+                if (!string.IsNullOrEmpty(metaText)) {
+                    TextBlock meta = new TextBlock();
+                    meta.Text = metaText;
+                    meta.FontSize = 11.0;
+                    meta.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
+                    meta.VerticalAlignment = VerticalAlignment.Center;
+                    meta.Foreground = GetThemeBrush("SystemControlForegroundBaseMediumBrush", Colors.Gray);
                     Grid.SetColumn(meta, 2);
                     grid.Children.Add(meta);
                 }
-                stackPanel.Children.Add(grid);
-                Button button = new Button();
-                button.Content = "另存为";
-                button.FontSize = 12.0;
-                button.Height = 32.0;
-                button.Padding = new Thickness(10.0, 0.0, 10.0, 0.0);
-                button.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
-                button.HorizontalAlignment = HorizontalAlignment.Left;
+                cardContent.Children.Add(grid);
+                Button saveButton = new Button();
+                saveButton.Content = "另存为";
+                saveButton.FontSize = 12.0;
+                saveButton.Height = 32.0;
+                saveButton.Padding = new Thickness(10.0, 0.0, 10.0, 0.0);
+                saveButton.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
+                saveButton.HorizontalAlignment = HorizontalAlignment.Left;
                 // The Tag holds the attachment so the shared click handler can find its source.
-                button.Tag = attachment;
-                Button saveButton = button;
-                Button button2 = saveButton;
-                button2.Click += SaveAttachmentAs_Click;
+                saveButton.Tag = attachment;
+                saveButton.Click += SaveAttachmentAs_Click;
                 ToolTipService.SetToolTip(saveButton, "把附件保存到其他位置");
-                stackPanel.Children.Add(saveButton);
-                card.Child = stackPanel;
+                cardContent.Children.Add(saveButton);
+                card.Child = cardContent;
                 return card;
             }
             catch {
