@@ -339,7 +339,6 @@ namespace EVNOVIO
             {
                 var core = Window.Current.CoreWindow;
                 core.Activated += CoreWindow_Activated;
-                core = Window.Current.CoreWindow;
                 core.VisibilityChanged += CoreWindow_VisibilityChanged;
                 // Seeds the visibility flag from the window's current state, because
                 // VisibilityChanged fires only on later changes.

@@ -173,10 +173,9 @@ namespace EVNOVIO.Views
                 }
                 else
                 {
-                    var legacyArray = token as JArray;
-                    if (legacyArray != null)
+                    if (array != null)
                     {
-                        foreach (var file in legacyArray)
+                        foreach (var file in array)
                         {
                             var filePath = (file?.Value<string>());
                             if (!string.IsNullOrWhiteSpace(filePath))

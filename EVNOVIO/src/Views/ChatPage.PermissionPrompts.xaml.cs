@@ -282,12 +282,11 @@ namespace EVNOVIO.Views
         /// </summary>
         private static async Task ShowSpeechInputErrorAsync(string message)
         {
-            string hideText = "隐藏";
             var dialog = new ContentDialog
             {
                 Title = "语音输入",
                 Content = $"{message}\n\n请检查系统语音输入权限是否已开启，并确认当前语言支持离线语音识别。",
-                CloseButtonText = hideText,
+                CloseButtonText = "隐藏",
                 XamlRoot = FindWindowXamlRoot()
             };
             await dialog.ShowAsync();

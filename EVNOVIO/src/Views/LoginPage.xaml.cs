@@ -80,8 +80,7 @@ namespace EVNOVIO.Views
                     // For "scanned" and any other state, the method returns after updating the
                     // status and changes no image. Image and expiry were already cleared above.
                     if (state != "pending") return;
-                    var payload = response;
-                    var source = payload.Value<string>("image");
+                    var source = response.Value<string>("image");
                     if (string.IsNullOrWhiteSpace(source) || closed) return;
                     // Any data-URL prefix up to the first comma is dropped. With no comma, IndexOf
                     // returns -1, so the whole string is decoded.
@@ -101,7 +100,7 @@ namespace EVNOVIO.Views
                     // The server's rotation hint is capped at 3000 ms, and the time already spent
                     // on this round trip is subtracted. For example, rotateAfterMs 2500 with 400
                     // ms elapsed gives 2100 ms, and 8000 with 200 ms elapsed gives 2800 ms.
-                    var remaining = Math.Min(3000, payload.Value<double>("rotateAfterMs")) - stopwatch.Elapsed.TotalMilliseconds;
+                    var remaining = Math.Min(3000, response.Value<double>("rotateAfterMs")) - stopwatch.Elapsed.TotalMilliseconds;
                     // The poll interval never drops below 100 ms, so a slow round trip cannot set
                     // a zero or negative interval.
                     timer.Interval = TimeSpan.FromMilliseconds(Math.Max(100, remaining));

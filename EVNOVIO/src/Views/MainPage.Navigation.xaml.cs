@@ -32,7 +32,7 @@ namespace EVNOVIO.Views
             // The panel style is refreshed after it becomes visible and before the slide starts.
             EVNOVIO.Services.Windows11VisualStyleService.RefreshElement(SidebarPanel);
 
-            var duration = new Duration(TimeSpan.FromMilliseconds(250));
+            var duration = new Duration(TimeSpan.FromMilliseconds(AnimationDurationMs));
             var easing = new ExponentialEase
             {
                 EasingMode = EasingMode.EaseOut,
@@ -98,7 +98,7 @@ namespace EVNOVIO.Views
             }
 
             _isAnimating = true;
-            var duration = new Duration(TimeSpan.FromMilliseconds(250));
+            var duration = new Duration(TimeSpan.FromMilliseconds(AnimationDurationMs));
             var easing = new ExponentialEase
             {
                 EasingMode = EasingMode.EaseIn,

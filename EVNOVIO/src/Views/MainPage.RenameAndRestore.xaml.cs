@@ -196,8 +196,7 @@ namespace EVNOVIO.Views
                     // matching metadata.
                     try
                     {
-                        var f = await StorageApplicationPermissions.FutureAccessList.GetFolderAsync(entry.Token);
-                        resolved = f;
+                        resolved = await StorageApplicationPermissions.FutureAccessList.GetFolderAsync(entry.Token);
                         break;
                     }
                     catch
