@@ -60,7 +60,7 @@ namespace EVNOVIO.Views
 
         public void SetCurrentChatRefreshVisible(bool visible)
         {
-            // The old top-right refresh toolbar is intentionally disabled.
+            // The top-right refresh button is always hidden.
             RefreshCurrentChatButton.Visibility = Visibility.Collapsed;
         }
 
