@@ -75,7 +75,7 @@ namespace EVNOVIO.Services
                 // The time is parsed round-trip, matching the "o" format this app also writes. The
                 // helper counts as running only if its heartbeat is under 15 s old. Any read or
                 // parse error means not running.
-                if (DateTimeOffset.TryParse(JsonConvert.DeserializeObject<JObject>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })?.Value<string>("time"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var heartbeatTime))
+                if (DateTimeOffset.TryParse(ParseBridgeJson(json)?.Value<string>("time"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var heartbeatTime))
                     return DateTimeOffset.UtcNow - heartbeatTime < HeartbeatFreshWindow;
             }
             catch { }
@@ -91,8 +91,7 @@ namespace EVNOVIO.Services
                 if (bridgeFolder == null)
                     return heartbeat;
                 var heartbeatFile = await bridgeFolder.GetFileAsync(HeartbeatFileName).AsTask().ConfigureAwait(false);
-                var obj = JsonConvert.DeserializeObject<JObject>(await FileIO.ReadTextAsync(heartbeatFile).AsTask().ConfigureAwait(false),
-                    new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+                var obj = ParseBridgeJson(await FileIO.ReadTextAsync(heartbeatFile).AsTask().ConfigureAwait(false));
                 if (DateTimeOffset.TryParse(obj.Value<string>("time"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var heartbeatTime))
                     heartbeat.Fresh = DateTimeOffset.UtcNow - heartbeatTime < HeartbeatFreshWindow;
                 // BuildTicks stays 0 when the heartbeat has no parsable "build" field, which
@@ -524,8 +523,7 @@ namespace EVNOVIO.Services
                 {
                     try
                     {
-                        var shutdown = JsonConvert.DeserializeObject<JObject>(await FileIO.ReadTextAsync(shutdownFile).AsTask().ConfigureAwait(false),
-                            new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+                        var shutdown = ParseBridgeJson(await FileIO.ReadTextAsync(shutdownFile).AsTask().ConfigureAwait(false));
                         var requestedPid = shutdown.Value<long?>("pid");
                         // A shutdown request counts only if it names this process id and is
                         // stamped at or after this process started. A file left over from an
@@ -751,6 +749,15 @@ namespace EVNOVIO.Services
                 // ExecuteRequestAsync's general catch.
                 return new CommandResult { Success = false, Error = "命令执行通道返回了无法解析的结果。" };
             }
+        }
+
+        /// <summary>
+        /// Parses a bridge file with its dates left as text, so a "time" read back with
+        /// Value&lt;string&gt; keeps its UTC offset.
+        /// </summary>
+        internal static JObject ParseBridgeJson(string json)
+        {
+            return JsonConvert.DeserializeObject<JObject>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
         }
 
         private static async Task<StorageFolder> GetBridgeFolderAsync(bool create)

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using EVNOVIO.Models;
 using EVNOVIO.Views;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Windows.ApplicationModel.Core;
 using Windows.Storage;
@@ -86,8 +85,7 @@ namespace EVNOVIO.Services
                         try
                         {
                             var raw = await FileIO.ReadTextAsync(file);
-                            var token = JsonConvert.DeserializeObject<JObject>(raw,
-                                new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })?.Value<string>("time");
+                            var token = CommandBridgeService.ParseBridgeJson(raw)?.Value<string>("time");
                             if (DateTimeOffset.TryParse(token, out var requestedAt))
                                 shouldQuit = requestedAt >= _shutdownWatchStartedUtc;
                         }
@@ -238,8 +236,7 @@ namespace EVNOVIO.Services
                     return;
                 }
 
-                var json = JsonConvert.DeserializeObject<JObject>(raw,
-                    new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+                var json = CommandBridgeService.ParseBridgeJson(raw);
 
                 // 可见性同步请求
                 if (json["visible"]?.Type == Newtonsoft.Json.Linq.JTokenType.Boolean)
