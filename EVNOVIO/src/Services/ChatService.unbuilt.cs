@@ -1,4 +1,4 @@
-// Kept out of the build (EVNOVIO.csproj): members of ChatService.cs moved here unchanged, because another
+// Kept out of the build (EVNOVIO.csproj): members of ChatService.cs moved here unchanged but for mended faults, because another
 // member does their job or their body was written for classes this program lacks (a stand-in
 // in ChatService.cs then says so). The README lists each.
 using EVNOVIO.Helpers;
@@ -226,17 +226,19 @@ namespace EVNOVIO.Services
                                     var fullTempFile = await folder.CreateFileAsync(fullTempFileName, CreationCollisionOption.ReplaceExisting);
                                     StorageFile downloadedFullFile;
                                     string fileName = cacheKey + ".png";
+                                    // The network stream was read to its end into the temp file above,
+                                    // header prefix included, so the full copy is taken from that file.
+                                    using (var downloadedStream = await file.OpenStreamForReadAsync())
                                     using (var writeFullStream = await fullTempFile.OpenAsync(FileAccessMode.ReadWrite).AsTask())
                                     {
                                         if (contentLength.HasValue)
                                             writeFullStream.Size = (ulong)contentLength.Value;
-                                        downloadedBytes = await StreamHelper.ReadWithProgressAsync(
-                                            networkStream,
+                                        await StreamHelper.ReadWithProgressAsync(
+                                            downloadedStream,
                                             writeFullStream,
                                             progress,
                                             MaximumGeneratedImageSize,
                                             default);
-                                        downloadedBytes += WriteImageHeaderPrefix(writeFullStream);
                                         await writeFullStream.FlushAsync();
                                         downloadedFullFile = await folder.CreateFileAsync(fileName, CreationCollisionOption.ReplaceExisting);
                                         await writeFullStream.FlushAsync();
@@ -738,7 +740,9 @@ namespace EVNOVIO.Services
                     try
                     {
                         var root = _workingDirectoryResolver();
-                        root.Wait(TimeSpan.FromSeconds(5));
+                        // A resolver that has not answered within five seconds falls back to the
+                        // tool's own arguments below, rather than blocking on Result.
+                        if (!root.Wait(TimeSpan.FromSeconds(5))) throw new OperationCanceledException();
                         var outcome = EVNOVIO.Helpers.FolderPermissionManager.EvaluateAddition(EVNOVIO.Helpers.FolderAccessManager.GetSelectedFolders(), root.Result ?? "");
                         if (!outcome.Success)
                         {

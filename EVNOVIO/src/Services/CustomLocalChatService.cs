@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Windows.Storage;
 using Newtonsoft.Json;
@@ -18,6 +19,9 @@ namespace EVNOVIO.Services
         private const string StorageFolderName = "CustomApiConversations";
         private const string SessionIndexFileName = "sessions.json";
         private static readonly Lazy<CustomLocalChatService> _instance = new(() => new CustomLocalChatService());
+        // Every read and read-modify-write of the index holds this, so overlapping saves, renames
+        // and creates neither lose one another's changes nor replace the file while it is in use.
+        private readonly SemaphoreSlim _indexLock = new(1, 1);
 
         public static CustomLocalChatService Instance => _instance.Value;
         private CustomLocalChatService() { }
@@ -35,7 +39,10 @@ namespace EVNOVIO.Services
 
         public async Task<List<SessionInfo>> GetSessionsAsync()
         {
-            var sessions = await LoadSessionIndexAsync();
+            List<SessionInfo> sessions;
+            await _indexLock.WaitAsync();
+            try { sessions = await LoadSessionIndexAsync(); }
+            finally { _indexLock.Release(); }
             // A null UpdatedAt sorts as an empty string, so such sessions come last.
             return sessions.OrderByDescending(session => session.UpdatedAt ?? string.Empty).ToList();
         }
@@ -45,7 +52,10 @@ namespace EVNOVIO.Services
             // Ids without the local prefix are rejected without reading the index, so server-side
             // ids never match here.
             if (!IsLocalSessionId(sessionId)) return null;
-            var sessions = await LoadSessionIndexAsync();
+            List<SessionInfo> sessions;
+            await _indexLock.WaitAsync();
+            try { sessions = await LoadSessionIndexAsync(); }
+            finally { _indexLock.Release(); }
             return sessions.FirstOrDefault(session => string.Equals(session.Id, sessionId, StringComparison.Ordinal));
         }
 
@@ -59,9 +69,14 @@ namespace EVNOVIO.Services
                 SessionKind = SessionKind,
                 UpdatedAt = DateTimeOffset.UtcNow.ToString("o"),
             };
-            var sessions = await LoadSessionIndexAsync();
-            sessions.Add(session);
-            await SaveSessionIndexAsync(sessions);
+            await _indexLock.WaitAsync();
+            try
+            {
+                var sessions = await LoadSessionIndexAsync(forUpdate: true);
+                sessions.Add(session);
+                await SaveSessionIndexAsync(sessions);
+            }
+            finally { _indexLock.Release(); }
             await SaveMessagesAsync(session.Id, new List<ChatMessage>());
             return session;
         }
@@ -101,30 +116,40 @@ namespace EVNOVIO.Services
             var file = await folder!.CreateFileAsync(GetMessagesFileName(sessionId), CreationCollisionOption.ReplaceExisting);
             await FileIO.WriteTextAsync(file, JsonConvert.SerializeObject(messages));
 
-            var sessions = await LoadSessionIndexAsync();
-            var session = sessions.FirstOrDefault(item => string.Equals(item.Id, sessionId, StringComparison.Ordinal));
-            if (session == null) return;
-            // The timestamp is round-trip ("o") UTC text, which GetSessionsAsync sorts as a
-            // string. That ordering only matches time order while every entry uses this same
-            // format.
-            session.UpdatedAt = DateTimeOffset.UtcNow.ToString("o");
-            // The preview skips tool history, context summaries and blank entries, so it shows the
-            // last message with visible text. If none qualify it becomes null.
-            var lastMessage = messages.LastOrDefault(message =>
-                !string.IsNullOrWhiteSpace(message?.Content) && !message.IsToolHistory && !message.IsContextSummary);
-            session.LastMessage = lastMessage?.Content;
-            await SaveSessionIndexAsync(sessions);
+            await _indexLock.WaitAsync();
+            try
+            {
+                var sessions = await LoadSessionIndexAsync(forUpdate: true);
+                var session = sessions.FirstOrDefault(item => string.Equals(item.Id, sessionId, StringComparison.Ordinal));
+                if (session == null) return;
+                // The timestamp is round-trip ("o") UTC text, which GetSessionsAsync sorts as a
+                // string. That ordering only matches time order while every entry uses this same
+                // format.
+                session.UpdatedAt = DateTimeOffset.UtcNow.ToString("o");
+                // The preview skips tool history, context summaries and blank entries, so it shows
+                // the last message with visible text. If none qualify it becomes null.
+                var lastMessage = messages.LastOrDefault(message =>
+                    !string.IsNullOrWhiteSpace(message?.Content) && !message.IsToolHistory && !message.IsContextSummary);
+                session.LastMessage = lastMessage?.Content;
+                await SaveSessionIndexAsync(sessions);
+            }
+            finally { _indexLock.Release(); }
         }
 
         public async Task<bool> DeleteSessionAsync(string sessionId)
         {
             if (string.IsNullOrWhiteSpace(sessionId)) return false;
-            var sessions = await LoadSessionIndexAsync();
-            if (sessions.RemoveAll(item => string.Equals(item.Id, sessionId, StringComparison.Ordinal)) == 0)
-                return false;
-            // The index is saved before the message file is deleted. If the file deletion fails,
-            // the error is swallowed and the call still reports success.
-            await SaveSessionIndexAsync(sessions);
+            await _indexLock.WaitAsync();
+            try
+            {
+                var sessions = await LoadSessionIndexAsync(forUpdate: true);
+                if (sessions.RemoveAll(item => string.Equals(item.Id, sessionId, StringComparison.Ordinal)) == 0)
+                    return false;
+                // The index is saved before the message file is deleted. If the file deletion
+                // fails, the error is swallowed and the call still reports success.
+                await SaveSessionIndexAsync(sessions);
+            }
+            finally { _indexLock.Release(); }
             try
             {
                 var folder = await GetStorageFolderAsync(create: false);
@@ -138,12 +163,17 @@ namespace EVNOVIO.Services
         public async Task<bool> RenameSessionAsync(string sessionId, string? title)
         {
             if (string.IsNullOrWhiteSpace(sessionId) || string.IsNullOrWhiteSpace(title)) return false;
-            var sessions = await LoadSessionIndexAsync();
-            var session = sessions.FirstOrDefault(item => string.Equals(item.Id, sessionId, StringComparison.Ordinal));
-            if (session == null) return false;
-            session.Title = title;
-            await SaveSessionIndexAsync(sessions);
-            return true;
+            await _indexLock.WaitAsync();
+            try
+            {
+                var sessions = await LoadSessionIndexAsync(forUpdate: true);
+                var session = sessions.FirstOrDefault(item => string.Equals(item.Id, sessionId, StringComparison.Ordinal));
+                if (session == null) return false;
+                session.Title = title;
+                await SaveSessionIndexAsync(sessions);
+                return true;
+            }
+            finally { _indexLock.Release(); }
         }
 
         public async Task<int> ClearAsync()
@@ -170,13 +200,17 @@ namespace EVNOVIO.Services
         private static string GetMessagesFileName(string sessionId) =>
             Uri.EscapeDataString(sessionId) + ".json";
 
-        private async Task<List<SessionInfo>> LoadSessionIndexAsync()
+        /// <summary>
+        /// forUpdate is true when the list is saved back: a missing or unparsable index still reads
+        /// as empty, but an index that cannot be read now throws, so it is not overwritten.
+        /// </summary>
+        private async Task<List<SessionInfo>> LoadSessionIndexAsync(bool forUpdate = false)
         {
             try
             {
                 var folder = await GetStorageFolderAsync(create: false);
-                // A failure to read or parse the index is treated as an empty index, and the next
-                // save replaces the file.
+                // A failure to read or parse the index is treated as an empty index when only
+                // reading; a missing or unparsable one is also replaced by the next save.
                 if (folder == null) return new List<SessionInfo>();
                 var file = await folder.GetFileAsync(SessionIndexFileName);
                 var json = await FileIO.ReadTextAsync(file);
@@ -186,7 +220,7 @@ namespace EVNOVIO.Services
                 sessions.RemoveAll(session => !IsLocalSession(session) || string.IsNullOrWhiteSpace(session.Id));
                 return sessions;
             }
-            catch { return new List<SessionInfo>(); }
+            catch (Exception ex) when (!forUpdate || ex is System.IO.FileNotFoundException || ex is JsonException) { return new List<SessionInfo>(); }
         }
 
         private async Task SaveSessionIndexAsync(List<SessionInfo>? sessions)

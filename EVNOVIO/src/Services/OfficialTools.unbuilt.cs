@@ -1,4 +1,4 @@
-// Kept out of the build (EVNOVIO.csproj): members of OfficialTools.cs moved here unchanged, because another
+// Kept out of the build (EVNOVIO.csproj): members of OfficialTools.cs moved here unchanged but for mended faults, because another
 // member does their job or their body was written for classes this program lacks (a stand-in
 // in OfficialTools.cs then says so). The README lists each.
 using System;
@@ -643,14 +643,13 @@ namespace EVNOVIO.Services
             if (string.IsNullOrWhiteSpace(imageExtension)) imageExtension = "png";
             var relationshipTarget = "../media/" + Path.GetFileName(imageFile);
 
+            // Shape ids are unsigned numbers, unique on the slide; the picture takes the first free
+            // one, and its relationship id carries the same number so each picture has its own.
             int seq = 1;
-            while (spTree.Elements(ns + "pic").Any(e =>
-            {
-                var cNvPr = e.Elements(ns + "nvPicPr").Elements(ns + "cNvPr").FirstOrDefault();
-                return cNvPr?.Attribute("id")?.Value == $"img_{seq}";
-            }))
+            while (spTree.Descendants(ns + "cNvPr").Any(e => e.Attribute("id")?.Value == seq.ToString(System.Globalization.CultureInfo.InvariantCulture)))
                 seq++;
-            var pictureId = $"img_{seq}";
+            var pictureId = seq.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            relationshipId += pictureId;
 
             double width = Math.Min(2200000, 3600000);
             double height = Math.Round(width * pixelHeight / pixelWidth);
@@ -659,23 +658,23 @@ namespace EVNOVIO.Services
 
             var pic = new XElement(ns + "pic",
                 new XElement(ns + "nvPicPr",
-                    new XElement(ns + "cNvPr", new XAttribute("id", pictureId), new XAttribute("name", pictureId)),
+                    new XElement(ns + "cNvPr", new XAttribute("id", pictureId), new XAttribute("name", $"img_{seq}")),
                     new XElement(ns + "cNvPicPr")),
                 new XElement(ns + "blipFill",
-                    new XElement(ns + "blip",
+                    new XElement(nsA + "blip",
                         new XAttribute(nsR + "embed", relationshipId),
                         new XAttribute("cstate", "print")),
-                    new XElement(ns + "stretch",
-                        new XElement(ns + "fillRect"))),
+                    new XElement(nsA + "stretch",
+                        new XElement(nsA + "fillRect"))),
                 new XElement(ns + "spPr",
-                    new XElement(ns + "xfrm",
-                        new XElement(ns + "off",
+                    new XElement(nsA + "xfrm",
+                        new XElement(nsA + "off",
                             new XAttribute("x", ((long)Math.Round(left)).ToString(System.Globalization.CultureInfo.InvariantCulture)),
                             new XAttribute("y", ((long)Math.Round(top)).ToString(System.Globalization.CultureInfo.InvariantCulture))),
-                        new XElement(ns + "ext",
+                        new XElement(nsA + "ext",
                             new XAttribute("cx", ((long)Math.Round(width)).ToString(System.Globalization.CultureInfo.InvariantCulture)),
                             new XAttribute("cy", ((long)Math.Round(height)).ToString(System.Globalization.CultureInfo.InvariantCulture)))),
-                    new XElement(ns + "prstGeom",
+                    new XElement(nsA + "prstGeom",
                         new XAttribute("prst", "rect"))));
 
             SetPresentationPlaceholder(pic, 5, "pic");
@@ -684,26 +683,23 @@ namespace EVNOVIO.Services
             if (!string.IsNullOrWhiteSpace(slideText))
             {
                 int textSeq = 1;
-                while (spTree.Elements(ns + "sp").Any(e =>
-                {
-                    var cNvPr = e.Elements(ns + "nvSpPr").Elements(ns + "cNvPr").FirstOrDefault();
-                    return cNvPr?.Attribute("id")?.Value == $"txt_img_{textSeq}";
-                })) textSeq++;
+                while (spTree.Descendants(ns + "cNvPr").Any(e => e.Attribute("id")?.Value == textSeq.ToString(System.Globalization.CultureInfo.InvariantCulture)))
+                    textSeq++;
 
                 var txBox = new XElement(ns + "sp",
                     new XElement(ns + "nvSpPr",
-                        new XElement(ns + "cNvPr", new XAttribute("id", $"txt_img_{textSeq}"), new XAttribute("name", $"txt_img_{textSeq}")),
+                        new XElement(ns + "cNvPr", new XAttribute("id", textSeq), new XAttribute("name", $"txt_img_{textSeq}")),
                         new XElement(ns + "cNvSpPr", new XAttribute("txBox", "1"))),
                     new XElement(ns + "spPr",
-                        new XElement(ns + "xfrm",
-                            new XElement(ns + "off",
+                        new XElement(nsA + "xfrm",
+                            new XElement(nsA + "off",
                                 new XAttribute("x", ((long)Math.Round(left + width + 457200L)).ToString(System.Globalization.CultureInfo.InvariantCulture)),
                                 new XAttribute("y", ((long)Math.Round(top)).ToString(System.Globalization.CultureInfo.InvariantCulture))),
-                            new XElement(ns + "ext",
+                            new XElement(nsA + "ext",
                                 new XAttribute("cx", "2500000"),
                                 new XAttribute("cy", ((long)Math.Round(height)).ToString(System.Globalization.CultureInfo.InvariantCulture)))),
-                        new XElement(ns + "prstGeom", new XAttribute("prst", "rect")),
-                        new XElement(ns + "noFill")),
+                        new XElement(nsA + "prstGeom", new XAttribute("prst", "rect")),
+                        new XElement(nsA + "noFill")),
                     new XElement(ns + "txBody",
                         new XElement(nsA + "bodyPr",
                             new XAttribute("wrap", "square")),

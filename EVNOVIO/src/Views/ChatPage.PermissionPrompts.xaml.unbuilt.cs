@@ -1,4 +1,4 @@
-// Kept out of the build (EVNOVIO.csproj): members of ChatPage.PermissionPrompts.xaml.cs moved here unchanged, because another
+// Kept out of the build (EVNOVIO.csproj): members of ChatPage.PermissionPrompts.xaml.cs moved here unchanged but for mended faults, because another
 // member does their job or their body was written for classes this program lacks. The README
 // lists each.
 using EVNOVIO.Models;
@@ -453,8 +453,6 @@ namespace EVNOVIO.Views
 
                 try
                 {
-                    var apiMessage = BuildApiMessageWithAttachment(_currentMessage);
-
                     // Create a simple callback that just updates the UI
                     chatCallback = new ChatUICallback
                     {
@@ -708,13 +706,14 @@ namespace EVNOVIO.Views
                                 lock (_streamContentLock)
                                 {
                                     _researchProgress.CompletedSubagentCount += completed;
-                                    // Sources and tool rows are both indexed by the completed
-                                    // count minus one. The loop runs at most `completed` times and
-                                    // stops once Sources is no longer longer than that count.
-                                    for (int i = 0; i < completed && _researchProgress.Sources.Count > _researchProgress.CompletedSubagentCount; i++)
+                                    // The first `completed` sub-agent rows still running are
+                                    // marked done, each with the source its SourceItemId names;
+                                    // other sources and rows are left as they are.
+                                    foreach (var row in _streamToolRows.Where(r => r.Kind == "子 Agent" && r.Status == StreamToolStatus.Running).Take(completed).ToList())
                                     {
-                                        _researchProgress.Sources[_researchProgress.CompletedSubagentCount - 1].Status = ResearchEvidenceStatus.Verified;
-                                        _streamToolRows[_researchProgress.CompletedSubagentCount - 1].Status = StreamToolStatus.Succeeded;
+                                        var source = _researchProgress.Sources.FirstOrDefault(s => s.Id == row.SourceItemId);
+                                        if (source != null) source.Status = ResearchEvidenceStatus.Verified;
+                                        row.Status = StreamToolStatus.Succeeded;
                                     }
                                     for (int i = 0; i < failed; i++)
                                     {
@@ -1033,7 +1032,10 @@ namespace EVNOVIO.Views
                     {
                         agentToolRegistry.AddRange(DistributedAgentService.CreateTools(distributedAgentEntries));
                     }
-                    await _chatService.SendMessageStreamAsync(apiMessage, streamId, chatCallback);
+                    // Built once the callback exists, so a failure to attach reaches the catch
+                    // below through it and ends the stream.
+                    var apiMessage = BuildApiMessageWithAttachment(_currentMessage);
+                    await _chatService.SendMessageStreamAsync(apiMessage, streamId, chatCallback, agentToolRegistry);
                 }
                 catch (Exception exception) when (exception is not OperationCanceledException)
                 {

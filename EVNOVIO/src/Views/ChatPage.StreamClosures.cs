@@ -276,14 +276,15 @@ namespace EVNOVIO.Views
                     page._isStreaming = false;
                     page._activeStreamId = global::System.Guid.Empty;
                     // After navigating away, the page unsubscribes from the service before
-                    // persisting, so no further events reach a page that is no longer shown.
+                    // persisting, so no further events reach a page that is no longer shown. The
+                    // list is saved without the partial reply.
                     if (page._isNavigatedAway)
                     {
                         global::EVNOVIO.Services.ChatService.Instance.OnStreamCompleted -= page.ChatService_OnStreamCompleted;
                         global::EVNOVIO.Services.ChatService.Instance.OnEventReceived -= page.ChatService_OnEventReceived;
                         global::EVNOVIO.Services.ChatService.Instance.OnError -= page.ChatService_OnError;
                         page.ClearStreamState(false);
-                        await page.SaveCurrentMessagesAsync(content, reasoning);
+                        await page.SaveCurrentMessagesAsync();
                         return;
                     }
                     page.ClearStreamState(false);

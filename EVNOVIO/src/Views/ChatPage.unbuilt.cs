@@ -1,4 +1,4 @@
-// Kept out of the build (EVNOVIO.csproj): members of ChatPage.cs moved here unchanged, because another
+// Kept out of the build (EVNOVIO.csproj): members of ChatPage.cs moved here unchanged but for mended faults, because another
 // member does their job or their body was written for classes this program lacks. The README
 // lists each.
 using EVNOVIO.Constants;
@@ -155,11 +155,12 @@ namespace EVNOVIO.Views
         }
 
         private async Task StartMessageStreamAsync(bool? internetMode = null, ChatMessage quotedMessage = null, string workingDirectoryContext = null) {
-            // A second send while a stream is running is ignored. The flag is set below, before
+            // A second send while a stream is running is ignored. The flag is set here, before
             // the first await that can yield.
             if (_isStreaming) {
                 return;
             }
+            _isStreaming = true;
             // Ordinary sessions use the chat service's per-session attachment folder. Other
             // session kinds look up their folder without creating it, so the folder can stay null.
             if (_sessionKind == ChatService.OrdinarySessionKind) {
@@ -170,7 +171,6 @@ namespace EVNOVIO.Views
             else if (_sharedFileStagingFolder == null) {
                 _sharedFileStagingFolder = await firstScheduleService.GetAttachmentFolderAsync(_sessionId, create: false);
             }
-            _isStreaming = true;
             AddLoadingIndicator(explicitScroll: false);
             SendButton.Content = "■";
             string userMessage = InputTextBox.Text;
@@ -361,14 +361,13 @@ namespace EVNOVIO.Views
                     selectableTextBlock.FontSize = ChatFontSize;
                     selectableTextBlock.Margin = new Thickness(0.0, 2.0, 0.0, 10.0);
                     selectableTextBlock.Foreground = GetThemeBrush("SystemControlForegroundBaseHighBrush", Windows.UI.Colors.White);
-                    // At most 2 Markdown images are rendered per message. Whatever the renderer
-                    // puts in bubbleContent is cleared just below, leaving only the text block,
-                    // which the renderer is expected to have filled.
+                    // At most 2 Markdown images are rendered per message. The images and tables
+                    // the renderer puts in bubbleContent stay; the text block, which the renderer
+                    // is expected to have filled, goes first unless it already has a parent.
                     await ChatMarkdownRenderer.RenderToPanelAsync(selectableTextBlock, bubbleContent, message.Content, imageRenderBudget: new ChatMarkdownRenderer.MarkdownImageRenderBudget(2), defaultTableGridLines: ChatTableGridLinesHelper.DefaultForChatBubble);
                     EnableSelectionActions(selectableTextBlock, message, true);
                     bubbleContent.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
-                    bubbleContent.Children.Clear();
-                    bubbleContent.Children.Add(selectableTextBlock);
+                    if (selectableTextBlock.Parent == null) bubbleContent.Children.Insert(0, selectableTextBlock);
                     bubbleBorder.Child = bubbleContent;
                     if (IsContextFlyoutAvailable) {
                         bubbleBorder.ContextFlyout = CreateMessageContextMenu(message, true);

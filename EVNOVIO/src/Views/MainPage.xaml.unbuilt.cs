@@ -1,4 +1,4 @@
-// Kept out of the build (EVNOVIO.csproj): members of MainPage.xaml.cs moved here unchanged, because another
+// Kept out of the build (EVNOVIO.csproj): members of MainPage.xaml.cs moved here unchanged but for mended faults, because another
 // member does their job or their body was written for classes this program lacks. The README
 // lists each.
 using System;
@@ -254,10 +254,9 @@ namespace EVNOVIO.Views
             }
             finally
             {
-                // Resources stay alive only when this dialog was handed over as the confirmation
-                // dialog; in every other exit path the camera, token and dialogs are released
-                // here.
-                if (_qrConfirmationDialog != dialog) CloseQrApproval();
+                // Nothing takes over a handed-over dialog once this scan ends, so the camera,
+                // token and dialogs are released here on every exit path.
+                CloseQrApproval();
             }
         }
 
@@ -374,8 +373,8 @@ namespace EVNOVIO.Views
         private async Task<bool> ConfirmQrApprovalAsync(QrApprovalAttempt attempt,
             JObject claim)
         {
-            // Any claim without ok set to true skips confirmation and returns true.
-            if (claim?["ok"]?.Value<bool?>() != true) return true;
+            // Any claim without ok set to true is refused without asking.
+            if (claim?["ok"]?.Value<bool?>() != true) return false;
             var measurements = claim["measurements"] as JObject;
             var columns = claim["workflow"]?["measurement_columns"] as JArray;
             System.Collections.Generic.List<string> displayNames = new();

@@ -86,8 +86,8 @@ namespace EVNOVIO.Views
             this.ImportCrfButton.Content = "正在导入...";
             try
             {
-                // When the main page is not the root frame's content, no import call is made in
-                // this branch, yet the success dialog is still shown.
+                // The main page imports the file and shows its own result. When it is not the root
+                // frame's content, nothing is imported, and that is reported as a failure.
                 if (Window.Current.Content is Frame rootFrame &&
                     rootFrame.Content is MainPage mainPage)
                 {
@@ -95,7 +95,7 @@ namespace EVNOVIO.Views
                 }
                 else
                 {
-                    await ShowMessageAsync("导入成功", "对话已导入到第三方模型对话。");
+                    await ShowMessageAsync("导入失败", "主页面未打开，对话没有导入。");
                 }
             }
             catch (Exception ex)
