@@ -52,10 +52,7 @@ namespace EVNOVIO.Services
             // Ids without the local prefix are rejected without reading the index, so server-side
             // ids never match here.
             if (!IsLocalSessionId(sessionId)) return null;
-            List<SessionInfo> sessions;
-            await _indexLock.WaitAsync();
-            try { sessions = await LoadSessionIndexAsync(); }
-            finally { _indexLock.Release(); }
+            var sessions = await GetSessionsAsync();
             return sessions.FirstOrDefault(session => string.Equals(session.Id, sessionId, StringComparison.Ordinal));
         }
 
